@@ -1,0 +1,461 @@
+/*
+ * Builds the analyzer window and sends user actions to handlers elsewhere in the class. A top
+ * panel, a fill-docked tab control and a status strip form the layout. Number, text and record
+ * handlers do nothing until analysisFilter is set.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using CallAnalysis;
+using CallRecords;
+using Cdr;
+namespace veldevel.Forms.CDRAnalyzer
+{
+    public partial class FrmCDRAnalyzer : Form
+    {
+        /// <summary>
+        /// The tab control is added before the status strip and top panel, so it docks last and
+        /// fills the space the other two leave.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.mainTabs2 = new TabControl();
+            this.overviewTab = new TabPage();
+            this.flowOverview = new FlowLayoutPanel();
+            this.sectionsTab = new TabPage();
+            this.contactsGrid = new DataGridView();
+            this.contactsTab = new TabPage();
+            this.contactsGrid2 = new DataGridView();
+            this.callTab = new TabPage();
+            this.callsGrid = new DataGridView();
+            this.historyTab = new TabPage();
+            this.callsGrid2 = new DataGridView();
+            this.cellDetailTab = new TabPage();
+            this.mapPanel = new Panel();
+            this.noteLabel = new Label();
+            this.routesTab = new TabPage();
+            this.contentPanel = new Panel();
+            this.locationsTab = new TabPage();
+            this.cellsGrid = new DataGridView();
+            this.tabExtra = new TabPage();
+            this.bottomBarPanel = new Panel();
+            this.chartsTab = new TabPage();
+            this.buttonFlow2 = new FlowLayoutPanel();
+            this.alertsTab = new TabPage();
+            this.fromBox = new TextBox();
+            this.notesTab = new TabPage();
+            this.textBoxB = new TextBox();
+            this.searchTab = new TabPage();
+            this.buttonOne = new Button();
+            this.buttonTwo = new Button();
+            this.hiddenPanel = new Panel();
+            this.footerLabel = new Label();
+            this.actionButton2 = new Button();
+            this.firComboBox = new ComboBox();
+            this.filterLabel2 = new Label();
+            this.actionButton = new Button();
+            this.statusStrip = new StatusStrip();
+            this.statusLabel2 = new ToolStripStatusLabel();
+            this.progressBar2 = new ToolStripProgressBar();
+            this.mainTabs2.SuspendLayout();
+            this.overviewTab.SuspendLayout();
+            this.sectionsTab.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.contactsGrid)).BeginInit();
+            this.contactsTab.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.contactsGrid2)).BeginInit();
+            this.callTab.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.callsGrid)).BeginInit();
+            this.historyTab.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.callsGrid2)).BeginInit();
+            this.cellDetailTab.SuspendLayout();
+            this.mapPanel.SuspendLayout();
+            this.routesTab.SuspendLayout();
+            this.locationsTab.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.cellsGrid)).BeginInit();
+            this.tabExtra.SuspendLayout();
+            this.chartsTab.SuspendLayout();
+            this.alertsTab.SuspendLayout();
+            this.notesTab.SuspendLayout();
+            this.searchTab.SuspendLayout();
+            this.hiddenPanel.SuspendLayout();
+            this.statusStrip.SuspendLayout();
+            this.SuspendLayout();
+            this.mainTabs2.Controls.Add(this.searchTab);
+            this.mainTabs2.Controls.Add(this.overviewTab);
+            this.mainTabs2.Controls.Add(this.sectionsTab);
+            this.mainTabs2.Controls.Add(this.contactsTab);
+            this.mainTabs2.Controls.Add(this.callTab);
+            this.mainTabs2.Controls.Add(this.historyTab);
+            this.mainTabs2.Controls.Add(this.cellDetailTab);
+            this.mainTabs2.Controls.Add(this.routesTab);
+            this.mainTabs2.Controls.Add(this.locationsTab);
+            this.mainTabs2.Controls.Add(this.tabExtra);
+            this.mainTabs2.Controls.Add(this.chartsTab);
+            this.mainTabs2.Controls.Add(this.alertsTab);
+            this.mainTabs2.Controls.Add(this.notesTab);
+            this.mainTabs2.Dock = DockStyle.Fill;
+            this.mainTabs2.Location = new System.Drawing.Point(0, 60);
+            this.mainTabs2.Name = "tabControl";
+            this.mainTabs2.SelectedIndex = 0;
+            this.mainTabs2.Size = new System.Drawing.Size(1008, 649);
+            this.mainTabs2.TabIndex = 0;
+            this.overviewTab.Controls.Add(this.flowOverview);
+            this.overviewTab.Location = new System.Drawing.Point(4, 24);
+            this.overviewTab.Name = "tabPageCharts";
+            this.overviewTab.Padding = new Padding(3);
+            this.overviewTab.Size = new System.Drawing.Size(1000, 621);
+            this.overviewTab.TabIndex = 0;
+            this.overviewTab.Text = "Charts";
+            this.overviewTab.UseVisualStyleBackColor = true;
+            this.flowOverview.AutoScroll = true;
+            this.flowOverview.Dock = DockStyle.Fill;
+            this.flowOverview.Location = new System.Drawing.Point(3, 3);
+            this.flowOverview.Name = "flowLayoutPanelCharts";
+            this.flowOverview.Padding = new Padding(10);
+            this.flowOverview.Size = new System.Drawing.Size(994, 615);
+            this.flowOverview.TabIndex = 0;
+            this.sectionsTab.Controls.Add(this.contactsGrid);
+            this.sectionsTab.Location = new System.Drawing.Point(4, 24);
+            this.sectionsTab.Name = "tabPagePlace";
+            this.sectionsTab.Padding = new Padding(3);
+            this.sectionsTab.Size = new System.Drawing.Size(1000, 621);
+            this.sectionsTab.TabIndex = 1;
+            this.sectionsTab.Text = "لوکیشن تماس";
+            this.sectionsTab.UseVisualStyleBackColor = true;
+            this.contactsGrid.AllowUserToAddRows = false;
+            this.contactsGrid.AllowUserToDeleteRows = false;
+            this.contactsGrid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.contactsGrid.Dock = DockStyle.Fill;
+            this.contactsGrid.Location = new System.Drawing.Point(3, 3);
+            this.contactsGrid.Name = "dataGridViewPlace";
+            this.contactsGrid.ReadOnly = true;
+            this.contactsGrid.RowTemplate.Height = 25;
+            this.contactsGrid.Size = new System.Drawing.Size(994, 615);
+            this.contactsGrid.TabIndex = 0;
+            this.contactsTab.Controls.Add(this.contactsGrid2);
+            this.contactsTab.Location = new System.Drawing.Point(4, 24);
+            this.contactsTab.Name = "tabPageExchange";
+            this.contactsTab.Size = new System.Drawing.Size(1000, 621);
+            this.contactsTab.TabIndex = 2;
+            this.contactsTab.Text = "اطلاعات مرکز";
+            this.contactsTab.UseVisualStyleBackColor = true;
+            this.contactsGrid2.AllowUserToAddRows = false;
+            this.contactsGrid2.AllowUserToDeleteRows = false;
+            this.contactsGrid2.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.contactsGrid2.Dock = DockStyle.Fill;
+            this.contactsGrid2.Location = new System.Drawing.Point(0, 0);
+            this.contactsGrid2.Name = "dataGridViewExchange";
+            this.contactsGrid2.ReadOnly = true;
+            this.contactsGrid2.RowTemplate.Height = 25;
+            this.contactsGrid2.Size = new System.Drawing.Size(1000, 621);
+            this.contactsGrid2.TabIndex = 0;
+            this.callTab.Controls.Add(this.callsGrid);
+            this.callTab.Location = new System.Drawing.Point(4, 24);
+            this.callTab.Name = "tabPageModern";
+            this.callTab.Size = new System.Drawing.Size(1000, 621);
+            this.callTab.TabIndex = 3;
+            this.callTab.Text = "مدرن";
+            this.callTab.UseVisualStyleBackColor = true;
+            this.callsGrid.AllowUserToAddRows = false;
+            this.callsGrid.AllowUserToDeleteRows = false;
+            this.callsGrid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.callsGrid.Dock = DockStyle.Fill;
+            this.callsGrid.Location = new System.Drawing.Point(0, 0);
+            this.callsGrid.Name = "dataGridViewModern";
+            this.callsGrid.ReadOnly = true;
+            this.callsGrid.RowTemplate.Height = 25;
+            this.callsGrid.Size = new System.Drawing.Size(1000, 621);
+            this.callsGrid.TabIndex = 0;
+            this.historyTab.Controls.Add(this.callsGrid2);
+            this.historyTab.Location = new System.Drawing.Point(4, 24);
+            this.historyTab.Name = "tabPageContacts";
+            this.historyTab.Size = new System.Drawing.Size(1000, 621);
+            this.historyTab.TabIndex = 4;
+            this.historyTab.Text = "مخاطبین مکرر";
+            this.historyTab.UseVisualStyleBackColor = true;
+            this.callsGrid2.AllowUserToAddRows = false;
+            this.callsGrid2.AllowUserToDeleteRows = false;
+            this.callsGrid2.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.callsGrid2.Dock = DockStyle.Fill;
+            this.callsGrid2.Location = new System.Drawing.Point(0, 0);
+            this.callsGrid2.Name = "dataGridViewContacts";
+            this.callsGrid2.ReadOnly = true;
+            this.callsGrid2.RowTemplate.Height = 25;
+            this.callsGrid2.Size = new System.Drawing.Size(1000, 621);
+            this.callsGrid2.TabIndex = 0;
+            this.cellDetailTab.Controls.Add(this.mapPanel);
+            this.cellDetailTab.Location = new System.Drawing.Point(4, 24);
+            this.cellDetailTab.Name = "tabPageGeo";
+            this.cellDetailTab.Size = new System.Drawing.Size(1000, 621);
+            this.cellDetailTab.TabIndex = 5;
+            this.cellDetailTab.Text = "نقشه جغرافیایی";
+            this.cellDetailTab.UseVisualStyleBackColor = true;
+            this.mapPanel.BackColor = System.Drawing.Color.Gainsboro;
+            this.mapPanel.Controls.Add(this.noteLabel);
+            this.mapPanel.Dock = DockStyle.Fill;
+            this.mapPanel.Location = new System.Drawing.Point(0, 0);
+            this.mapPanel.Name = "panelGeoContent";
+            this.mapPanel.Size = new System.Drawing.Size(1000, 621);
+            this.mapPanel.TabIndex = 0;
+            this.noteLabel.AutoSize = true;
+            this.noteLabel.Location = new System.Drawing.Point(20, 20);
+            this.noteLabel.Name = "labelGeoHint";
+            this.noteLabel.Size = new System.Drawing.Size(434, 15);
+            this.noteLabel.TabIndex = 0;
+            this.noteLabel.Text = "نقشه جغرافیایی تماس‌ها. آدرس‌ها بر اساس لوکیشن تماس و مرکز مخابراتی نمایش داده می‌شوند.";
+            this.routesTab.Controls.Add(this.contentPanel);
+            this.routesTab.Location = new System.Drawing.Point(4, 24);
+            this.routesTab.Name = "tabPageMap";
+            this.routesTab.Size = new System.Drawing.Size(1000, 621);
+            this.routesTab.TabIndex = 6;
+            this.routesTab.Text = "نقشه چرخ";
+            this.routesTab.UseVisualStyleBackColor = true;
+            this.contentPanel.BackColor = System.Drawing.Color.WhiteSmoke;
+            this.contentPanel.Dock = DockStyle.Fill;
+            this.contentPanel.Location = new System.Drawing.Point(0, 0);
+            this.contentPanel.Name = "panelMapContent";
+            this.contentPanel.Size = new System.Drawing.Size(1000, 621);
+            this.contentPanel.TabIndex = 0;
+            this.locationsTab.Controls.Add(this.cellsGrid);
+            this.locationsTab.Location = new System.Drawing.Point(4, 24);
+            this.locationsTab.Name = "tabPageTower";
+            this.locationsTab.Size = new System.Drawing.Size(1000, 621);
+            this.locationsTab.TabIndex = 7;
+            this.locationsTab.Text = "BTS / آنتن";
+            this.locationsTab.UseVisualStyleBackColor = true;
+            this.cellsGrid.AllowUserToAddRows = false;
+            this.cellsGrid.AllowUserToDeleteRows = false;
+            this.cellsGrid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.cellsGrid.Dock = DockStyle.Fill;
+            this.cellsGrid.Location = new System.Drawing.Point(0, 0);
+            this.cellsGrid.Name = "dataGridViewTower";
+            this.cellsGrid.ReadOnly = true;
+            this.cellsGrid.RowTemplate.Height = 25;
+            this.cellsGrid.Size = new System.Drawing.Size(1000, 621);
+            this.cellsGrid.TabIndex = 0;
+            this.tabExtra.Controls.Add(this.bottomBarPanel);
+            this.tabExtra.Location = new System.Drawing.Point(4, 24);
+            this.tabExtra.Name = "tabPageRecords";
+            this.tabExtra.Size = new System.Drawing.Size(1000, 621);
+            this.tabExtra.TabIndex = 8;
+            this.tabExtra.Text = "جدول رکوردها";
+            this.tabExtra.UseVisualStyleBackColor = true;
+            this.bottomBarPanel.Dock = DockStyle.Fill;
+            this.bottomBarPanel.Location = new System.Drawing.Point(0, 0);
+            this.bottomBarPanel.Name = "panelRecordsContent";
+            this.bottomBarPanel.Size = new System.Drawing.Size(1000, 621);
+            this.bottomBarPanel.TabIndex = 0;
+            this.chartsTab.Controls.Add(this.buttonFlow2);
+            this.chartsTab.Location = new System.Drawing.Point(4, 24);
+            this.chartsTab.Name = "tabPageSummary";
+            this.chartsTab.Size = new System.Drawing.Size(1000, 621);
+            this.chartsTab.TabIndex = 9;
+            this.chartsTab.Text = "خلاصه تحلیل";
+            this.chartsTab.UseVisualStyleBackColor = true;
+            this.buttonFlow2.AutoScroll = true;
+            this.buttonFlow2.Dock = DockStyle.Fill;
+            this.buttonFlow2.Location = new System.Drawing.Point(0, 0);
+            this.buttonFlow2.Name = "flowLayoutPanelSummary";
+            this.buttonFlow2.Size = new System.Drawing.Size(1000, 621);
+            this.buttonFlow2.TabIndex = 0;
+            this.alertsTab.Controls.Add(this.fromBox);
+            this.alertsTab.Location = new System.Drawing.Point(4, 24);
+            this.alertsTab.Name = "tabPageTextAnalysis";
+            this.alertsTab.Size = new System.Drawing.Size(1000, 621);
+            this.alertsTab.TabIndex = 10;
+            this.alertsTab.Text = "تحلیل متنی";
+            this.alertsTab.UseVisualStyleBackColor = true;
+            this.fromBox.Dock = DockStyle.Fill;
+            this.fromBox.Location = new System.Drawing.Point(0, 0);
+            this.fromBox.Multiline = true;
+            this.fromBox.Name = "textBoxTextAnalysis";
+            this.fromBox.ReadOnly = true;
+            this.fromBox.ScrollBars = ScrollBars.Both;
+            this.fromBox.Size = new System.Drawing.Size(1000, 621);
+            this.fromBox.TabIndex = 0;
+            this.notesTab.Controls.Add(this.textBoxB);
+            this.notesTab.Location = new System.Drawing.Point(4, 24);
+            this.notesTab.Name = "tabPageReport";
+            this.notesTab.Size = new System.Drawing.Size(1000, 621);
+            this.notesTab.TabIndex = 11;
+            this.notesTab.Text = "گزارش متنی";
+            this.notesTab.UseVisualStyleBackColor = true;
+            this.textBoxB.Dock = DockStyle.Fill;
+            this.textBoxB.Location = new System.Drawing.Point(0, 0);
+            this.textBoxB.Multiline = true;
+            this.textBoxB.Name = "textBoxReport";
+            this.textBoxB.ReadOnly = true;
+            this.textBoxB.ScrollBars = ScrollBars.Vertical;
+            this.textBoxB.Size = new System.Drawing.Size(1000, 621);
+            this.textBoxB.TabIndex = 0;
+            this.searchTab.Controls.Add(this.buttonOne);
+            this.searchTab.Controls.Add(this.buttonTwo);
+            this.searchTab.Location = new System.Drawing.Point(4, 24);
+            this.searchTab.Name = "tabPageIlit";
+            this.searchTab.Size = new System.Drawing.Size(1000, 621);
+            this.searchTab.TabIndex = 12;
+            this.searchTab.Text = "تحلیل ایلیات";
+            this.searchTab.UseVisualStyleBackColor = true;
+            this.buttonOne.Location = new System.Drawing.Point(20, 20);
+            this.buttonOne.Name = "buttonOpenNetMap";
+            this.buttonOne.Size = new System.Drawing.Size(200, 40);
+            this.buttonOne.TabIndex = 0;
+            this.buttonOne.Text = "نقشه Net جدید";
+            this.buttonOne.UseVisualStyleBackColor = true;
+            this.buttonOne.Click += new EventHandler(this.OnLoadDataAsync);
+            this.buttonTwo.Location = new System.Drawing.Point(20, 70);
+            this.buttonTwo.Name = "buttonRunIlitAnalysis";
+            this.buttonTwo.Size = new System.Drawing.Size(200, 40);
+            this.buttonTwo.TabIndex = 1;
+            this.buttonTwo.Text = "بارگیری تحلیل ایلیات";
+            this.buttonTwo.UseVisualStyleBackColor = true;
+            this.buttonTwo.Click += new EventHandler(this.OnExportKmlClick);
+            this.hiddenPanel.Controls.Add(this.footerLabel);
+            this.hiddenPanel.Controls.Add(this.actionButton2);
+            this.hiddenPanel.Controls.Add(this.firComboBox);
+            this.hiddenPanel.Controls.Add(this.filterLabel2);
+            this.hiddenPanel.Controls.Add(this.actionButton);
+            this.hiddenPanel.Dock = DockStyle.Top;
+            this.hiddenPanel.Location = new System.Drawing.Point(0, 0);
+            this.hiddenPanel.Name = "panelTop";
+            this.hiddenPanel.Size = new System.Drawing.Size(1008, 60);
+            this.hiddenPanel.TabIndex = 1;
+            this.footerLabel.AutoSize = true;
+            this.footerLabel.Font = new Font("B Yekan", 12F, FontStyle.Bold, GraphicsUnit.Point);
+            this.footerLabel.Location = new System.Drawing.Point(12, 18);
+            this.footerLabel.Name = "labelTitle";
+            this.footerLabel.Size = new System.Drawing.Size(99, 21);
+            this.footerLabel.TabIndex = 4;
+            this.footerLabel.Text = "CDR Analyzer";
+            this.actionButton2.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            this.actionButton2.Location = new System.Drawing.Point(896, 15);
+            this.actionButton2.Name = "buttonSendReport";
+            this.actionButton2.Size = new System.Drawing.Size(100, 30);
+            this.actionButton2.TabIndex = 3;
+            this.actionButton2.Text = "ارسال گزارش";
+            this.actionButton2.UseVisualStyleBackColor = true;
+            this.actionButton2.Click += new EventHandler(this.OnLoadAsync);
+            this.firComboBox.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            this.firComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.firComboBox.FormattingEnabled = true;
+            this.firComboBox.Location = new System.Drawing.Point(580, 19);
+            this.firComboBox.Name = "comboBoxConverterType";
+            this.firComboBox.Size = new System.Drawing.Size(200, 23);
+            this.firComboBox.TabIndex = 2;
+            this.filterLabel2.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            this.filterLabel2.AutoSize = true;
+            this.filterLabel2.Location = new System.Drawing.Point(480, 22);
+            this.filterLabel2.Name = "labelConverterType";
+            this.filterLabel2.Size = new System.Drawing.Size(94, 15);
+            this.filterLabel2.TabIndex = 1;
+            this.filterLabel2.Text = "نوع تحلیل‌گر CDR";
+            this.actionButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            this.actionButton.Location = new System.Drawing.Point(790, 15);
+            this.actionButton.Name = "buttonExportReport";
+            this.actionButton.Size = new System.Drawing.Size(100, 30);
+            this.actionButton.TabIndex = 0;
+            this.actionButton.Text = "گزارش Excel";
+            this.actionButton.UseVisualStyleBackColor = true;
+            this.actionButton.Click += new EventHandler(this.OnAnalyzeClick);
+            this.statusStrip.Items.AddRange(new ToolStripItem[] { this.statusLabel2, this.progressBar2 });
+            this.statusStrip.Location = new System.Drawing.Point(0, 709);
+            this.statusStrip.Name = "statusStrip";
+            this.statusStrip.Size = new System.Drawing.Size(1008, 22);
+            this.statusStrip.TabIndex = 2;
+            this.statusStrip.Text = "statusStrip";
+            this.statusLabel2.Name = "toolStripStatusLabel";
+            this.statusLabel2.Size = new System.Drawing.Size(39, 17);
+            this.statusLabel2.Text = "آماده";
+            this.progressBar2.Name = "toolStripProgressBar";
+            this.progressBar2.Size = new System.Drawing.Size(100, 16);
+            this.progressBar2.Visible = false;
+            this.AutoScaleDimensions = new SizeF(7F, 15F);
+            this.AutoScaleMode = AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(1008, 731);
+            this.MinimumSize = new System.Drawing.Size(900, 560);
+            this.Controls.Add(this.mainTabs2);
+            this.Controls.Add(this.statusStrip);
+            this.Controls.Add(this.hiddenPanel);
+            this.Name = "FrmCDRAnalyzer";
+            this.Text = "FrmCDRAnalyzer";
+            this.WindowState = FormWindowState.Maximized;
+            this.Load += new EventHandler(this.OnFormLoad);
+            this.mainTabs2.ResumeLayout(false);
+            this.overviewTab.ResumeLayout(false);
+            this.sectionsTab.ResumeLayout(false);
+            ((System.ComponentModel.ISupportInitialize)(this.contactsGrid)).EndInit();
+            this.contactsTab.ResumeLayout(false);
+            ((System.ComponentModel.ISupportInitialize)(this.contactsGrid2)).EndInit();
+            this.callTab.ResumeLayout(false);
+            ((System.ComponentModel.ISupportInitialize)(this.callsGrid)).EndInit();
+            this.historyTab.ResumeLayout(false);
+            ((System.ComponentModel.ISupportInitialize)(this.callsGrid2)).EndInit();
+            this.cellDetailTab.ResumeLayout(false);
+            this.mapPanel.ResumeLayout(false);
+            this.mapPanel.PerformLayout();
+            this.routesTab.ResumeLayout(false);
+            this.locationsTab.ResumeLayout(false);
+            ((System.ComponentModel.ISupportInitialize)(this.cellsGrid)).EndInit();
+            this.tabExtra.ResumeLayout(false);
+            this.chartsTab.ResumeLayout(false);
+            this.alertsTab.ResumeLayout(false);
+            this.alertsTab.PerformLayout();
+            this.notesTab.ResumeLayout(false);
+            this.notesTab.PerformLayout();
+            this.searchTab.ResumeLayout(false);
+            this.hiddenPanel.ResumeLayout(false);
+            this.hiddenPanel.PerformLayout();
+            this.statusStrip.ResumeLayout(false);
+            this.statusStrip.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
+        private List<ContactSummary2> FetchRecords(RecordFilter g)
+        {
+            // With no filter set, callers get an empty list instead of null.
+            if (analysisFilter == null) return new List<ContactSummary2>();
+            return callRecordLoader.GetContacts(analysisFilter, 0, g, default(CancellationToken));
+        }
+        private void OnLoadRequested(object? s, EventArgs g)
+        {
+            OnSaveLayerClick(s, g);
+        }
+        private void RefreshByNumber(object? s, ContactNode g)
+        {
+            var context = new NumberRefreshContext();
+            context.Owner = this;
+            context.Node = g;
+            // If there is no filter, the context built above is dropped and no records window
+            // opens.
+            if (analysisFilter == null) return;
+            this.ShowSupportingRecords($"نوع سرویس تماس: {context.Node.Number}", new Func<int, int, List<CallRecord2>>(context.QueryPrimaryNumberCalls));
+        }
+        private void RefreshByText(object? s, string g)
+        {
+            var context = new NumberQueryContext();
+            context.Owner = this;
+            context.Number = g;
+            if (analysisFilter == null) return;
+            this.ShowSupportingRecords($"سرویس تماس‌گیرنده: {context.Number}", new Func<int, int, List<CallRecord2>>(context.QueryNumberCalls));
+        }
+        private void OpenRecordDetail(object? s, CallRecord g)
+        {
+            // Records with an id of zero or less are ignored.
+            if (g == null || g.RecordId <= 0L) return;
+            var record = datasetStore.GetCallRecord(AnalysisFirId, g.RecordId);
+            if (record == null) return;
+            // The full record is fetched again by id, and the using block disposes the modal
+            // dialog once it closes.
+            using (var detail = new FrmCdrRecordDetail(record, null))
+            {
+                detail.ShowDialog(this);
+            }
+        }
+        private void OnRefreshClicked(object? s, EventArgs g)
+        {
+            OnExportKmlClick(s, g);
+        }
+    }
+}

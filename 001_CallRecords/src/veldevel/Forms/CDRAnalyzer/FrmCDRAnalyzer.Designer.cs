@@ -1,0 +1,6 @@
+namespace veldevel.Forms.CDRAnalyzer
+{
+    partial class FrmCDRAnalyzer
+    {
+    }
+}
