@@ -68,7 +68,7 @@ public class CallStatisticsPanel : Panel
         };
 
         var toolbarPanel = new Panel { Dock = DockStyle.Top, Height = 36 };
-        _filterBox = new TextBox { Location = new Point(0, 6), Width = 220, PlaceholderText = UiText.FilterByBPartyPlaceholder() };
+        _filterBox = new TextBox { Location = new Point(0, 6), Width = 220 };
         // Runs on every keystroke, so filtering, sorting and totals are recomputed live against
         // the full _currentTopContacts list.
         _filterBox.TextChanged += (s, e) => GenerateMostContactedReport();

@@ -148,7 +148,7 @@ public static class ChartRenderer
 
         // Clamped to 1 so the later division by maxValue stays finite when every count is 0;
         // DrawChart has already returned for an empty list, on which Max would throw.
-        int maxValue = Math.Max(1, series.Points.Max(p => p.Count));
+        int maxValue = Math.Max(1, series.Points.Max(p => p.Value));
         int labelWidth = 0;
         foreach (var point in series.Points)
         {
@@ -183,7 +183,7 @@ public static class ChartRenderer
             float rowTop = top + (float)i * rowHeight + (rowHeight - barHeight) / 2f;
             // Width is proportional to count / maxValue, so the largest count spans the full
             // barAreaWidth.
-            float barWidth = barAreaWidth * ((float)point.Count / maxValue);
+            float barWidth = barAreaWidth * ((float)point.Value / maxValue);
 
             g.DrawString(point.Label, labelFont, textBrush, bounds.Left + pad, rowTop + (barHeight - labelFont.Height) / 2f);
 
@@ -194,7 +194,7 @@ public static class ChartRenderer
                 g.FillRectangle(fill, barLeft, rowTop, Math.Max(2f, barWidth), barHeight);
             }
 
-            string valueText = point.Count.ToString(UiText.InvariantNumberFormat());
+            string valueText = point.Value.ToString(UiText.InvariantNumberFormat());
             g.DrawString(valueText, valueFont, textBrush, barLeft + Math.Max(2f, barWidth) + 6f, rowTop + (barHeight - valueFont.Height) / 2f);
         }
     }
@@ -206,7 +206,7 @@ public static class ChartRenderer
         using SolidBrush textBrush = new SolidBrush(TextColor);
         using Pen axisPen = new Pen(AxisColor);
 
-        int maxValue = Math.Max(1, series.Points.Max(p => p.Count));
+        int maxValue = Math.Max(1, series.Points.Max(p => p.Value));
         int leftMargin = forExport ? 48 : 36;
         int rightMargin = forExport ? 20 : 12;
         int topMargin = forExport ? 28 : 18;
@@ -261,7 +261,7 @@ public static class ChartRenderer
             float slotLeft = plotLeft + i * barSlot;
             // centerX is the bar's left edge, chosen so the bar sits centred in its slot.
             float centerX = slotLeft + (barSlot - barWidth) / 2f;
-            float fraction = point.Count / (float)maxValue;
+            float fraction = point.Value / (float)maxValue;
             float barHeight = plotHeight * fraction;
             float y = plotBottom - barHeight;
 
@@ -274,7 +274,7 @@ public static class ChartRenderer
             // most 32 bars, and only if the text is no wider than the bar plus 8 px.
             if (forExport && barHeight > 18f && count <= 32)
             {
-                string value = point.Count.ToString(UiText.InvariantNumberFormat());
+                string value = point.Value.ToString(UiText.InvariantNumberFormat());
                 Size sz = TextRenderer.MeasureText(value, labelFont);
                 if (sz.Width <= barWidth + 8f)
                 {

@@ -67,7 +67,7 @@ public class ContactActivityPanel : Panel
         summaryLabel = new Label { Text = UiText.hco(), Dock = DockStyle.Top, Height = 36, Font = new Font(UiText.dso(), 9f), ForeColor = Color.FromArgb(60, 60, 60) };
 
         var filterPanel = new Panel { Dock = DockStyle.Top, Height = 68 };
-        searchBox = new TextBox { Location = new Point(0, 6), Width = 200, PlaceholderText = UiText.hcp() };
+        searchBox = new TextBox { Location = new Point(0, 6), Width = 200 };
         searchBox.TextChanged += OnSearchTextChanged;
         fromCheck = new CheckBox { Text = UiText.ffi(), Location = new Point(210, 8), AutoSize = true };
         fromCheck.CheckedChanged += OnFromCheckedChanged;

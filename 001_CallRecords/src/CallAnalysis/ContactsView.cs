@@ -69,7 +69,7 @@ public class ContactsView : Panel
         // Filter strip: search box, From/To date pickers with their enable
         // checkboxes, apply button.
         var filterStrip = new Panel { Dock = DockStyle.Top, Height = 36 };
-        searchBox = new TextBox { Location = new Point(0, 6), Width = 240, PlaceholderText = UiText.hcp() };
+        searchBox = new TextBox { Location = new Point(0, 6), Width = 240 };
         searchBox.TextChanged += OnSearchTextChanged;
         fromCheckBox = new CheckBox { Text = UiText.ffi(), Location = new Point(252, 8), AutoSize = true };
         fromCheckBox.CheckedChanged += OnFromCheckedChanged;

@@ -77,13 +77,13 @@ namespace CallAnalysis
         public int PersistentRecordCount { get; set; }
 
         // Detailed records for investigator analysis
-        public List<CallRecord2> BeforeRecordsList { get; set; } = new();
+        public List<CallRecords.CallRecord2> BeforeRecordsList { get; set; } = new();
         /// <summary>
         /// All three lists start empty rather than null, so callers can add to them or enumerate
         /// them without checks.
         /// </summary>
-        public List<CallRecord2> DuringRecordsList { get; set; } = new();
-        public List<CallRecord2> AfterRecordsList { get; set; } = new();
+        public List<CallRecords.CallRecord2> DuringRecordsList { get; set; } = new();
+        public List<CallRecords.CallRecord2> AfterRecordsList { get; set; } = new();
 
         // Time window details for during analysis
         public DateTime BeforeWindowStart { get; set; }

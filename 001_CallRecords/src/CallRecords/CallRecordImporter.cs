@@ -84,14 +84,6 @@ namespace CallRecords
             UiText.DateFormat77(), UiText.DateFormat78()
         };
 
-        static CallRecordImporter()
-        {
-            // EPPlus needs its licence setting before a package is opened. A static constructor
-            // runs once, before any member of this class is first used, so every ExcelPackage
-            // below is created after it.
-            ExcelPackage.License.SetNonCommercialOrganization(UiText.EpplusOrganization());
-        }
-
         public CallRecordImporter(CallRecordParser parser, CdrRepository repository)
         {
             this.parser = parser;

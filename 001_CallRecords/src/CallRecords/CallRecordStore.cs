@@ -728,7 +728,7 @@ LEFT JOIN cdr_location_data sm
         /// <summary>
         /// Module 4.4: Geolocation History - with pagination support
         /// </summary>
-        public List<CallRecord> GetCallRecords(
+        public List<CallAnalysis.CallRecord> GetCallRecords(
             AnalysisParameters selection,
             int limit = 500,
             CancellationToken cancellationToken = default,
@@ -755,7 +755,7 @@ LEFT JOIN cdr_location_data sm
             if (selection.MobileNumbers == null)
                 selection.MobileNumbers = new List<string>();
 
-            var results = new List<CallRecord>();
+            var results = new List<CallAnalysis.CallRecord>();
             var parameters = new List<SQLiteParameter>();
             // Only records that carry a SiteId or CellId are listed, since this view is a location
             // history; Location, Latitude and Longitude are selected as NULL placeholders.
@@ -813,7 +813,7 @@ LEFT JOIN cdr_location_data sm
                             cdrLon);
                         // The RecordId lets a caller tie a history row back to the underlying
                         // cdr_main record.
-                        results.Add(new CallRecord
+                        results.Add(new CallAnalysis.CallRecord
                         {
                             DateTime = ParseDateTimeOrDefault(reader["DateTime"]),
                             MobileNumber = reader["MobileNumber"]?.ToString(),

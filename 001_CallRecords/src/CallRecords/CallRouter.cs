@@ -38,7 +38,7 @@ namespace CallRecords {
         /// fall back on any of them. A missing column or a null cell yields null rather than an
         /// error; only a null row or profile throws.
         /// </summary>
-        public static CallRecord2 ResolveRouting(System.Data.DataRow row, CallRecord profile, CallTypeRules rules, string defaultOwnerOverride = null) {
+        public static CallAnalysis.CallRecord2 ResolveRouting(System.Data.DataRow row, CallRecord profile, CallTypeRules rules, string defaultOwnerOverride = null) {
             if(row == null) {
                 throw new System.ArgumentNullException("row");
             }
@@ -56,7 +56,7 @@ namespace CallRecords {
             // are normalized when rules is null, otherwise as NormalizeCallTypes says.
             if(rules == null || !rules.HasRules) {
                 string bLegacy = ((GetCellValue(row, profile.BParty) ?? counterpartySeed) ?? bpRaw);
-                return new CallRecord2 {
+                return new CallAnalysis.CallRecord2 {
                     OwnerMobile = NormalizeNumber(owner), BParty = NormalizePartyValue(bLegacy), Direction = NormalizeDirection(rawDir, rawCt),
                     CallType = NormalizeCallType(rawCt, rawDir, rules == null || rules.NormalizeCallTypes),
                     IsDataSession = IsDataSession(rawDir, rawCt)
@@ -80,7 +80,7 @@ namespace CallRecords {
             // CombineDirectionIntoCallType is set and fby otherwise. The counterparty falls back
             // through every candidate to the literal "Unknown".
             if(dirBucket == CallKind.Data || (rules.CombineDirectionIntoCallType && IsDataSession(rawDir, rawCt))) {
-                return new CallRecord2 {
+                return new CallAnalysis.CallRecord2 {
                     OwnerMobile = NormalizeNumber(mappedOwnerSeed ?? owner),
                     BParty = NormalizePartyValue(bRawFinal ?? counterpartySeed ?? bpRaw ?? westernSubscriber ?? "Unknown"),
                     Direction = App.UiText.fbx(), CallType = rules.CombineDirectionIntoCallType ? App.UiText.fbx() : App.UiText.fby(), IsDataSession = true
@@ -112,7 +112,7 @@ namespace CallRecords {
             // OwnerMobile uses mappedOwnerSeed alone here. It already equals owner when no branch
             // matched; if the branch's owner source resolves to null, NormalizeNumber turns that
             // null into an empty string.
-            return new CallRecord2 {
+            return new CallAnalysis.CallRecord2 {
                 OwnerMobile = NormalizeNumber(mappedOwnerSeed), BParty = NormalizePartyValue(bRawFinal),
                 Direction = dirTok, CallType = outCallType, IsDataSession = false
             };
@@ -123,7 +123,7 @@ namespace CallRecords {
         /// Blank input returns null instead of throwing. Every parsed key becomes a string column,
         /// so the profile can only find the columns that the line actually names.
         /// </summary>
-        public static CallRecord2 ResolveRoutingFromText(string rawRecordLine, CallRecord profile, CallTypeRules rules, string defaultOwnerOverride = null) {
+        public static CallAnalysis.CallRecord2 ResolveRoutingFromText(string rawRecordLine, CallRecord profile, CallTypeRules rules, string defaultOwnerOverride = null) {
             if(string.IsNullOrWhiteSpace(rawRecordLine)) {
                 return null;
             }

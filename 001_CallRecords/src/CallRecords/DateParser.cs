@@ -50,7 +50,7 @@ namespace CallRecords
                 return false;
             }
 
-            string normalized = Regex.Replace(text.Trim(), @"[\./#](0+)(?=\d)", "$1").Trim();
+            string normalized = Regex.Replace(text.Trim(), @"([\./#])0+(?=\d)", "$1").Trim();
             // Placeholder words are rejected regardless of case, so "NULL" and "global" return
             // false instead of reaching the general parsers.
             if (normalized.Equals("Global", System.StringComparison.OrdinalIgnoreCase)

@@ -608,7 +608,7 @@ namespace CallRecords
             // Only the first four of the 32 digest bytes are used, read by BitConverter in the
             // machine's byte order. The result can be any int, including negative values, before
             // formatting.
-            var digest = SHA256.HashData(Encoding.UTF8.GetBytes(text));
+            var digest = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text));
             return BitConverter.ToInt32(digest, 0);
         }
         

@@ -15,6 +15,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using CallAnalysis;
+using UiText = App.UiText;
 
 namespace CallRecords
 {
@@ -82,7 +83,7 @@ namespace CallRecords
         public string ExportDocument(
             IncidentAnalysisOptions options,
             List<CellSummary> towers,
-            List<CallRecord> cellVisits)
+            List<CallAnalysis.CallRecord> cellVisits)
         {
             if (options == null)
                 options = new IncidentAnalysisOptions();
@@ -228,7 +229,7 @@ namespace CallRecords
             XmlWriter writer,
             IncidentAnalysisOptions options,
             List<CellSummary> towers,
-            List<CallRecord> cellVisits)
+            List<CallAnalysis.CallRecord> cellVisits)
         {
             WriteStart(writer, "Folder");
             WriteElement(writer, "name", UiText.fqx());
@@ -239,7 +240,7 @@ namespace CallRecords
             // Only calls with coordinates are mapped, and data sessions are dropped unless
             // IncludeDataGprsActivity is set. WriteVisitPlacemarks applies the same filter, so
             // both layers show the same calls.
-            List<CallRecord> visits = (cellVisits ?? new List<CallRecord>())
+            List<CallAnalysis.CallRecord> visits = (cellVisits ?? new List<CallAnalysis.CallRecord>())
                 .Where(candidate => candidate.HasCoordinates && (options.IncludeDataGprsActivity || !IsDataGprsCallRecord(candidate)))
                 .OrderBy(candidate => candidate.DateTime)
                 .ToList();
@@ -258,7 +259,7 @@ namespace CallRecords
             // folders.
             Dictionary<string, CellVisits> nodes = GroupCellVisits(visits, towerLookup);
 
-            List<IGrouping<DateTime, CallRecord>> byDay = visits
+            List<IGrouping<DateTime, CallAnalysis.CallRecord>> byDay = visits
                 .GroupBy(candidate => candidate.DateTime.Date)
                 .OrderBy(day => day.Key)
                 .ToList();
@@ -294,7 +295,7 @@ namespace CallRecords
                     .OrderBy(item => item.SiteId ?? "", StringComparer.OrdinalIgnoreCase)
                     .ThenBy(item => item.CellId ?? "", StringComparer.OrdinalIgnoreCase))
                 {
-                    List<CallRecord> dayVisits = node.Visits
+                    List<CallAnalysis.CallRecord> dayVisits = node.Visits
                         .Where(visit => visit.DateTime.Date == day)
                         .OrderBy(call => call.DateTime)
                         .ThenBy(call => call.RecordId)
@@ -352,9 +353,9 @@ namespace CallRecords
                     Latitude = tower.Latitude.Value,
                     Longitude = tower.Longitude.Value,
                     TowerMeta = tower,
-                    Visits = new List<CallRecord>()
+                    Visits = new List<CallAnalysis.CallRecord>()
                 };
-                WriteTowerNode(writer, options, node, new List<CallRecord>(), ref index, tower);
+                WriteTowerNode(writer, options, node, new List<CallAnalysis.CallRecord>(), ref index, tower);
             }
 
             writer.WriteEndElement();
@@ -383,7 +384,7 @@ namespace CallRecords
         /// cell reported at slightly different positions is drawn once, at the average.
         /// </summary>
         private static Dictionary<string, CellVisits> GroupCellVisits(
-            List<CallRecord> visits,
+            List<CallAnalysis.CallRecord> visits,
             Dictionary<string, CellSummary> towerLookup)
         {
             Dictionary<string, CellVisits> nodes = new Dictionary<string, CellVisits>(StringComparer.OrdinalIgnoreCase);
@@ -398,7 +399,7 @@ namespace CallRecords
                     canonicalMetaByCellKey[metaCellKey] = meta;
             }
 
-            foreach (CallRecord visit in visits)
+            foreach (CallAnalysis.CallRecord visit in visits)
             {
                 CellSummary meta;
                 canonicalMetaByCellKey.TryGetValue(BuildTowerKey(visit.SiteId, visit.CellId), out meta);
@@ -490,7 +491,7 @@ namespace CallRecords
             XmlWriter writer,
             IncidentAnalysisOptions options,
             CellVisits node,
-            List<CallRecord> visits,
+            List<CallAnalysis.CallRecord> visits,
             CellSummary tower = null,
             List<LocationGroup> timelineLocations = null)
         {
@@ -498,8 +499,8 @@ namespace CallRecords
             if (safeNode == null)
                 return;
 
-            List<CallRecord> allVisits = safeNode.Visits ?? new List<CallRecord>();
-            List<CallRecord> safeVisits = visits ?? new List<CallRecord>();
+            List<CallAnalysis.CallRecord> allVisits = safeNode.Visits ?? new List<CallAnalysis.CallRecord>();
+            List<CallAnalysis.CallRecord> safeVisits = visits ?? new List<CallAnalysis.CallRecord>();
 
             // Without visits or a tower summary there is nothing to draw.
             if (tower == null && safeVisits.Count == 0)
@@ -608,7 +609,7 @@ namespace CallRecords
         /// text. Any other count, including 0, gives the number formatted with UiText.eij()
         /// followed by UiText.frt().
         /// </summary>
-        private static string BuildNodePlacemarkName(List<CallRecord> visits, int fallbackCount)
+        private static string BuildNodePlacemarkName(List<CallAnalysis.CallRecord> visits, int fallbackCount)
         {
             int total = visits != null && visits.Count > 0 ? visits.Count : fallbackCount;
             if (total != 1)
@@ -637,7 +638,7 @@ namespace CallRecords
             XmlWriter writer,
             IncidentAnalysisOptions options,
             CellVisits node,
-            List<CallRecord> visits,
+            List<CallAnalysis.CallRecord> visits,
             ref int index,
             CellSummary tower = null)
         {
@@ -661,13 +662,13 @@ namespace CallRecords
         private static string BuildCellDescription(
             IncidentAnalysisOptions options,
             CellVisits node,
-            List<CallRecord> visits,
+            List<CallAnalysis.CallRecord> visits,
             SectorSpec sector,
             CellSummary tower,
             List<LocationGroup> timelineLocations = null,
-            List<CallRecord> selectedVisits = null)
+            List<CallAnalysis.CallRecord> selectedVisits = null)
         {
-            List<CallRecord> safeVisits = (visits ?? new List<CallRecord>())
+            List<CallAnalysis.CallRecord> safeVisits = (visits ?? new List<CallAnalysis.CallRecord>())
                 .OrderBy(call => call.DateTime)
                 .ToList();
 
@@ -767,20 +768,20 @@ namespace CallRecords
         /// Writes one heading per calendar day, oldest first, with the day's call count, then one
         /// list item per call in time order. A count of 1 uses UiText.fso() instead of a number.
         /// </summary>
-        private static void AppendVisitsByDay(StringBuilder sb, List<CallRecord> visits)
+        private static void AppendVisitsByDay(StringBuilder sb, List<CallAnalysis.CallRecord> visits)
         {
-            foreach (IGrouping<DateTime, CallRecord> day in visits
+            foreach (IGrouping<DateTime, CallAnalysis.CallRecord> day in visits
                 .GroupBy(call => call.DateTime.Date)
                 .OrderBy(group => group.Key))
             {
-                List<CallRecord> dayVisits = day.OrderBy(call => call.DateTime).ToList();
+                List<CallAnalysis.CallRecord> dayVisits = day.OrderBy(call => call.DateTime).ToList();
                 string countText = dayVisits.Count == 1
                     ? UiText.fso()
                     : dayVisits.Count.ToString(UiText.eij(), InvariantCulture) + UiText.fsn();
 
                 sb.AppendLine(UiText.fsp() + HtmlEncode(DateFormatter.FormatDateOnly(day.Key)) + UiText.fsq() + countText + UiText.fhj());
                 sb.AppendLine(UiText.fsr());
-                foreach (CallRecord visit in dayVisits)
+                foreach (CallAnalysis.CallRecord visit in dayVisits)
                 {
                     string line = BuildVisitSummary(visit);
                     sb.AppendLine(UiText.fss() + HtmlEncode(line) + UiText.fst());
@@ -789,7 +790,7 @@ namespace CallRecords
             }
         }
 
-        private static string BuildVisitSummary(CallRecord call)
+        private static string BuildVisitSummary(CallAnalysis.CallRecord call)
         {
             return BuildVisitText(call);
         }
@@ -799,7 +800,7 @@ namespace CallRecords
         /// with UiText.fsq(). The other party is left out when GetOtherParty returns UiText.eiv(),
         /// the value it uses for a missing party.
         /// </summary>
-        private static string BuildVisitText(CallRecord call)
+        private static string BuildVisitText(CallAnalysis.CallRecord call)
         {
             if (call == null)
                 return UiText.eiv();
@@ -817,7 +818,7 @@ namespace CallRecords
         /// calls by direction, then SMS without a direction. A record flagged as both inbound and
         /// outbound is labelled inbound, because that test comes first.
         /// </summary>
-        private static string GetServiceLabel(CallRecord call)
+        private static string GetServiceLabel(CallAnalysis.CallRecord call)
         {
             if (call == null)
                 return UiText.eiv();
@@ -848,7 +849,7 @@ namespace CallRecords
         /// blank or, by NumberNormalizer.AreEquivalent, equal to the subscriber's own number. Data
         /// sessions return the data label instead of a number.
         /// </summary>
-        private static string GetOtherParty(CallRecord call)
+        private static string GetOtherParty(CallAnalysis.CallRecord call)
         {
             if (call == null)
                 return UiText.eiv();
@@ -871,7 +872,7 @@ namespace CallRecords
         /// first-seen order. With none, it falls back to the export's MobileScopeLabel, or to an
         /// empty string when options are null.
         /// </summary>
-        private static string BuildMobileLabel(IncidentAnalysisOptions options, List<CallRecord> visits)
+        private static string BuildMobileLabel(IncidentAnalysisOptions options, List<CallAnalysis.CallRecord> visits)
         {
             if (visits != null && visits.Count > 0)
             {
@@ -897,14 +898,14 @@ namespace CallRecords
         /// the four counts.
         /// </summary>
         private static void CountServiceBreakdown(
-            List<CallRecord> visits,
+            List<CallAnalysis.CallRecord> visits,
             out int incomingCalls,
             out int outgoingCalls,
             out int incomingSms,
             out int outgoingSms)
         {
             incomingCalls = outgoingCalls = incomingSms = outgoingSms = 0;
-            foreach (CallRecord call in visits)
+            foreach (CallAnalysis.CallRecord call in visits)
             {
                 if (IsSmsRecord(call))
                 {
@@ -928,7 +929,7 @@ namespace CallRecords
         /// call type or direction exactly equals one of five UiText values. It also counts as SMS
         /// when "direction callType" contains one of four UiText fragments.
         /// </summary>
-        private static bool IsSmsRecord(CallRecord call)
+        private static bool IsSmsRecord(CallAnalysis.CallRecord call)
         {
             if (call == null || IsDataGprsCallRecord(call))
                 return false;
@@ -952,12 +953,12 @@ namespace CallRecords
         /// ordering as in WriteUnifiedMapLayers, so the context in these balloons matches the cell
         /// nodes.
         /// </summary>
-        private static void WriteVisitPlacemarks(XmlWriter writer, IncidentAnalysisOptions options, List<CallRecord> visits)
+        private static void WriteVisitPlacemarks(XmlWriter writer, IncidentAnalysisOptions options, List<CallAnalysis.CallRecord> visits)
         {
             if (visits == null || visits.Count == 0)
                 return;
 
-            List<CallRecord> located = visits
+            List<CallAnalysis.CallRecord> located = visits
                 .Where(candidate => candidate.HasCoordinates && (options.IncludeDataGprsActivity || !IsDataGprsCallRecord(candidate)))
                 .OrderBy(call => call.DateTime)
                 .ThenBy(call => call.RecordId)
@@ -970,7 +971,7 @@ namespace CallRecords
             WriteElement(writer, "description", UiText.fsx());
             WriteElement(writer, "open", "1");
 
-            List<IGrouping<DateTime, CallRecord>> byDay = located
+            List<IGrouping<DateTime, CallAnalysis.CallRecord>> byDay = located
                 .GroupBy(call => call.DateTime.Date)
                 .OrderBy(day => day.Key)
                 .ToList();
@@ -984,8 +985,8 @@ namespace CallRecords
 
             for (int dayIndex = 0; dayIndex < byDay.Count; dayIndex++)
             {
-                IGrouping<DateTime, CallRecord> day = byDay[dayIndex];
-                List<CallRecord> dayCalls = day
+                IGrouping<DateTime, CallAnalysis.CallRecord> day = byDay[dayIndex];
+                List<CallAnalysis.CallRecord> dayCalls = day
                     .OrderBy(call => call.DateTime)
                     .ThenBy(call => call.RecordId)
                     .ToList();
@@ -998,7 +999,7 @@ namespace CallRecords
 
                 // Points use the call's own coordinates, not the node average, so calls at one
                 // cell stack on the same spot.
-                foreach (CallRecord call in dayCalls)
+                foreach (CallAnalysis.CallRecord call in dayCalls)
                 {
                     string styleId = GetIncidentPhaseStyleId(call, options);
                     WritePoint(writer, BuildVisitPlacemarkName(call, options), BuildVisitDescription(call, options, dayTimeline), call.Latitude.Value, call.Longitude.Value, styleId, useCData: true);
@@ -1017,13 +1018,13 @@ namespace CallRecords
         /// to a place later starts a new group: cells A, A, B, A give three groups, A(2), B and A.
         /// Input must be in time order and located, since Latitude.Value is read.
         /// </summary>
-        private static List<LocationGroup> BuildTimelineLocations(List<CallRecord> dayCalls)
+        private static List<LocationGroup> BuildTimelineLocations(List<CallAnalysis.CallRecord> dayCalls)
         {
             List<LocationGroup> locations = new List<LocationGroup>();
             if (dayCalls == null || dayCalls.Count == 0) return locations;
 
             LocationGroup current = null;
-            foreach (CallRecord call in dayCalls)
+            foreach (CallAnalysis.CallRecord call in dayCalls)
             {
                 string locationKey = BuildTimelineCoordinateKey(call);
                 // Only the current group is compared, and always against its first call's
@@ -1043,7 +1044,7 @@ namespace CallRecords
                     Location = call.Location,
                     Latitude = call.Latitude.Value,
                     Longitude = call.Longitude.Value,
-                    Events = new List<CallRecord> { call }
+                    Events = new List<CallAnalysis.CallRecord> { call }
                 };
                 locations.Add(current);
             }
@@ -1055,7 +1056,7 @@ namespace CallRecords
         /// Matches by formatted coordinate key first, then by a distance under 8 m. Unlocated calls
         /// never match.
         /// </summary>
-        private static bool IsSameTimelineLocation(CallRecord call, LocationGroup current)
+        private static bool IsSameTimelineLocation(CallAnalysis.CallRecord call, LocationGroup current)
         {
             if (call == null || current == null || !call.HasCoordinates)
                 return false;
@@ -1080,7 +1081,7 @@ namespace CallRecords
         /// Formats the coordinates with UiText.fsz() and joins them with a comma. Records missing
         /// either coordinate all share the single key UiText.dvk().
         /// </summary>
-        private static string BuildTimelineCoordinateKey(CallRecord call)
+        private static string BuildTimelineCoordinateKey(CallAnalysis.CallRecord call)
         {
             if (call?.Latitude == null || call.Longitude == null)
                 return UiText.dvk();
@@ -1224,7 +1225,7 @@ namespace CallRecords
             sb.AppendLine(UiText.fqm());
             AppendRow(sb, UiText.ftl(), DateFormatter.FormatDateTime(isEnd ? location.LastTime : location.FirstTime));
 
-            CallRecord representative = isEnd ? location.Events.LastOrDefault() : location.Events.FirstOrDefault();
+            CallAnalysis.CallRecord representative = isEnd ? location.Events.LastOrDefault() : location.Events.FirstOrDefault();
             if (representative != null)
             {
                 AppendRow(sb, UiText.ftm(), HtmlEncode(GetServiceLabel(representative)));
@@ -1479,7 +1480,7 @@ namespace CallRecords
             List<LocationGroup> locations,
             string siteId,
             string cellId,
-            List<CallRecord> visits)
+            List<CallAnalysis.CallRecord> visits)
         {
             if (sb == null || locations == null || locations.Count == 0)
                 return;
@@ -1524,7 +1525,7 @@ namespace CallRecords
                 sb.AppendLine(UiText.fus());
                 AppendRow(sb, UiText.fut(), DateFormatter.FormatDateTime(location.FirstTime));
 
-                CallRecord representative = location.Events.FirstOrDefault();
+                CallAnalysis.CallRecord representative = location.Events.FirstOrDefault();
                 if (representative != null)
                 {
                     AppendRow(sb, UiText.ftm(), HtmlEncode(GetServiceLabel(representative)));
@@ -1546,7 +1547,7 @@ namespace CallRecords
         /// <summary>
         /// Call points are left unnamed; WritePoint then writes an empty name element.
         /// </summary>
-        private static string BuildVisitPlacemarkName(CallRecord call, IncidentAnalysisOptions options)
+        private static string BuildVisitPlacemarkName(CallAnalysis.CallRecord call, IncidentAnalysisOptions options)
         {
             return "";
         }
@@ -1555,7 +1556,7 @@ namespace CallRecords
         /// Balloon for a single call, showing its time, numbers, cell, service, other party,
         /// duration and coordinates. It ends with timeline context found through this one call.
         /// </summary>
-        private static string BuildVisitDescription(CallRecord call, IncidentAnalysisOptions options, List<LocationGroup> timelineLocations = null)
+        private static string BuildVisitDescription(CallAnalysis.CallRecord call, IncidentAnalysisOptions options, List<LocationGroup> timelineLocations = null)
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(UiText.fqj());
@@ -1583,7 +1584,7 @@ namespace CallRecords
             }
 
             sb.AppendLine(UiText.fig());
-            AppendTimelineContext(sb, timelineLocations, call.SiteId, call.CellId, new List<CallRecord> { call });
+            AppendTimelineContext(sb, timelineLocations, call.SiteId, call.CellId, new List<CallAnalysis.CallRecord> { call });
             sb.AppendLine(UiText.fsj() + HtmlEncode(UiText.fsk()) + UiText.fsl() + HtmlEncode(UiText.fsm()) + UiText.fhj());
             sb.AppendLine(UiText.eoy());
             return sb.ToString();
@@ -1595,7 +1596,7 @@ namespace CallRecords
         /// with no window, 13:59 is before, 14:30 is during and 14:31 is after. Without phases
         /// enabled or without an incident, all calls share UiText.fux().
         /// </summary>
-        private static string GetIncidentPhaseStyleId(CallRecord call, IncidentAnalysisOptions options)
+        private static string GetIncidentPhaseStyleId(CallAnalysis.CallRecord call, IncidentAnalysisOptions options)
         {
             if (!options.IncludeBeforeDuringAfter || options.Incident == null)
                 return UiText.fux();
@@ -1658,7 +1659,7 @@ namespace CallRecords
         /// The data-session test is left to CallRouter.IsDataSession; a null record is not a data
         /// session.
         /// </summary>
-        private static bool IsDataGprsCallRecord(CallRecord call)
+        private static bool IsDataGprsCallRecord(CallAnalysis.CallRecord call)
         {
             if (call == null)
                 return false;
@@ -1980,7 +1981,7 @@ namespace CallRecords
             public string Location { get; set; }
             public double Latitude { get; set; }
             public double Longitude { get; set; }
-            public List<CallRecord> Events { get; set; } = new List<CallRecord>();
+            public List<CallAnalysis.CallRecord> Events { get; set; } = new List<CallAnalysis.CallRecord>();
 
             public DateTime FirstTime
             {
@@ -2005,7 +2006,7 @@ namespace CallRecords
             public double Latitude { get; set; }
             public double Longitude { get; set; }
             public CellSummary TowerMeta { get; set; }
-            public List<CallRecord> Visits { get; set; } = new List<CallRecord>();
+            public List<CallAnalysis.CallRecord> Visits { get; set; } = new List<CallAnalysis.CallRecord>();
         }
 
         /// <summary>

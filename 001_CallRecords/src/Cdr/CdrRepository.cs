@@ -25,6 +25,7 @@ using Newtonsoft.Json;
 using UiText = App.UiText;
 using CallRecord = CallRecords.CallRecord;
 using CallRecord2 = CallRecords.CallRecord2;
+using ImportProfile = CallRecords.ImportProfile;
 
 namespace Cdr
 {
@@ -2420,11 +2421,11 @@ namespace Cdr
                 }
                 bool changed = false;
                 // A stored mapping without normalization rules receives the catalog's rules
-                // through bkj(). A mapping that has rules keeps them, except that
+                // through CopyWithSources(). A mapping that has rules keeps them, except that
                 // CombineDirectionIntoCallType is forced to the catalog's setting.
                 if (mapping.Normalization == null || !mapping.Normalization.HasRules)
                 {
-                    mapping.Normalization = predefinedProfile.Mapping.Normalization?.bkj();
+                    mapping.Normalization = predefinedProfile.Mapping.Normalization?.CopyWithSources();
                     changed = true;
                 }
                 else if (predefinedProfile.Mapping?.Normalization != null && mapping.Normalization.CombineDirectionIntoCallType != predefinedProfile.Mapping.Normalization.CombineDirectionIntoCallType)
@@ -3608,7 +3609,7 @@ namespace Cdr
         /// <summary>
         /// Sends one record through the batch insert, using the record's own DatasetId and FirId.
         /// </summary>
-        public void InsertCallRecord(CallRecord2 record)
+        public override void InsertCallRecord(CallRecord2 record)
         {
             InsertCallRecords(record.DatasetId, record.FirId, new CallRecord2[1] { record });
         }

@@ -93,7 +93,6 @@ namespace veldevel.Forms.CDRAnalyzer
             // 
             this.txtManualProfile.Location = new System.Drawing.Point(125, 53);
             this.txtManualProfile.Name = "txtManualProfile";
-            this.txtManualProfile.PlaceholderText = "e.g., Airtel, Vodafone-Idea";
             this.txtManualProfile.Size = new System.Drawing.Size(200, 23);
             this.txtManualProfile.TabIndex = 2;
             // 
@@ -242,7 +241,6 @@ namespace veldevel.Forms.CDRAnalyzer
             // 
             this.txtNewProfileName.Location = new System.Drawing.Point(476, 22);
             this.txtNewProfileName.Name = "txtNewProfileName";
-            this.txtNewProfileName.PlaceholderText = "Enter profile name to save current mapping";
             this.txtNewProfileName.Size = new System.Drawing.Size(325, 23);
             this.txtNewProfileName.TabIndex = 3;
             // 

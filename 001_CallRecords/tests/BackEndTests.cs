@@ -1,0 +1,54 @@
+using System.IO;
+using CallRecords;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CallRecords.Tests
+{
+    public sealed class BackEndTests
+    {
+        [Fact]
+        public void The_licence_gate_refuses_with_its_code_where_there_is_no_licence_file()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            AppEnvironment.DataFolder = folder;
+
+            var result = LicenseGuard.ValidateLicense("import");
+
+            Assert.False(result.Ok);
+            Assert.Equal("LICENSE_FILE_MISSING", result.Code);
+            Assert.Equal(Path.Combine(folder, "CdrLicense.lic"), LicenseGuard.LicenseFilePath);
+        }
+
+        [Fact]
+        public void Dates_parse_from_year_first_prefixes_and_reject_placeholders()
+        {
+            Assert.True(DateParser.TryParseDate("2021-3-7 14:00", out var date));
+            Assert.Equal(new DateTime(2021, 3, 7), date);
+            Assert.True(DateParser.TryParseDate("2021.03.07", out date));
+            Assert.Equal(new DateTime(2021, 3, 7), date);
+            Assert.False(DateParser.TryParseDate("NULL", out date));
+            Assert.Equal(default(DateTime), date);
+            Assert.False(DateParser.TryParseDate(" ", out _));
+            Assert.Equal("2021-03-07", DateParser.FormatDate(new DateTime(2021, 3, 7, 23, 59, 0)));
+        }
+
+        [Fact]
+        public void Locations_take_a_trailing_coordinate_pair_and_range_check_it()
+        {
+            Assert.True(LocationParser.TryParseLocation("Sector 4|Block B|28.61|77.20", out var name, out var lat, out var lon));
+            Assert.Equal("Sector 4_Block B", name);
+            Assert.Equal(28.61, lat);
+            Assert.Equal(77.20, lon);
+            Assert.False(LocationParser.TryParseLocation("Sector|1,234|77", out _, out _, out _));
+            Assert.False(LocationParser.TryParseLocation("28.61|77.20", out _, out _, out _));
+
+            var kept = LocationParser.CreateLocation("Sector 4|Block B|28.61|77.20", 10.5, 200);
+            Assert.Equal(10.5, kept.Latitude);
+            Assert.Equal(77.20, kept.Longitude);
+            Assert.True(kept.ExtractedFromLocation);
+            Assert.Null(LocationParser.CreateLocation("  ", null, null).Location);
+        }
+    }
+}
