@@ -16,6 +16,8 @@ using CallAnalysis;
 using CallRecords;
 using Cdr;
 using veldevel.Forms.CDRAnalyzer.Controls;
+using CallRecord = CallAnalysis.CallRecord;
+using CallRecord2 = CallRecords.CallRecord2;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -88,7 +90,7 @@ namespace veldevel.Forms.CDRAnalyzer
             internal bool MatchesUnderSection(DatasetInfo dataset)
             {
                 // The under-section comparison is left entirely to the outer static bsb.
-                return bsb(dataset.UnderSection, underSectionFilter);
+                return MatchesFilterValue(dataset.UnderSection, underSectionFilter);
             }
         }
 
@@ -186,7 +188,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 reporter.cancellationToken.ThrowIfCancellationRequested();
                 // Passes the reporter's record list and the owner's filter to aef. The tuple
                 // progress is handed over through its IProgress interface.
-                return reporter.owner.reportExporter.aef(reporter.records, reporter.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, reporter.cancellationToken);
+                return reporter.owner.reportExporter.BuildLinkReportCore(reporter.records, reporter.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, reporter.cancellationToken);
             }
         }
 
@@ -221,7 +223,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 cancellationToken.ThrowIfCancellationRequested();
                 // The loader's xv is overloaded. The argument list (filter, token) decides which
                 // one runs here.
-                return owner.callRecordLoader.xv(owner.analysisFilter, cancellationToken);
+                return owner.callRecordLoader.GetSummary(owner.analysisFilter, cancellationToken);
             }
 
             internal List<ContactSummary2> LoadSubjectList()
@@ -229,64 +231,64 @@ namespace veldevel.Forms.CDRAnalyzer
                 cancellationToken.ThrowIfCancellationRequested();
                 // The cast gives the null argument a definite parameter type for overload
                 // resolution among the xv overloads.
-                return owner.callRecordLoader.xv(owner.analysisFilter, 0, (RecordFilter)null, cancellationToken);
+                return owner.callRecordLoader.GetContacts(owner.analysisFilter, 0, (RecordFilter)null, cancellationToken);
             }
 
             internal List<CellSummary> LoadFlaggedList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.callRecordLoader.xv(owner.analysisFilter, false, cancellationToken);
+                return owner.callRecordLoader.GetTowerUsage(owner.analysisFilter, false, cancellationToken);
             }
 
             internal List<CellSummary> LoadDetailList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.callRecordLoader.xx(owner.analysisFilter, cancellationToken);
+                return owner.callRecordLoader.GetSiteUsage(owner.analysisFilter, cancellationToken);
             }
 
             internal List<ContactSummary> LoadCallList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.callRecordLoader.xw(owner.analysisFilter, cancellationToken);
+                return owner.callRecordLoader.GetContactsAfterIncident(owner.analysisFilter, cancellationToken);
             }
 
             internal List<CallRecord> LoadTopCalls()
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The literals 500 and 0 are passed through to xv exactly as written.
-                return owner.callRecordLoader.xv(owner.analysisFilter, 500, cancellationToken, 0);
+                return owner.callRecordLoader.GetCallRecords(owner.analysisFilter, 500, cancellationToken, 0);
             }
 
             internal List<ContactNode> LoadFirstCalls()
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // This xv overload takes 1, 0L and two true flags as well as the filter and token.
-                return owner.callRecordLoader.xv(owner.analysisFilter, 1, 0L, true, true, cancellationToken);
+                return owner.callRecordLoader.GetNumberSummaries(owner.analysisFilter, 1, 0L, true, true, cancellationToken);
             }
 
             internal List<DeviceSummary> LoadTowerList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.yu(owner.analysisFilter, cancellationToken);
+                return owner.contactResolver.LoadImeiRecords(owner.analysisFilter, cancellationToken);
             }
 
             internal List<ImeiProfile> LoadSiteList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.yv(owner.analysisFilter, cancellationToken);
+                return owner.contactResolver.BuildImeiGroups(owner.analysisFilter, cancellationToken);
             }
 
             internal List<NumberSummary2> LoadCellList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.yw(owner.analysisFilter, cancellationToken);
+                return owner.contactResolver.LoadUnresolvedContacts(owner.analysisFilter, cancellationToken);
             }
 
             internal List<ActivityWindow> LoadTopTowers()
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // This yu overload takes the count 15 between the filter and the token.
-                return owner.contactResolver.yu(owner.analysisFilter, 15, cancellationToken);
+                return owner.contactResolver.LoadBurstActivity(owner.analysisFilter, 15, cancellationToken);
             }
 
             internal DatasetQualityReport LoadIncident()
@@ -294,13 +296,13 @@ namespace veldevel.Forms.CDRAnalyzer
                 cancellationToken.ThrowIfCancellationRequested();
                 // ym is given no token, so this step can be cancelled only before it starts, not
                 // while it runs.
-                return owner.sessionState.ym(owner.analysisFilter);
+                return owner.sessionState.BuildReport(owner.analysisFilter);
             }
 
             internal List<ColumnValidationResult> LoadPersistenceList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.yx(owner.analysisFilter, cancellationToken);
+                return owner.contactResolver.LoadColumnValidation(owner.analysisFilter, cancellationToken);
             }
 
             internal IncidentAnalysis LoadIncidentSummary()
@@ -308,7 +310,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 cancellationToken.ThrowIfCancellationRequested();
                 // This adn overload takes the filter and token. PagingState calls a different adn
                 // overload with dates and paging.
-                return owner.searchService.adn(owner.analysisFilter, cancellationToken);
+                return owner.searchService.AnalyzeIncident(owner.analysisFilter, cancellationToken);
             }
 
             /// <summary>
@@ -354,7 +356,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 dataContext.cancellationToken.ThrowIfCancellationRequested();
                 // This yu overload combines the filter with the incident and subject list loaded
                 // earlier.
-                return dataContext.owner.contactResolver.yu(dataContext.owner.analysisFilter, incident, subjects, dataContext.cancellationToken);
+                return dataContext.owner.contactResolver.BuildContactInsights(dataContext.owner.analysisFilter, incident, subjects, dataContext.cancellationToken);
             }
 
             internal void ReportSaveStage((int, int, string) step)
@@ -386,7 +388,7 @@ namespace veldevel.Forms.CDRAnalyzer
             internal CrossDatasetFindings BuildExportBundleWithProgress()
             {
                 exportContext.dataContext.cancellationToken.ThrowIfCancellationRequested();
-                return exportContext.dataContext.owner.reportExporter.aef(exportContext.records, exportContext.dataContext.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, exportContext.dataContext.cancellationToken);
+                return exportContext.dataContext.owner.reportExporter.BuildLinkReportCore(exportContext.records, exportContext.dataContext.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, exportContext.dataContext.cancellationToken);
             }
         }
 
@@ -757,7 +759,7 @@ namespace veldevel.Forms.CDRAnalyzer
             {
                 // The offset is pageIndex * 500; for example, index 2 starts at row 1000. A null
                 // result becomes an empty list, so the binding and Count below always see a list.
-                List<CallRecord2> page = owner.searchService.adn(owner.analysisFilter, fromDate, toDate, pageIndex * 500, 500) ?? new List<CallRecord2>();
+                List<CallRecord2> page = owner.searchService.FindCallRecords(owner.analysisFilter, fromDate, toDate, pageIndex * 500, 500) ?? new List<CallRecord2>();
                 grid.DataSource = null;
                 grid.DataSource = page;
                 // Styling runs after the new list is bound, so it applies to the grid as rebound

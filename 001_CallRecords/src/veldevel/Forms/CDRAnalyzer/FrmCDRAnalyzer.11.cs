@@ -14,6 +14,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using CallRecord = CallAnalysis.CallRecord;
+using CallRecord2 = CallRecords.CallRecord2;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -97,9 +99,9 @@ namespace veldevel.Forms.CDRAnalyzer
                 }
                 favoriteOnlyCheck.CheckState = CheckState.Unchecked;
                 isLoading2 = wasLoading;
-                UpdateSelectionState();
+                UpdateRecordCountLabel();
                 SyncDatePickerFromData();
-                await RefreshAsync2();
+                await LoadMobileNumbersAsync();
                 OnResultChanged(this, EventArgs.Empty);
                 return;
             }
@@ -172,18 +174,18 @@ namespace veldevel.Forms.CDRAnalyzer
             // Unlike the reset path, a successful reload leaves the favorite-only box checked.
             favoriteOnlyCheck.CheckState = CheckState.Checked;
             isLoading2 = previous;
-            UpdateSelectionState();
+            UpdateRecordCountLabel();
             SyncDatePickerFromData();
-            await RefreshAsync2();
+            await LoadMobileNumbersAsync();
             OnResultChanged(this, EventArgs.Empty);
         }
 
         /// <summary>
-        /// Async void event handler: exceptions that escape LoadDataAsync are not caught here.
+        /// Async void event handler: exceptions that escape LoadDataAsync2 are not caught here.
         /// </summary>
         private async void OnLoadClick(object sender, EventArgs e)
         {
-            await LoadDataAsync();
+            await LoadDataAsync2();
         }
 
         private async void OnPrintClick(object sender, EventArgs e)

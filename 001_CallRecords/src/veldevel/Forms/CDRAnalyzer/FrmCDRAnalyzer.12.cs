@@ -101,7 +101,7 @@ public partial class FrmCDRAnalyzer : Form
                     // of two suffixes by whether that case is in result.CasesRemoved.
                     datasetStore.WriteAuditLog(caseId, UiText.iaz(), $"{UiText.iba()}{item.DatasetId}{UiText.ibb()}{item.DisplayName}{UiText.ibc()}{((!result.CasesRemoved.Contains(caseId)) ? UiText.dtb() : UiText.ibd())}");
                 }
-                await RefreshDatasetTreeAsync();
+                await ReloadTreeAsync(0);
                 // Notifies each affected case key and each removed case once, skipping
                 // non-positive keys.
                 foreach (int item2 in datasets.Select((DatasetInfo r) => r.CaseId > 0 ? r.CaseId : r.FirId).Concat(result.CasesRemoved).Distinct())
@@ -145,7 +145,7 @@ public partial class FrmCDRAnalyzer : Form
         // A blank tab title falls back to a fixed name; the sanitized form becomes the file-name
         // stem, followed by a timestamp.
         string reportName = (string.IsNullOrWhiteSpace(selectedTab.Text) ? UiText.ibk() : selectedTab.Text);
-        string stem = SanitizeFileName(reportName);
+        string stem = _sanitize_filename(reportName);
         using SaveFileDialog saveDialog = new()
         {
             Filter = UiText.gqs(),
@@ -159,12 +159,12 @@ public partial class FrmCDRAnalyzer : Form
         // The wait cursor and the disabled chart are restored in finally, whether the save
         // succeeds or fails.
         Cursor = Cursors.WaitCursor;
-        chartView?.SetInteractive(false);
+        chartView?.SetButtonsEnabled(false);
         try
         {
             // The save runs on a thread-pool task; control returns to the UI context for the
             // status and prompt.
-            await Task.Run(() => SavePageToFile(selectedTab, saveDialog.FileName));
+            await Task.Run(() => ExportTabToWorkbook(selectedTab, saveDialog.FileName));
             statusLabel2.Text = UiText.ibo() + Path.GetFileName(saveDialog.FileName);
             if (MessageBox.Show(this, UiText.ibp() + saveDialog.FileName + UiText.ibq(), UiText.hcu(), MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             {
@@ -189,7 +189,7 @@ public partial class FrmCDRAnalyzer : Form
         finally
         {
             Cursor = Cursors.Default;
-            chartView?.SetInteractive(true);
+            chartView?.SetButtonsEnabled(true);
         }
     }
 
@@ -210,7 +210,7 @@ public partial class FrmCDRAnalyzer : Form
                 SetTextPair(null, null);
                 actionButton.Enabled = false;
                 statusLabel2.Text = UiText.ibt();
-                await RefreshDatasetTreeAsync();
+                await ReloadTreeAsync(0);
                 return;
             }
             await Task.Run(HasSelectedDataset);
@@ -245,9 +245,9 @@ public partial class FrmCDRAnalyzer : Form
             }
             // The header and date controls update before the tree refresh; the picker sync and
             // count label run after it finishes.
-            UpdateCaseHeader();
-            UpdateDateControls();
-            await RefreshDatasetTreeAsync();
+            SetTextPair(currentFirNo, defaultPsName);
+            SyncDatePickersToWindow();
+            await ReloadTreeAsync(0);
             SyncDatePickerFromData();
             UpdateRecordCountLabel();
             statusLabel2.Text = UiText.ibv();

@@ -4,7 +4,7 @@
  * selected tab. It passes them to the report formatter, then opens the file named through an
  * AnalysisQueryContext. ReloadTreeAsync clears the filter inputs, reloads the tree and checks a
  * single dataset. ApplyFilterAsync loads section records on a worker thread, narrows them by the
- * two combo filters and rebuilds the tree. Both reload paths finish with RefreshAsync2.
+ * two combo filters and rebuilds the tree. Both reload paths finish with LoadMobileNumbersAsync.
  */
 using App;
 
@@ -26,7 +26,7 @@ namespace veldevel.Forms.CDRAnalyzer
         /// The selected tab decides what goes into the report: html, grid or grids, whichever are
         /// set. Unset values stay null when BuildDocument is called.
         /// </summary>
-        private async Task ExportCurrentTabAsync()
+        private async Task PrintAsync()
         {
             TabPage? tab = mainTabs2.SelectedTab;
             if (tab is null)
@@ -54,7 +54,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // The chart is made non-interactive while the export runs. The finally block restores
             // it and the cursor, whether the export succeeds or fails.
             Cursor = Cursors.WaitCursor;
-            chartView?.SetInteractive(false);
+            chartView?.SetButtonsEnabled(false);
 
             try
             {
@@ -63,18 +63,18 @@ namespace veldevel.Forms.CDRAnalyzer
                 string html = null!;
                 DataGridView grid = null!;
                 var grids = new List<DataGridView>();
-                // The same 2000 is the threshold passed to BuildRecordsHtml and the limit passed
+                // The same 2000 is the threshold passed to BuildCallsHtml and the limit passed
                 // to BuildDocument and RenderGrid below.
                 context.pageNumber = 2000;
                 if (ReferenceEquals(tab, overviewTab))
-                    html = BuildOverviewHtml();
+                    html = BuildStatisticsCardsHtml();
                 else if (ReferenceEquals(tab, sectionsTab))
                     if (exportAll && analysisFilter is not null)
                     {
                         // Records load on a worker thread. If exactly 2000 rows come back,
-                        // BuildRecordsHtml receives true; if 1999 come back, it receives false.
+                        // BuildCallsHtml receives true; if 1999 come back, it receives false.
                         var rows = await Task.Run(context.LoadAnalysisRecords);
-                        html = BuildRecordsHtml(rows, rows.Count >= context.pageNumber);
+                        html = BuildCallsHtml(rows, rows.Count >= context.pageNumber);
                     }
                     else
                         grid = contactsGrid;
@@ -88,28 +88,28 @@ namespace veldevel.Forms.CDRAnalyzer
                     // holds them.
                     if (currentResult?.BurstActivity is not null && currentResult.BurstActivity.Count > 0)
                         html = reportFormatter.RenderGrid(UiText.BurstActivityTitle(),
-                            new[] { UiText.StartTimeHeader(), UiText.EndTimeHeader(), UiText.ContactHeader(), UiText.DirectionHeader(), UiText.TypeHeader(), UiText.DeviceHeader() },
+                            new[] { UiText.StartTimeHeader(), UiText.EndTimeHeader(), UiText.efc(), UiText.fdq(), UiText.ehw() },
                             currentResult.BurstActivity.Take(50).Select(i => new List<string
                             >
-                                { i.JammerTime, i.SpoofTime, i.Contact, i.Spoofing_Direction, i.BurstTypeDescription, i.DeviceName }),
+                                { i.StartFormatted, i.EndFormatted, i.Calls.ToString(), i.SmsCount.ToString(), i.TotalActivity.ToString() }),
                             2000);
                 }
                 else if (ReferenceEquals(tab, historyTab))
-                    html = BuildHistoryHtml();
+                    html = BuildTowersHtml();
                 else if (ReferenceEquals(tab, mapTab))
-                    html = BuildMapHtml();
+                    html = BuildLocationTowersHtml();
                 else if (ReferenceEquals(tab, cellDetailTab))
-                    html = BuildCellDetailHtml();
+                    html = BuildTowersHtml();
                 else if (ReferenceEquals(tab, routesTab))
                 {
                     // Routes and locations export both a grid and an HTML section.
                     grid = callGrid;
-                    html = BuildRoutesHtml();
+                    html = BuildNetworkHtml();
                 }
                 else if (ReferenceEquals(tab, locationsTab))
                 {
                     grid = cellsGrid;
-                    html = BuildLocationsHtml();
+                    html = BuildLinkAnalysisHtml();
                 }
                 else if (ReferenceEquals(tab, tabExtra))
                 {
@@ -120,7 +120,7 @@ namespace veldevel.Forms.CDRAnalyzer
                         html = $"{UiText.ReportTextPrefix()}{ReportWriter.HtmlEncode(reportText.Text)}{UiText.PreSuffix()}";
                 }
                 else if (ReferenceEquals(tab, towerListTab))
-                    html = BuildTowerListHtml();
+                    html = BuildNewContactsHtml();
                 else if (ReferenceEquals(tab, chartsTab))
                     html = await Task.Run(GetExportFileName);
                 else if (ReferenceEquals(tab, alertsTab))
@@ -129,13 +129,13 @@ namespace veldevel.Forms.CDRAnalyzer
                     html = $"{UiText.NotesPrefix()}{ReportWriter.HtmlEncode(textBoxB?.Text ?? UiText.EmptyText())}{UiText.PreSuffix()}";
                 else if (ReferenceEquals(tab, searchTab))
                 {
-                    grid = FindGrid(tab);
+                    grid = FindDataGridView(tab);
                     html = UiText.SearchReportNote();
                 }
                 else if (ReferenceEquals(tab, summaryTab))
                 {
-                    html = BuildSummaryHtml();
-                    grid = FindGrid(tab);
+                    html = BuildStatisticsSectionHtml();
+                    grid = FindDataGridView(tab);
                 }
                 else if (ReferenceEquals(tab, analysisTab))
                 {
@@ -155,13 +155,13 @@ namespace veldevel.Forms.CDRAnalyzer
                 else if (ReferenceEquals(tab, exportTab))
                 {
                     html = UiText.ExportReportNote();
-                    grid = FindGrid(tab);
+                    grid = FindDataGridView(tab);
                 }
                 else
                 {
                     // Nothing in this branch sets html, so the no-content message is used whenever
-                    // FindGrid finds no grid.
-                    grid = FindGrid(tab);
+                    // FindDataGridView finds no grid.
+                    grid = FindDataGridView(tab);
                     if (grid is null && string.IsNullOrEmpty(html))
                         html = UiText.NoContentMessage();
                 }
@@ -183,7 +183,7 @@ namespace veldevel.Forms.CDRAnalyzer
             finally
             {
                 Cursor = Cursors.Default;
-                chartView?.SetInteractive(true);
+                chartView?.SetButtonsEnabled(true);
             }
         }
 
@@ -211,11 +211,11 @@ namespace veldevel.Forms.CDRAnalyzer
                 }
             }
 
-            // The id is stored before LoadTreeAsync runs, and only when it is positive.
+            // The id is stored before ReloadAsync runs, and only when it is positive.
             if (datasetId > 0)
                 pendingDatasetId = datasetId;
 
-            await LoadTreeAsync();
+            await ReloadAsync(true);
             if (datasetId > 0 && cellTree is not null)
             {
                 TreeNode? selected = null;
@@ -248,13 +248,13 @@ namespace veldevel.Forms.CDRAnalyzer
                     selected.EnsureVisible();
                 }
 
-                // The date picker is synced before RefreshAsync2, and only when a dataset was
+                // The date picker is synced before LoadMobileNumbersAsync, and only when a dataset was
                 // requested.
                 SyncDatePickerFromData();
-                await RefreshAsync2();
+                await LoadMobileNumbersAsync();
             }
 
-            RefreshTreeSummary();
+            UpdateSelectAllState();
             UpdateRecordCountLabel();
             ApplyTreeColors();
             cellTree?.Invalidate();
@@ -281,31 +281,31 @@ namespace veldevel.Forms.CDRAnalyzer
 
             // The current filter values are read before the combos are repopulated and are passed
             // in as the selections to keep.
-            string psName = GetPsNameFilter();
-            string underSection = GetUnderSectionFilter();
+            string psName = GetSelectedOwnerFilter();
+            string underSection = GetSelectedDatasetFilter();
 
             if (filterLabel is not null)
                 filterLabel.Text = UiText.LoadingText();
             var loaded = await Task.Run(context.LoadSectionRecords);
-            PopulatePsNameCombo(loaded, psName);
+            PopulateOwnerCombo(loaded, psName);
             PopulateDatasetCombo(loaded, underSection);
 
             IEnumerable<DatasetInfo> filtered = loaded;
             // Both filters are read again after repopulating, because the combos may no longer
             // hold the earlier values.
-            context.psNameFilter = GetPsNameFilter();
+            context.psNameFilter = GetSelectedOwnerFilter();
             // An empty filter is skipped, so it leaves the loaded records unfiltered. The Where
             // clauses run only when ToList materialises the list.
             if (!string.IsNullOrEmpty(context.psNameFilter))
                 filtered = filtered.Where(context.MatchesPsName);
 
-            context.underSectionFilter = GetUnderSectionFilter();
+            context.underSectionFilter = GetSelectedDatasetFilter();
             if (!string.IsNullOrEmpty(context.underSectionFilter))
                 filtered = filtered.Where(context.MatchesUnderSection);
 
             records = filtered.ToList();
             RebuildTree(datasetIds);
-            await RefreshAsync2();
+            await LoadMobileNumbersAsync();
         }
     }
 }

@@ -20,6 +20,8 @@ using CallRecords;
 using CsvHelper;
 using ClosedXML.Excel;
 using Newtonsoft.Json;
+using CallRecord = CallAnalysis.CallRecord;
+using CallRecord2 = CallRecords.CallRecord2;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -108,7 +110,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // Progress<T> captures the synchronization context at creation; because this runs on
             // the UI thread, ReportProgress is posted back to the UI thread even when it is called
             // from worker code.
-            IProgress<ProgressInfo> progress = new Progress<ProgressInfo>(ReportProgress);
+            var data = new DataLoadContext { progress = new Progress<ProgressInfo>(ReportProgress), cancellationToken = ct, owner = this };
             SetActionEnabled(false);
             BeginProgress();
 
@@ -116,19 +118,20 @@ namespace veldevel.Forms.CDRAnalyzer
             {
                 ReportLoadStage(2, "Preparing query…", 0L, 0L);
                 var allDatasets = GetSelectedRecords(true);
-                var datasetReferences = allDatasets
-                    .Select(d => (d.FirId, d.ArrestId))
-                    .ToList();
+                var run = new AnalysisRun
+                {
+                    dataContext = data,
+                    records = allDatasets,
+                    ranges = allDatasets.Select(d => (d.FirId, d.DatasetId)).ToList()
+                };
 
                 // The token passed to Task.Run only prevents a task from starting if it is already
                 // cancelled; it does not stop a running query, so cancellation takes effect at the
                 // next await or the explicit ThrowIfCancellationRequested calls.
-                var filteredRecords = await Task.Run(
-                    () => _repo.GetCdrRecords(datasetReferences, analysisTask).ToList(), ct);
+                await Task.Run(run.SaveCdrRecords, ct);
 
                 ReportLoadStage(3, "Counting records…", 0L, 0L);
-                long totalRecords = await Task.Run(
-                    () => _repo.CountRecords(datasetReferences, analysisTask), ct);
+                long totalRecords = await Task.Run(data.GetRecordCount, ct);
 
                 // With no records, the method shows an empty result and returns from inside the
                 // try block, so the finally block still restores the controls.
@@ -151,24 +154,20 @@ namespace veldevel.Forms.CDRAnalyzer
                 // for example, 1,000 records report 100 processed at this stage.
                 ReportLoadStage(20, "Analysing CDR records…", totalRecords / 10L, totalRecords);
 
-                var summary = await Task.Run(
-                    () => _summaryEngine.AnalyzeSummary(filteredRecords), ct);
+                var summary = await Task.Run(data.LoadSummary, ct);
 
                 ReportLoadStage(35,
-                    $"Loaded {filteredRecords.Count:N0} records — analysing…", totalRecords / 4L, totalRecords);
+                    $"Loaded {totalRecords:N0} records — analysing…", totalRecords / 4L, totalRecords);
 
-                var contacts = await Task.Run(
-                    () => _summaryEngine.AnalyzeContacts(filteredRecords), ct);
+                var contacts = await Task.Run(data.LoadSubjectList, ct);
 
                 ReportLoadStage(48, "Computing towers & location density…", totalRecords / 3L, totalRecords);
 
-                var towers = await Task.Run(
-                    () => _locationEngine.GetTowerCentricLocation(filteredRecords), ct);
+                var towers = await Task.Run(data.LoadFlaggedList, ct);
 
                 ReportLoadStage(55, "Computing unique-location analysis…", totalRecords / 2L, totalRecords);
 
-                var locationWise = await Task.Run(
-                    () => _locationEngine.GetLocationWise(filteredRecords), ct);
+                var locationWise = await Task.Run(data.LoadDetailList, ct);
 
                 // ── Calls After Incident Time & New Numbers ──────────────────
                 var newContacts = new List<ContactSummary>();
@@ -180,10 +179,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 {
                     ReportLoadStage(58, "Analysing calls after incident & detecting new numbers…", totalRecords / 2L, totalRecords);
 
-                    var afterIncidentRecords = await Task.Run(
-                        () => _newCallerEngine.GetCallsAfterIncident(
-                            filteredRecords,
-                            analysisFilter.Incident.EventDateTime), ct);
+                    var afterIncidentRecords = await Task.Run(data.LoadCallList, ct);
 
                     newContacts = afterIncidentRecords ?? new List<ContactSummary>();
                     incidentRef = analysisFilter.Incident.EventDateTime;
@@ -196,40 +192,34 @@ namespace veldevel.Forms.CDRAnalyzer
                 // TIMELINE ANALYSIS
                 secondPageIndex = 0;
 
-                var timeline = await Task.Run(
-                    () => _timelineEngine.BuildTimeline(filteredRecords), ct) ?? new List<CallRecord>();
+                var timeline = await Task.Run(data.LoadTopCalls, ct) ?? new List<CallRecord>();
 
                 ReportLoadStage(70, "Analyzing call patterns...", totalRecords * 65L / 100L, totalRecords);
 
-                var network = await Task.Run(
-                    () => _timelineEngine.BuildNetwork(filteredRecords), ct) ?? new List<ContactNode>();
+                var network = await Task.Run(data.LoadFirstCalls, ct) ?? new List<ContactNode>();
 
                 ReportLoadStage(78, "Scanning IMEIs...", totalRecords * 75L / 100L, totalRecords);
 
                 // IMEI ANALYSIS
-                var imeiSummary = await Task.Run(
-                    () => _deviceEngine.AnalyzeImeiSummary(filteredRecords), ct);
+                var imeiSummary = await Task.Run(data.LoadTowerList, ct);
 
-                var imeiScan = await Task.Run(
-                    () => _deviceEngine.ScanImeiAgainstKnownDevices(filteredRecords), ct);
+                var imeiScan = await Task.Run(data.LoadSiteList, ct);
 
                 ReportLoadStage(84, "Analyzing unresolved contacts...", totalRecords * 82L / 100L, totalRecords);
 
-                var unresolvedContacts = await Task.Run(
-                    () => _unresolvedEngine.Analyze(filteredRecords), ct);
+                var unresolvedContacts = await Task.Run(data.LoadCellList, ct);
 
-                var burstActivity = await Task.Run(
-                    () => _burstEngine.DetectBursts(filteredRecords), ct);
+                var burstActivity = await Task.Run(data.LoadTopTowers, ct);
 
-                var insights = await Task.Run(
-                    () => CdrAnalyzer.Classes.SummaryInsightGenerator.Generate(filteredRecords), ct);
+                // Insights combine the summary and contacts loaded above.
+                run.incident = summary;
+                run.subjects = contacts;
+                var insights = await Task.Run(run.BuildExportBundle, ct);
 
-                var dataQuality = await Task.Run(
-                    () => veldevel.Forms.CDRAnalyzer.CdrDataQualityAnalyzer.Analyze(filteredRecords), ct);
+                var dataQuality = await Task.Run(data.LoadIncident, ct);
 
                 // Column-level validation: detect mismatched field types across rows
-                var columnValidation = await Task.Run(
-                    () => veldevel.Forms.CDRAnalyzer.CdrColumnValidator.Validate(filteredRecords), ct);
+                var columnValidation = await Task.Run(data.LoadPersistenceList, ct);
 
                 CrossDatasetFindings multiCdrComparison = null;
 
@@ -241,11 +231,11 @@ namespace veldevel.Forms.CDRAnalyzer
                     ReportLoadStage(90,
                         "Comparing selected CDR profiles for common contacts...", totalRecords * 88L / 100L, totalRecords);
 
-                    multiCdrComparison = await Task.Run(
-                        () => _repo.GetMultiCdrComparison(
-                            selectedDatasetReferences,
-                            analysisTask,
-                            new Progress<(int Done, int Total, string Label)>(p =>
+                    run.records = selectedDatasetReferences;
+                    var comparison = new ExportProgressContext
+                    {
+                        exportContext = run,
+                        tupleProgress = new Progress<(int Done, int Total, string Label)>(p =>
                             {
                                 // Sub-progress maps into the 90–98 band; Max(1, Total) avoids
                                 // dividing by zero and Min caps overshoot. For example, Done 3 of
@@ -254,8 +244,9 @@ namespace veldevel.Forms.CDRAnalyzer
                                     90 + (int)(Math.Min(100, p.Done * 100.0 / Math.Max(1, p.Total)) * 0.08),
                                     $"Checking number in each CDR… {p.Done}/{p.Total}",
                                     p.Done, p.Total);
-                            })),
-                        ct);
+                            })
+                    };
+                    multiCdrComparison = await Task.Run(comparison.BuildExportBundleWithProgress, ct);
                 }
 
                 ReportLoadStage(96, "Rendering results…", totalRecords, totalRecords);
@@ -313,8 +304,7 @@ namespace veldevel.Forms.CDRAnalyzer
                     // its result is stored on the task and displayed.
                     ReportLoadStage(98, "Running incident correlation...", totalRecords, totalRecords);
 
-                    alertSettings = await Task.Run(
-                        () => _incidentEngine.Analyze(), ct);
+                    alertSettings = await Task.Run(data.LoadIncidentSummary, ct);
 
                     analysisTask.IncidentCorrelation = alertSettings;
                     ShowAnalysisResults(alertSettings);
@@ -347,14 +337,6 @@ namespace veldevel.Forms.CDRAnalyzer
 
                    // بعد از ساخت UI و load کردن گریدها
    ShowResultsTab();
-
-   // فقط اگر رکوردها زیاد باشند، highlight سنگین را در پس‌زمینه پیش‌محاسبه کنیم
-   if (totalRecords >= 100000)
-   {
-       // The precompute is started and not awaited, so the method continues to its finally block
-       // while it runs.
-       Task.Run(() => PrecomputeIncidentTabs());
-   }
             }
             catch (OperationCanceledException)
             {
@@ -364,7 +346,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 sw.Stop();
                 try
                 {
-                    datasetStore.Cleanup();
+                    datasetStore.RunCleanupScript();
                     if (analysisFilter != null)
                         analysisFilter.UseTempSelectedDatasets = false;
                 }
@@ -394,12 +376,12 @@ namespace veldevel.Forms.CDRAnalyzer
                 ReapplyCurrentLanguage();
             }
 
-            // The local helper captures the progress instance created above, so every stage
+            // The local helper captures the load context created above, so every stage
             // report, including those from the comparison callback, goes through the same UI-bound
             // reporter.
             void ReportLoadStage(int percent, string message, long processed, long total)
             {
-                progress.Report(new ProgressInfo(percent, message, processed, total));
+                data.ReportLoadStage(percent, message, processed, total);
             }
         }
     }

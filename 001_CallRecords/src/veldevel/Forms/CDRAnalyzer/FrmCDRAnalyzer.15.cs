@@ -95,7 +95,7 @@ public partial class FrmCDRAnalyzer : Form
             processing.reporter.ReportStage(5, "Preparing comparison run...", 0L, 0L);
 
             processing.ranges = processing.reporter.records
-                .Select(source => (source.DatasetId, source.FirId));
+                .Select(source => (source.FirId, source.DatasetId));
             // The token passed to Task.Run only stops the task if it is canceled before it starts.
             // Once the delegate is running, cancellation takes effect only if the work inside
             // observes the token.
@@ -151,7 +151,7 @@ public partial class FrmCDRAnalyzer : Form
             // is still set.
             try
             {
-                datasetStore.ClearTempSelection();
+                datasetStore.ClearCaseLinks();
                 if (analysisFilter != null)
                     analysisFilter.UseTempSelectedDatasets = false;
             }
@@ -282,8 +282,8 @@ public partial class FrmCDRAnalyzer : Form
 
             // Stores the file name and the file's full text as a case entry. A missing file makes
             // File.ReadAllText throw, which the catch reports as an export failure.
-            datasetStore.AddCaseEntry(fallbackFirId, Path.GetFileName(lastSearchText), App.UiText.idy(), lastSearchText, File.ReadAllText(lastSearchText));
-            datasetStore.AddCaseEntry(fallbackFirId, App.UiText.idz(), App.UiText.iea() + Path.GetFileName(lastSearchText));
+            datasetStore.InsertAuditRecord(fallbackFirId, Path.GetFileName(lastSearchText), App.UiText.idy(), lastSearchText, File.ReadAllText(lastSearchText));
+            datasetStore.WriteAuditLog(fallbackFirId, App.UiText.idz(), App.UiText.iea() + Path.GetFileName(lastSearchText));
 
             if (openResultButton != null)
                 openResultButton.Enabled = true;
@@ -329,7 +329,7 @@ public partial class FrmCDRAnalyzer : Form
         if (importedCaseId > 0 && importedCaseId != fallbackFirId)
             fallbackFirId = importedCaseId;
 
-        var caseDetails = datasetStore.GetCaseDetails(fallbackFirId);
+        var caseDetails = datasetStore.GetCaseById(fallbackFirId);
         if (caseDetails != null)
         {
             currentFirNo = caseDetails.FirNo;
@@ -342,10 +342,10 @@ public partial class FrmCDRAnalyzer : Form
             incidentDateText = caseDetails.IncidentDateTime.HasValue
                 ? DateFormatter.FormatDateTime(caseDetails.IncidentDateTime.Value)
                 : App.UiText.dtb();
-            RefreshCaseHeader();
+            SetTextPair(currentFirNo, defaultPsName);
         }
 
         // importedDatasetId can be 0 or less here when the dialog returned OK without importing.
-        await LoadSummaryAsync(importedDatasetId);
+        await ReloadTreeAsync(importedDatasetId);
     }
 }

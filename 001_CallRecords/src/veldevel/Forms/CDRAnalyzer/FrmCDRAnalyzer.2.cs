@@ -16,6 +16,7 @@ using ClosedXML.Excel;
 using CallAnalysis;
 using CallRecords;
 using UiText = App.UiText;
+using CallRecord2 = CallRecords.CallRecord2;
 
 namespace veldevel.Forms.CDRAnalyzer
 {

@@ -242,7 +242,7 @@ namespace veldevel.Forms.CDRAnalyzer
             var cdrTool = new ToolStripMenuItem(UiText.gew());
             var openItem = new ToolStripMenuItem(
                 UiText.gex(),
-                null, new EventHandler(OnLoadAsync)) 
+                null, new EventHandler(OnLoadAsync2)) 
             { ShortcutKeys = Keys.Control | Keys.I, ShowShortcutKeys = true };
             var reloadItem = new ToolStripMenuItem(
                 UiText.gey(), 
@@ -306,7 +306,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 null, new EventHandler(OnRebuildRequested));
             var searchItem = new ToolStripMenuItem(
                 UiText.gfh(), 
-                null, new EventHandler(this.OnSearchClickAsync));
+                null, new EventHandler(this.OnSearchAsync));
             settingsTool.DropDownItems.AddRange(new ToolStripItem[] {
                 analyzeItem,
                 openSelectedItem,
@@ -318,7 +318,7 @@ namespace veldevel.Forms.CDRAnalyzer
             var toolsCard = new ToolStripMenuItem(UiText.gfi());
             toolsCard.DropDownItems.AddRange(new ToolStripItem[] {
                 new ToolStripMenuItem(
-                    UiText.gay(),null, new EventHandler(OnLoadDataAsync)),
+                    UiText.gay(),null, new EventHandler(OnLoadClick)),
                 new ToolStripMenuItem(
                     UiText.gbq(), null, new EventHandler(OnGenerateAndOpenClick)),
                 new ToolStripMenuItem(

@@ -18,6 +18,8 @@ using System.Drawing;
 using App;
 using CallRecords;
 using CallAnalysis;
+using CallRecord = CallAnalysis.CallRecord;
+using CallRecord2 = CallRecords.CallRecord2;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -77,7 +79,7 @@ namespace veldevel.Forms.CDRAnalyzer
             if (sameUser == null || sameUser.Count == 0) return;
 
             var distinctAccounts = sameUser
-                .Select(x => x.AccountID)
+                .Select(x => x.FirId)
                 .Where(id => id > 0)
                 .Distinct()
                 .ToList();
@@ -86,7 +88,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             // Blank FirNo, PsName or AccName values do not overwrite what is already held, so an
             // earlier value survives a record that lacks it.
-            var picked = sameUser.FirstOrDefault(x => x.AccountID == distinctAccounts[0]) ?? sameUser[0];
+            var picked = sameUser.FirstOrDefault(x => x.FirId == distinctAccounts[0]) ?? sameUser[0];
 
             fallbackFirId = distinctAccounts[0];
             if (!string.IsNullOrWhiteSpace(picked.FirNo))  currentFirNo  = picked.FirNo;
@@ -188,7 +190,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 analysisTask.RecordCount = 0;
             }
             flowOverview.Controls.Clear();
-            contactsView?.ddr();
+            contactsView?.Clear();
             contactsGrid2.DataSource = null;
             callsGrid2.DataSource = null;
             callsGrid.DataSource = null;
@@ -210,14 +212,14 @@ namespace veldevel.Forms.CDRAnalyzer
                 BuildRecordTab(mainTabs.TabPages[2], new List<CallRecord2>(), -1);
                 BuildRecordTab(mainTabs.TabPages[3], new List<CallRecord2>(), -1);
             }
-            contactList?.dln(null, null);
+            contactList?.SetData(null, null);
             if (callGrid != null)
                 callGrid.DataSource = null;
-            entryList?.doo(null, null);
-            exportSelection?.dho(true);
-            chartFilter?.dkh(null, null);
-            linkFilter?.dkh(null, null);
-            exportPanel?.dcv(null, 0);
+            entryList?.SetData(null, null);
+            exportSelection?.SetButtonsEnabled(true);
+            chartFilter?.SetReport(null, null);
+            linkFilter?.SetReport(null, null);
+            exportPanel?.ShowResult(null, 0);
             insightsPanel?.Controls.Clear();
             if (imeiSummaryGrid != null)
                 imeiSummaryGrid.DataSource = null;
@@ -236,9 +238,9 @@ namespace veldevel.Forms.CDRAnalyzer
                 locationGrid.DataSource = null;
             BindLinkAnalysis(null);
             BindLinkTabs(null);
-            contactsPanel?.dih();
-            mapView?.dfh();
-            towerListView?.cyc();
+            contactsPanel?.Clear();
+            mapView?.SetTowers(null);
+            towerListView?.ClearResults();
             lastSearchText = null;
             exportedFilePath = null;
             lastExportPath = null;
@@ -387,10 +389,10 @@ namespace veldevel.Forms.CDRAnalyzer
             EnsureContactsTab();
             if (analysisFilter != null)
             {
-                contactsView?.ddr(analysisFilter);
+                contactsView?.SetAnalysis(analysisFilter);
                 return;
             }
-            contactsView?.ddr();
+            contactsView?.Clear();
         }
 
         /// <summary>
@@ -480,12 +482,12 @@ namespace veldevel.Forms.CDRAnalyzer
         private void ApplySubscriberRecords(List<CellSummary> cells)
         {
             // A null list is passed on as an empty list so the map view always gets a collection.
-            mapView?.dfh(cells ?? new List<CellSummary>());
+            mapView?.SetTowers(cells ?? new List<CellSummary>());
         }
 
         private void ShowCellActivity(List<ContactSummary> contacts, DateTime? at)
         {
-            towerListView?.cyc(contacts ?? new List<ContactSummary>(), at);
+            towerListView?.LoadContacts(contacts ?? new List<ContactSummary>(), at);
         }
 
         /// <summary>
@@ -503,7 +505,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 (UiText.ecz(), UiText.equ(), 80),
                 (UiText.eda(), UiText.eqv(), 100),
                 (UiText.eed(), UiText.glw(), 70));
-            entryList?.doo(records, currentResult?.BurstActivity);
+            entryList?.SetData(records, currentResult?.BurstActivity);
             UpdatePagerState(records?.Count ?? 0);
         }
 
@@ -554,9 +556,9 @@ namespace veldevel.Forms.CDRAnalyzer
             if (analysisFilter == null) return;
             List<CallRecord2> records;
             if (!string.IsNullOrWhiteSpace(activityFilterText))
-                records = datasetStore.akf(analysisFilter, activityFilterText, firstPageIndex * 500, 500, UiText.fnz());
+                records = datasetStore.SearchFilteredCalls(analysisFilter, activityFilterText, firstPageIndex * 500, 500, UiText.fnz());
             else
-                records = datasetStore.akf(analysisFilter, firstPageIndex * 500, 500, UiText.fnz());
+                records = datasetStore.GetFilteredCalls(analysisFilter, firstPageIndex * 500, 500, UiText.fnz());
             BindGrid(contactsGrid, records,
                 (UiText.gma(), UiText.elf(), 150),
                 (UiText.edy(), UiText.fqo(), 100),
@@ -632,7 +634,7 @@ namespace veldevel.Forms.CDRAnalyzer
         /// </summary>
         private void LoadMobileNumbers(List<ContactNode> nodes)
         {
-            contactList?.dln(nodes, currentResult?.ImeiScan);
+            contactList?.SetData(nodes, currentResult?.ImeiScan);
             // Only nodes passing IsPrimaryEdge contribute, and each can expand into several edge
             // rows through EdgesToRows.
             var edges = nodes

@@ -32,11 +32,10 @@ namespace veldevel.Forms.CDRAnalyzer
 
             string selectedNumber;
             selectedNumber = callGrid.Rows[e.RowIndex].Cells[App.UiText.ecm()].Value.ToString();
-            // The loader delegate receives (offset, count) from ShowSupportingRecords but passes
-            // them on with count before offset, so keep that argument order if the signature
-            // changes. The number is captured by the lambda, so every page request queries the
-            // same number even after the grid changes.
-            ShowSupportingRecords(App.UiText.gme() + selectedNumber, (int offset, int count) => callRecordLoader.xt(analysisFilter, selectedNumber, count, offset));
+            // The loader delegate receives (offset, count) from ShowSupportingRecords and queries
+            // the number's calls. The number is captured by the lambda, so every page request
+            // queries the same number even after the grid changes.
+            ShowSupportingRecords(App.UiText.gme() + selectedNumber, (int offset, int count) => datasetStore.QueryCalls(AnalysisFirId, analysisFilter, selectedNumber, null, null, null, null, null, offset, count));
         }
 
         private void HandleExportBatch(List<CellSummary> cells)
@@ -69,19 +68,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 cellsGrid.DataSource = dataTable;
             }
             else
-                cellsGrid.DataSource = list.Select(contact => new
-                {
-                    contact.MobileNumber,
-                    contact.NumberOwner,
-                    contact.NetworkProvider,
-                    contact.OriginLocation,
-                    contact.VisitCount,
-                    contact.DaysSeen,
-                    contact.SpanDays,
-                    contact.FirstSeen,
-                    contact.LastSeen,
-                    contact.TotalDuration
-                }).ToList();
+                cellsGrid.DataSource = list;
 
             StyleGrid(cellsGrid);
         }
@@ -108,19 +95,16 @@ namespace veldevel.Forms.CDRAnalyzer
                 (App.UiText.gmk(), App.UiText.elm(), 100),
                 (App.UiText.gml(), App.UiText.gmm(), 120)
             });
-            // Flattens each profile into a row whose RangeLabel joins start and end time with a
-            // prefix chosen by IsEvenRun; for example an even run gets the gmn() prefix followed
-            // by StartTime, the gmo() separator and EndTime.
+            // Flattens each profile into a row whose RangeLabel joins the first and last sighting
+            // with the gmn() prefix and the gmo() separator.
             var list = (report.ImeiScan ?? new List<ImeiProfile>()).Select(profile => new
             {
                 profile.Imei,
-                profile.CommunicationCount,
-                profile.RunEstimate,
-                profile.StartTime,
-                profile.EndTime,
-                RangeLabel = profile.IsEvenRun
-                    ? App.UiText.gmn() + profile.StartTime + App.UiText.gmo() + profile.EndTime
-                    : App.UiText.gmp() + profile.StartTime + App.UiText.gmo() + profile.EndTime
+                profile.TotalRecords,
+                profile.Note,
+                profile.FirstSeenFormatted,
+                profile.LastSeenFormatted,
+                RangeLabel = App.UiText.gmn() + profile.FirstSeenFormatted + App.UiText.gmo() + profile.LastSeenFormatted
             }).ToList();
             BindGrid(imeiScanGrid, list, new (string, string, int)[]
             {
@@ -284,12 +268,13 @@ namespace veldevel.Forms.CDRAnalyzer
             int datasetCount = ((findings?.PerDatasetSummaries?.Count > 0) ? findings.PerDatasetSummaries.Count : ((findings == null) ? 0 : GetSelectedRecords(true).Count));
             chartFilter?.SetReport(findings, set);
             exportPanel?.ShowResult(findings, datasetCount);
+            var rows = new SubjectGroupingContext { datasetIds = set, analysisContext = findings };
             if (findings != null)
             {
                 cellsGrid.DataSource = findings.DirectContacts;
                 // Rows whose contact matches a favourite dataset's summary are shaded and set in
                 // bold.
-                HighlightRows(cellsGrid, (DataGridViewRow row) => IsFlaggedRow(row, set, findings));
+                HighlightRows(cellsGrid, rows.IsRowInDatasets);
             }
             else
             {
@@ -297,31 +282,9 @@ namespace veldevel.Forms.CDRAnalyzer
             }
             // The first three tabs prefix the dataset label of favourite datasets and are filled
             // with highlighting on; a null findings object empties each tab's grid.
-            FillTab(box, App.UiText.gch(), findings?.SharedImeis?.Select((ImeiSharing imei) => new
-            {
-                DatasetLabel = PrefixFlagged(imei.DatasetLabel, imei.DatasetIndex, set),
-                imei.Imei,
-                imei.CandidateSharers,
-                imei.MobileNumbersPreview
-            }).ToList(), true);
-            FillTab(box, App.UiText.gci(), findings?.SharedContacts?.Select((SharedContact contact) => new
-            {
-                DatasetLabel = PrefixFlagged(contact.DatasetLabel, contact.DatasetIndex, set),
-                contact.MobileNumber,
-                contact.NumberOwner,
-                contact.VisitCount
-            }).ToList(), true);
-            FillTab(box, App.UiText.gcj(), findings?.SharedLocations?.Select((SharedLocation location) => new
-            {
-                DatasetLabel = PrefixFlagged(location.DatasetLabel, location.DatasetIndex, set),
-                location.CellId,
-                CellSiteName = location.CellSiteName ?? location.FirstKnownLocation,
-                location.Latitude,
-                location.Longitude,
-                location.Address,
-                location.FirstSeen,
-                location.LastSeen
-            }).ToList(), true);
+            FillTab(box, App.UiText.gch(), findings?.SharedImeis?.Select(rows.BuildDeviceRow).ToList(), true);
+            FillTab(box, App.UiText.gci(), findings?.SharedContacts?.Select(rows.BuildContactRow).ToList(), true);
+            FillTab(box, App.UiText.gcj(), findings?.SharedLocations?.Select(rows.BuildLocationRow).ToList(), true);
             // The comparison table is shown as it comes, without label prefixes or highlighting.
             FillTab(box, App.UiText.gck(), findings?.ComparisonTable);
         }
@@ -339,43 +302,20 @@ namespace veldevel.Forms.CDRAnalyzer
             }
             HashSet<int> set = GetFavoriteDatasetIds();
             linkFilter?.SetReport(findings, set);
+            Dictionary<int, DatasetInfo> dictionary = GetSelectedRecords(true).ToDictionary((DatasetInfo info) => info.DatasetId, (DatasetInfo info) => info);
+            var rows = new SubjectGroupingWithDistinct { datasetIds = set, analysisContext = findings, recordsById = dictionary };
             if (linkContactsGrid != null)
             {
                 // A null findings object unbinds the grid, and StyleGrid and the highlight pass
                 // still run on the empty grid.
                 linkContactsGrid.DataSource = findings?.DirectContacts;
                 StyleGrid(linkContactsGrid);
-                HighlightRows(linkContactsGrid, (DataGridViewRow row) => IsFlaggedRow(row, set, findings));
+                HighlightRows(linkContactsGrid, rows.IsRowInDatasetsDistinct);
             }
-            Dictionary<int, DatasetInfo> dictionary = GetSelectedRecords(true).ToDictionary((DatasetInfo info) => info.DatasetIndex, (DatasetInfo info) => info);
-            // Same projection as the main tab, with the preview column named PreviewNumbers here.
-            FillTab(linkTabs, App.UiText.gcp(), findings?.SharedImeis?.Select((ImeiSharing imei) => new
-            {
-                DatasetLabel = PrefixFlagged(imei.DatasetLabel, imei.DatasetIndex, set),
-                imei.Imei,
-                imei.CandidateSharers,
-                PreviewNumbers = imei.MobileNumbersPreview
-            }).ToList(), true);
-            FillTab(linkTabs, App.UiText.gcq(), findings?.SharedContacts?.Select((SharedContact contact) => new
-            {
-                DatasetLabel = PrefixFlagged(contact.DatasetLabel, contact.DatasetIndex, set),
-                contact.MobileNumber,
-                contact.NumberOwner,
-                contact.NetworkProvider,
-                contact.VisitCount
-            }).ToList(), true);
-            FillTab(linkTabs, App.UiText.gcr(), findings?.SharedLocations?.Select((SharedLocation location) => new
-            {
-                DatasetLabel = PrefixFlagged(location.DatasetLabel, location.DatasetIndex, set),
-                location.CellId,
-                location.CellSiteName,
-                location.Latitude,
-                location.Longitude,
-                location.Address,
-                location.FirstKnownLocation,
-                location.FirstSeen,
-                location.LastSeen
-            }).ToList(), true);
+            // Same rows as the main tab, with the case numbers of the subjects added.
+            FillTab(linkTabs, App.UiText.gcp(), findings?.SharedImeis?.Select(rows.BuildDeviceRow).ToList(), true);
+            FillTab(linkTabs, App.UiText.gcq(), findings?.SharedContacts?.Select(rows.BuildContactRow).ToList(), true);
+            FillTab(linkTabs, App.UiText.gcr(), findings?.SharedLocations?.Select(rows.BuildLocationRow).ToList(), true);
             FillTab(linkTabs, App.UiText.gcs(), findings?.ComparisonTable);
         }
 
@@ -399,8 +339,8 @@ namespace veldevel.Forms.CDRAnalyzer
 
         /// <summary>
         /// A row counts as flagged only when a favourite set exists, the findings carry per-dataset
-        /// summaries, and the row is bound to a DirectContact. It is flagged when some summary has
-        /// the same dataset index and exactly the same mobile number.
+        /// summaries, and the row is bound to a DirectContact. It is flagged when some summary of a
+        /// favourite dataset names either side of the contact.
         /// </summary>
         private static bool IsFlaggedRow(DataGridViewRow? row, HashSet<int>? datasetIds, CrossDatasetFindings? findings)
         {
@@ -415,7 +355,7 @@ namespace veldevel.Forms.CDRAnalyzer
             {
                 return false;
             }
-            return findings.PerDatasetSummaries.Any((DatasetSummary datasetSummary) => datasetSummary.DatasetIndex == contact.DatasetIndex && string.Equals(datasetSummary.MobileNumber, contact.MobileNumber, StringComparison.Ordinal));
+            return findings.PerDatasetSummaries.Any(new FlaggedSubjectFilter { datasetIds = datasetIds, subjectInfo = contact }.MatchesSubjectOrMobile);
         }
 
         /// <summary>
@@ -701,7 +641,7 @@ namespace veldevel.Forms.CDRAnalyzer
                         // viewer is on screen.
                         frmCdrChartViewer.Shown += delegate
                         {
-                            frmCdrChartViewer.PrintCurrent();
+                            frmCdrChartViewer.Print();
                         };
                     }
                     frmCdrChartViewer.ShowDialog(this);

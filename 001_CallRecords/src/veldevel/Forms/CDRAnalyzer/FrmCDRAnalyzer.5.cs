@@ -18,6 +18,8 @@ using CallAnalysis;
 using CallRecords;
 using Cdr;
 using UiText = App.UiText;
+using CallRecord2 = CallRecords.CallRecord2;
+using CallRecord = CallAnalysis.CallRecord;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -148,7 +150,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // Each record becomes one CSV line carrying its source dataset name (an empty string
             // when null), and the lines are joined with a separator. An empty page shows a fixed
             // placeholder text instead.
-            fromBox.Text = ((list.Count == 0) ? UiText.gnx() : string.Join(UiText.gnw(), from rec in list select rec.ToCsvLine(rec.SourceDatasetName ?? "")));
+            fromBox.Text = ((list.Count == 0) ? UiText.gnx() : string.Join(UiText.gnw(), from rec in list select rec.RawRecord));
             bool flag3 = chartView != null;
             if (flag3)
             {
@@ -168,29 +170,9 @@ namespace veldevel.Forms.CDRAnalyzer
         }
         private void ShowAnalysisResults(IncidentAnalysis analysis)
         {
-            // The grid builds its columns from these property names in this order, so renaming or
-            // reordering a property changes the column headers and their positions.
-            var list = (from r in analysis.NumberResults
-                        select new
-                        {
-                            IMEI = r.Imei,
-                            IMSI = r.Imsi,
-                            Date = r.Date,
-                            Operator = r.Operator,
-                            TotalCalls = r.TotalCalls,
-                            Outgoing = r.Outgoing,
-                            Incoming = r.Incoming,
-                            AvgCallDuration = r.AvgCallDuration,
-                            MaxCallDuration = r.MaxCallDuration,
-                            TotalDuration = r.TotalDuration,
-                            AvgSMS = r.AvgSms,
-                            AvgDataSession = r.AvgDataSession,
-                            AvgDownloadVolume = r.AvgDownloadVolume,
-                            AvgUploadVolume = r.AvgUploadVolume,
-                            TotalVolume = r.TotalVolume,
-                            DataSpeed = r.DataSpeed,
-                            DateRange = r.DateRange
-                        }).ToList();
+            // The grid builds its columns from the summary row's property names in their order, so
+            // renaming or reordering a property changes the column headers and their positions.
+            var list = analysis.NumberResults.Select(new IncidentSummaryBuilder { incident = analysis }.BuildIncidentSummary).ToList();
             numberGrid.DataSource = list;
             StyleGrid(numberGrid);
             // Auto-sizing is switched off first so the widths set here stick. Only columns
@@ -232,7 +214,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // When the SMS and call counts across all numbers add up to zero, which also holds
             // when NumberResults is empty, an explanatory block is added. It gives the incident
             // time and the before and after window lengths in hours.
-            bool flag4 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.OutgoingSms + r.IncomingSms + r.OutgoingCall + r.IncomingCall) == 0;
+            bool flag4 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeSms + r.DuringSms + r.AfterSms + r.BeforeCalls + r.DuringCalls + r.AfterCalls) == 0;
             if (flag4)
             {
                 stringBuilder.AppendLine();
@@ -252,9 +234,9 @@ namespace veldevel.Forms.CDRAnalyzer
             NumberActivityWindow numberRecord = analysis.NumberResults.FirstOrDefault<NumberActivityWindow>();
             // These three sums (SMS, calls and all events) are passed to the tabs as the total
             // shown in their labels.
-            int num = analysis.NumberResults.Sum((NumberActivityWindow r) => r.IncomingSms + r.OutgoingSms);
-            int num2 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.IncomingCall + r.OutgoingCall);
-            int num3 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.TotalEvents);
+            int num = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeSms + r.DuringSms + r.AfterSms);
+            int num2 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeCalls + r.DuringCalls + r.AfterCalls);
+            int num3 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeRecords + r.DuringRecords + r.AfterRecords);
             // Without a number result or a filter, the tabs are reset to empty grids. Passing -1
             // as the total means no count note is shown.
             bool flag5 = numberRecord != null && analysisFilter != null;
@@ -544,7 +526,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 {
                     DateTime? fromDate = default(DateTime?);
                     DateTime? toDate = default(DateTime?);
-                    contactsView?.GetSelectedDateRange(out fromDate, out toDate);
+                    contactsView?.GetEffectiveRange(out fromDate, out toDate);
                     ShowSupportingRecords(UiText.gcc() + contact, (int offset, int limit) => datasetStore.GetCallsForMobileNumbers(AnalysisFirId, fromDate, toDate, new[] { contact }, null, null, offset, limit));
                 }
             }
@@ -561,7 +543,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 DataGridViewRow dataGridViewRow = callsGrid2.Rows[e.RowIndex];
                 string caller = dataGridViewRow.Cells[UiText.ecz()]?.Value?.ToString();
                 string callee = dataGridViewRow.Cells[UiText.eda()]?.Value?.ToString();
-                ShowSupportingRecords(UiText.gov() + callee + UiText.fzs() + caller, (int offset, int limit) => datasetStore.GetCallsForNumbers(AnalysisFirId, new List<string> { caller }, new List<string> { callee }, null, null, offset, limit, null));
+                ShowSupportingRecords(UiText.gov() + callee + UiText.fzs() + caller, (int offset, int limit) => datasetStore.QueryCalls(AnalysisFirId, CloneFilterBase(), null, caller, callee, null, null, null, offset, limit));
             }
         }
         /// <summary>

@@ -19,6 +19,7 @@ using System.Windows.Forms;
 using App;
 using CallAnalysis;
 using CallRecords;
+using CallRecord = CallAnalysis.CallRecord;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -139,12 +140,11 @@ namespace veldevel.Forms.CDRAnalyzer
 
                     // Uses the same loader arguments as the date-filtered export.
                     var records = callRecordLoader.GetCallRecords(parameters, 20000, default(CancellationToken), 0);
-                    // pointCount counts records whose LocationSource is exactly "Cell" (ordinal,
-                    // case-sensitive). dayCount counts distinct calendar dates among "Vicinity"
-                    // records. For example, Vicinity calls at 09:00 and 18:00 on one day plus one
-                    // call the next day give 2.
-                    var pointCount = records?.Count(fc => fc.LocationSource == "Cell") ?? 0;
-                    var dayCount = records?.Where(fc => fc.LocationSource == "Vicinity").Select(fc => fc.CallDateTime.Date).Distinct().Count() ?? 0;
+                    // pointCount counts records that carry coordinates. dayCount counts distinct
+                    // calendar dates among the records. For example, calls at 09:00 and 18:00 on
+                    // one day plus one call the next day give 2.
+                    var pointCount = records?.Count(fc => fc.HasCoordinates) ?? 0;
+                    var dayCount = records?.Select(fc => fc.DateTime.Date).Distinct().Count() ?? 0;
                     // Any filter and incident values left in the dialog's options are overwritten
                     // from parameters. IncludeBeforeDuringAfter ends up true only when an incident
                     // is set.
@@ -230,12 +230,12 @@ namespace veldevel.Forms.CDRAnalyzer
                 {
                     // Matching uses only the date part. For example, selecting the 5th at 10:00
                     // keeps every call made on the 5th.
-                    var selectedDays = new HashSet<DateTime>(selectedDates.Select(d => d.Date));
-                    records = records.Where(fc => selectedDays.Contains(fc.CallDateTime.Date)).ToList();
+                    var dayFilter = new DateFilterState { SelectedDates = new HashSet<DateTime>(selectedDates.Select(d => d.Date)) };
+                    records = records.Where(dayFilter.IsSelected).ToList();
                     // Only towers whose CellId appears in the remaining records are kept, compared
                     // case-insensitively. So a record with "ab1" keeps a tower listed as "AB1".
-                    var selectedCellIds = new HashSet<string>(records.Select(fc => fc.CellId), StringComparer.OrdinalIgnoreCase);
-                    towers = towers.Where(eu => selectedCellIds.Contains(eu.CellId)).ToList();
+                    dayFilter.SelectedCellIds = new HashSet<string>(records.Select(fc => fc.CellId ?? UiText.dtb()), StringComparer.OrdinalIgnoreCase);
+                    towers = towers.Where(dayFilter.IsSelected).ToList();
                 }
 
                 // Reached when the loader found no towers or the chosen days used none of them.
@@ -246,8 +246,8 @@ namespace veldevel.Forms.CDRAnalyzer
                 }
 
                 // These counts come after day filtering, so they describe only what is exported.
-                var pointCount = records.Count(fc => fc.LocationSource == "Cell");
-                var dayCount = records.Where(fc => fc.LocationSource == "Vicinity").Select(fc => fc.CallDateTime.Date).Distinct().Count();
+                var pointCount = records.Count(fc => fc.HasCoordinates);
+                var dayCount = records.Select(fc => fc.DateTime.Date).Distinct().Count();
                 // Options are seeded from the date-cleared parameters, so their start and end
                 // dates are null.
                 var options = BuildKmlOptions(parameters);

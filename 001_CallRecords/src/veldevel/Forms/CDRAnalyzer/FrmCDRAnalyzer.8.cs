@@ -11,6 +11,8 @@ using System.Windows.Forms;
 using CallAnalysis;
 using CallRecords;
 using Cdr;
+using CallRecord = CallAnalysis.CallRecord;
+using CallRecord2 = CallRecords.CallRecord2;
 namespace veldevel.Forms.CDRAnalyzer
 {
     public partial class FrmCDRAnalyzer : Form
@@ -304,7 +306,7 @@ namespace veldevel.Forms.CDRAnalyzer
             this.buttonOne.TabIndex = 0;
             this.buttonOne.Text = "نقشه Net جدید";
             this.buttonOne.UseVisualStyleBackColor = true;
-            this.buttonOne.Click += new EventHandler(this.OnLoadDataAsync);
+            this.buttonOne.Click += new EventHandler(this.OnLoadClick);
             this.buttonTwo.Location = new System.Drawing.Point(20, 70);
             this.buttonTwo.Name = "buttonRunIlitAnalysis";
             this.buttonTwo.Size = new System.Drawing.Size(200, 40);
@@ -336,7 +338,7 @@ namespace veldevel.Forms.CDRAnalyzer
             this.actionButton2.TabIndex = 3;
             this.actionButton2.Text = "ارسال گزارش";
             this.actionButton2.UseVisualStyleBackColor = true;
-            this.actionButton2.Click += new EventHandler(this.OnLoadAsync);
+            this.actionButton2.Click += new EventHandler(this.OnLoadAsync2);
             this.firComboBox.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.firComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
             this.firComboBox.FormattingEnabled = true;

@@ -34,8 +34,8 @@ namespace veldevel.Forms.CDRAnalyzer
         /// only starts the filter.
         /// </summary>
         private void OnSearchKeyDown(object s, KeyEventArgs g) { if (g.KeyCode == Keys.Return) { g.SuppressKeyPress = true; ApplyFilterAsync(); } }
-        private async void OnSearchAsync(object s, EventArgs g) => await LoadRecordsAsync();
-        private async void OnLoadAsync2(object s, EventArgs g) => await RunFirstStepAsync();
+        private async void OnSearchAsync(object s, EventArgs g) => await ApplyFilterAsync();
+        private void OnLoadAsync2(object s, EventArgs g) => btnImportCdr_Click(s, g);
         /// <summary>
         /// The check box has three states. Indeterminate does nothing, Checked reloads favourites
         /// only, and Unchecked reloads everything.
@@ -61,7 +61,7 @@ namespace veldevel.Forms.CDRAnalyzer
         /// the usual selection handling.
         /// </summary>
         private void OnTreeNodeClick(object s, TreeNodeMouseClickEventArgs g) { if (g.Node?.Tag is DatasetInfo) AnalyzeSelection(); }
-        private async void OnExportAsync(object s, EventArgs g) => await ExportAsync();
+        private async void OnExportAsync(object s, EventArgs g) => await ExportCurrentTabAsync();
         private void OnDatasetDoubleClick(object s, EventArgs g) => AnalyzeSelection();
         private void OnRefreshClick(object s, EventArgs g) => AdjustBottomPanelHeight();
         private DatabaseCompactionReport GetDatasetInfo()
@@ -92,7 +92,7 @@ namespace veldevel.Forms.CDRAnalyzer
         {
             UpdateActionStates();
             SyncDatePickerFromData();
-            RefreshAsync2();
+            LoadMobileNumbersAsync();
             OnResultChanged(this, EventArgs.Empty);
         }
 
@@ -126,7 +126,7 @@ namespace veldevel.Forms.CDRAnalyzer
             RefreshNodeStates();
         }
         private async void OnCopyAsync(object s, EventArgs g) => await ApplyFilterAsync();
-        private async void OnPreviewAsync(object s, EventArgs g) { if (contextRecord != null) await LoadAnalysisAsync(contextRecord); }
+        private async void OnPreviewAsync(object s, EventArgs g) { if (contextRecord != null) await ReloadTreeAsync(contextRecord.DatasetId); }
         /// <summary>
         /// Colours come from the tree when it has an explicit back colour, with WhiteSmoke text if
         /// its fore colour is empty. Failing that, a dark grey (48,48,48) is used when the form is
@@ -180,11 +180,11 @@ namespace veldevel.Forms.CDRAnalyzer
                 ApplyToolStripTheme();
         }
 
-        private async void OnReloadAsync(object s, EventArgs g) => await ReloadDataAsync();
-        private async void OnRebuildAsync(object s, EventArgs g) => await RebuildAsync();
+        private async void OnReloadAsync(object s, EventArgs g) => await ReloadAsync(true);
+        private async void OnRebuildAsync(object s, EventArgs g) => await ReprocessAllDatasetsAsync();
         private void OnCloseClick(object s, EventArgs g) { Close(); }
         private void OnSubmenuClick(object s, EventArgs g) => ToggleSidebar();
-        private async void OnMenuCommandAsync(object s, EventArgs g) => await RunMenuCommandAsync();
+        private void OnMenuCommandAsync(object s, EventArgs g) => btnProcessData_Click(s, g);
         /// <summary>
         /// Only menu items whose Tag is a string change the language, and that string is passed on
         /// as given.
@@ -265,13 +265,13 @@ namespace veldevel.Forms.CDRAnalyzer
         }
 
         /// <summary>
-        /// Adds one sheet per breakdown key h, named from g after SanitizeSheetName. Row 1 holds
+        /// Adds one sheet per breakdown key h, named from g after _get_safe_worksheet_name. Row 1 holds
         /// the headers and data starts at row 2. A null table gives a sheet with headers only.
         /// </summary>
         private void WriteWorksheet(string g, string h, ref ExportState p)
         {
             var table = callRecordLoader.GetBreakdownTable(analysisFilter, h);
-            var ws = p.workbook.Worksheets.Add(SanitizeSheetName(g));
+            var ws = p.workbook.Worksheets.Add(_get_safe_worksheet_name(g));
             ws.Cell(1, 1).Value = UiText.eqw();
             ws.Cell(1, 2).Value = UiText.eqx();
 
@@ -295,7 +295,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
         private string GetExportFileName()
         {
-            return BuildDefaultExportPath();
+            return BuildAnalysisSectionsHtml();
         }
 
         /// <summary>
@@ -336,14 +336,6 @@ namespace veldevel.Forms.CDRAnalyzer
         /// The three fields are filled only through WriteReportFiles' out parameters.
         /// </summary>
         private void LoadLastSearch() => WriteReportFiles(out lastSearchText, out exportedFilePath, out lastExportPath);
-
-        private sealed class ProgressInfo
-        {
-            public int Percent { get; set; }
-            public string Stage { get; set; }
-            public long Done { get; set; }
-            public long Total { get; set; }
-        }
 
         private sealed class FirRecord
         {

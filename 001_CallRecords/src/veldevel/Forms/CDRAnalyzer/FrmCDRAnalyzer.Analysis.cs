@@ -16,6 +16,7 @@ using System.Windows.Forms;
 using CallAnalysis;
 using CallRecords;
 using UiText = App.UiText;
+using CallRecord = CallAnalysis.CallRecord;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -150,7 +151,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             UpdateSelectAllState();
             ApplyTreeColors();
-            RefreshTreeSelection();
+            ClearOwnerDisplay();
             UpdateRecordCountLabel();
         }
 
@@ -574,15 +575,15 @@ namespace veldevel.Forms.CDRAnalyzer
             summary = analysisTask.MultiCdrComparison;
             alertSettings = analysisTask.IncidentCorrelation;
             ShowSummary(callStatistics);
-            ShowContacts(report.Contacts ?? new List<ContactSummary2>());
+            LoadMobileNumbers(report.Contacts ?? new List<ContactSummary2>());
             var towers = report.Towers ?? new List<CellSummary>();
-            ShowTowers(towers);
+            LoadMobileNumbers(towers);
             HandleExportBatch(towers);
             ApplySubscriberRecords(report.LocationWise);
             ShowCellActivity(report.AfterIncidentNewContacts, report.AfterIncidentNewContactsReference);
-            ShowTimeline(analysisTask.Timeline ?? new List<CallRecord>());
+            LoadMobileNumbers(analysisTask.Timeline ?? new List<CallRecord>());
             LoadActivityPage();
-            ShowNetwork(analysisTask.Network ?? new List<ContactNode>());
+            LoadMobileNumbers(analysisTask.Network ?? new List<ContactNode>());
             RefreshDirectContacts();
             BindAnalysisReport(report);
             BindLinkAnalysis(summary);
@@ -624,7 +625,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             var contacts = report.Contacts ?? new List<ContactSummary2>();
             contactsPanel?.SetReport(analysisTask);
-            contactsPanel?.SetContacts(contacts);
+            contactsPanel?.LoadMostContacted(contacts);
             UpdateSummaryLabel(analysisTask);
         }
 

@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -400,14 +401,14 @@ namespace veldevel.Forms.CDRAnalyzer
 
             // Keeps only positive ids with duplicates removed; if none are left, nothing is passed
             // on or changed.
-            filter.DatasetIds = datasets.Select(p => p.Id).Where(id => id > 0).Distinct().ToList();
+            filter.DatasetIds = datasets.Select(p => p.DatasetId).Where(id => id > 0).Distinct().ToList();
             if (filter.DatasetIds.Count == 0)
                 return;
 
             // The FirId comes from the first dataset when it is positive, otherwise from
             // fallbackFirId.
             int target = datasets.First().FirId > 0 ? datasets.First().FirId : fallbackFirId;
-            datasetStore.akf(target, filter.DatasetIds, incidentDate);
+            datasetStore.SetRecordTimestamps(target, filter.DatasetIds, incidentDate);
 
             // Every record the filter matches gets the same incident time, so the loaded records
             // carry the date passed to datasetStore.
@@ -613,8 +614,8 @@ namespace veldevel.Forms.CDRAnalyzer
             }
 
             var navBar = new PageNavigationBar();
-            navBar.PrintClicked += OnPrintClicked;
-            navBar.ExportExcelClicked += OnExportExcelClicked;
+            navBar.PrintClicked += OnPrintClick;
+            navBar.ExportExcelClicked += OnExportAsync;
             navBar.PrevClicked += OnPreviousPageClick;
             navBar.NextClicked += OnNextPageClick;
             navBar.SetPageText(App.UiText.ggs());
@@ -634,7 +635,7 @@ namespace veldevel.Forms.CDRAnalyzer
             mainTabs2.SelectedIndexChanged -= OnFilterChanged;
             mainTabs2.SelectedIndexChanged += OnFilterChanged;
             UpdateNavigationState();
-            analysisView?.dno();
+            analysisView?.RebuildTabButtons();
             ApplyPanelColors();
         }
 
@@ -696,19 +697,19 @@ namespace veldevel.Forms.CDRAnalyzer
                 }
                 else if (page == sectionsTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.gbb(), contactsGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.gbb(), contactsGrid);
                 }
                 else if (page == contactsTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.ggt(), ContactsMfcGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.ggt(), ContactsMfcGrid);
                 }
                 else if (page == callTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.gbd(), callsGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.gbd(), callsGrid);
                     // callTab gets a second sheet of burst activity windows only when the result
                     // has at least one.
                     if (currentResult?.BurstActivity?.Count > 0)
-                        WriteObjectsSheet<ActivityWindow>(workbook, App.UiText.ggu(), currentResult.BurstActivity);
+                        AddWorksheet<ActivityWindow>(workbook, App.UiText.ggu(), currentResult.BurstActivity);
                 }
                 else if (page == historyTab)
                 {
@@ -716,7 +717,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 }
                 else if (page == mapTab)
                 {
-                    WriteMapSheet(workbook);
+                    AddTowerLocationListToWorkbook(workbook);
                 }
                 else if (page == cellDetailTab)
                 {
@@ -731,23 +732,23 @@ namespace veldevel.Forms.CDRAnalyzer
                 }
                 else if (page == routesTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.ggz(), callGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.ggz(), callGrid);
                 }
                 else if (page == locationsTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.gbg(), cellsGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.gbg(), cellsGrid);
                 }
                 else if (page == tabExtra)
                 {
-                    WriteGridSheet(workbook, App.UiText.gbi(), numberGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.gbi(), numberGrid);
                 }
                 else if (page == towerListTab)
                 {
-                    WriteTowerListSheet(workbook);
+                    AddAfterIncidentNewContactsToWorkbook(workbook);
                 }
                 else if (page == chartsTab)
                 {
-                    WriteChartsSheet(workbook);
+                    AddAnalysisSheetsToWorkbook(workbook);
                 }
                 else if (page == alertsTab)
                 {
@@ -767,26 +768,26 @@ namespace veldevel.Forms.CDRAnalyzer
                     // The contacts sheet is added only when the result has contacts; the grid
                     // sheet follows in either case.
                     if (currentResult?.Contacts != null)
-                        WriteObjectsSheet<ContactSummary2>(workbook, App.UiText.fjr(), currentResult.Contacts);
-                    WriteGridSheet(workbook, App.UiText.ghb(), FindGrid(page));
+                        AddWorksheet<ContactSummary2>(workbook, App.UiText.fjr(), currentResult.Contacts);
+                    AddDataGridViewWorksheet(workbook, App.UiText.ghb(), FindDataGridView(page));
                 }
                 else if (page == summaryTab)
                 {
                     WriteSummarySheet(workbook);
-                    WriteGridSheet(workbook, App.UiText.fjx(), FindGrid(page));
+                    AddDataGridViewWorksheet(workbook, App.UiText.fjx(), FindDataGridView(page));
                 }
                 else if (page == analysisTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.fjt(), imeiSummaryGrid);
-                    WriteGridSheet(workbook, App.UiText.fju(), imeiScanGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.fjt(), imeiSummaryGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.fju(), imeiScanGrid);
                 }
                 else if (page == towerTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.fjw(), burstGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.fjw(), burstGrid);
                 }
                 else if (page == locationTab)
                 {
-                    WriteGridSheet(workbook, App.UiText.ghc(), locationGrid);
+                    AddDataGridViewWorksheet(workbook, App.UiText.ghc(), locationGrid);
                 }
                 else if (page == exportTab)
                 {
@@ -794,18 +795,18 @@ namespace veldevel.Forms.CDRAnalyzer
                     // before SaveAs, so the workbook built here is never saved.
                     if (summary != null)
                     {
-                        reportWriter.aix(path, summary);
+                        reportWriter.WriteComparisonWorkbook(path, summary);
                         return;
                     }
-                    WriteGridSheet(workbook, App.UiText.ghd(), FindGrid(page));
+                    AddDataGridViewWorksheet(workbook, App.UiText.ghd(), FindDataGridView(page));
                 }
                 else
                 {
                     // Any other tab exports its grid under a sheet name derived from the tab text,
                     // or gets a placeholder sheet when FindGrid returns null.
-                    DataGridView grid = FindGrid(page);
+                    DataGridView grid = FindDataGridView(page);
                     if (grid != null)
-                        WriteGridSheet(workbook, ToSheetName(page.Text), grid);
+                        AddDataGridViewWorksheet(workbook, _get_safe_worksheet_name(page.Text), grid);
                     else
                         workbook.Worksheets.Add(App.UiText.ghe()).Cell(1, 1).Value = App.UiText.ghf();
                 }

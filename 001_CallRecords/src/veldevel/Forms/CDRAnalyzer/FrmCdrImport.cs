@@ -19,6 +19,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.Generic;
+using CallRecord = CallRecords.CallRecord;
+using ImportProfile = CallRecords.ImportProfile;
 
 namespace veldevel.Forms.CDRAnalyzer
 {
@@ -1201,7 +1203,7 @@ private readonly CallRecordImporter importer;
                             }
                             if (dr == DialogResult.OK && wizard.ApprovedCorrections != null && wizard.ApprovedCorrections.Count > 0)
                             {
-                                editedHeaders = new System.Collections.Generic.Dictionary<string, string>(wizard.ApprovedCorrections, StringComparer.Ordinal);
+                                editedHeaders = wizard.ApprovedCorrections.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
                             }
                         }
                         this.UseWaitCursor = true;

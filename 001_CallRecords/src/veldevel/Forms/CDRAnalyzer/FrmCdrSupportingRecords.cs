@@ -14,6 +14,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Cdr;
+using CallRecord2 = CallRecords.CallRecord2;
 
 namespace veldevel.Forms.CDRAnalyzer
 {

@@ -247,7 +247,7 @@ namespace veldevel.Forms.CDRAnalyzer
             bool newState = !dataset.IsFavorite;
             // The new state is written to the store first, then to the node's DatasetInfo and to
             // the matching entry in records, so GetFavoriteDatasetIds agrees with the store.
-            datasetStore.SetDatasetFavorite(dataset.DatasetId, newState);
+            datasetStore.SetFavoriteFlag(dataset.DatasetId, newState);
             dataset.IsFavorite = newState;
             var fromRecord = records?.FirstOrDefault(d => d.DatasetId == dataset.DatasetId);
             if (fromRecord != null) fromRecord.IsFavorite = newState;
@@ -274,7 +274,7 @@ namespace veldevel.Forms.CDRAnalyzer
         private void RefreshNodeStates()
         {
             if (summary != null)
-                ShowSummary(summary);
+                BindLinkAnalysis(summary);
             if (overrideAnalysis != null)
                 BindLinkTabs(overrideAnalysis);
         }
@@ -292,7 +292,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // callers treat the failure as having no favourites.
             try
             {
-                var favs = datasetStore.GetFavoriteDatasets();
+                var favs = datasetStore.GetDatasets().Where(d => d.IsFavorite).Select(d => d.DatasetId);
                 return new HashSet<int>(favs);
             }
             catch { return new HashSet<int>(); }
