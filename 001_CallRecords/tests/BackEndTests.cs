@@ -4,7 +4,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace CallRecords.Tests
+namespace CdrAnalyzerTests
 {
     public sealed class BackEndTests
     {

@@ -6,7 +6,7 @@ using CallRecords;
 using veldevel.Forms.CDRAnalyzer;
 using Xunit;
 
-namespace CallRecords.Tests
+namespace CdrAnalyzerTests
 {
     /// <summary>The main window as Program.Main creates it, reached through its private members.</summary>
     public class WindowFixture : IDisposable
@@ -16,6 +16,7 @@ namespace CallRecords.Tests
         public WindowFixture()
         {
             AppEnvironment.DataFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Form = new FrmCDRAnalyzer(1);
         }
 
@@ -28,6 +29,14 @@ namespace CallRecords.Tests
         public object Call(string method, params object[] args) =>
             typeof(FrmCDRAnalyzer).GetMethods(Any).Single(m => m.Name == method && m.GetParameters().Length == args.Length
                 && m.GetParameters().Zip(args, (p, a) => a == null || p.ParameterType.IsInstanceOfType(a)).All(ok => ok)).Invoke(Form, args);
+
+        /// <summary>Shows the window as Application.Run would, answering the dialogs its start opens.</summary>
+        public void Show()
+        {
+            using var dialogs = new DialogAnswerer();
+            Form.Show();
+            dialogs.Pump(1500);
+        }
 
         public void Dispose() => Form.Dispose();
     }

@@ -1,6 +1,7 @@
 /*
  * Supplies PDFsharp with font data from the Windows fonts folder for a default family and two
- * named families, each in regular and bold. WindowsFontResolver looks up the file paths once when
+ * named families, each in regular and bold; where that folder is absent (Linux), a sans-serif
+ * font of the system stands in for every face. WindowsFontResolver looks up the file paths once when
  * it is constructed. ResolveTypeface maps a requested family and weight to a face name, and
  * GetFont returns that face's bytes. FontSetup.Initialize installs the resolver process-wide,
  * once, so it applies to fonts resolved after the call.
@@ -24,6 +25,8 @@ public sealed class WindowsFontResolver : IFontResolver, IFontResolverMarker
     /// </summary>
     private readonly Dictionary<string, string?> fontFiles;
 
+    private const string SystemRegularFace = "SystemRegular";
+
     public WindowsFontResolver()
     {
         fontFiles = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase)
@@ -33,7 +36,8 @@ public sealed class WindowsFontResolver : IFontResolver, IFontResolverMarker
             [App.UiText.FirstFamilyRegularFace()] = FindFontFile(App.UiText.FirstFamilyRegularFontFile()),
             [App.UiText.FirstFamilyBoldFace()] = FindFontFile(App.UiText.FirstFamilyBoldFontFile()),
             [App.UiText.SecondFamilyRegularFace()] = FindFontFile(App.UiText.SecondFamilyRegularFontFile()),
-            [App.UiText.SecondFamilyBoldFace()] = FindFontFile(App.UiText.SecondFamilyBoldFontFile())
+            [App.UiText.SecondFamilyBoldFace()] = FindFontFile(App.UiText.SecondFamilyBoldFontFile()),
+            [SystemRegularFace] = FindSystemFontFile()
         };
     }
 
@@ -52,7 +56,7 @@ public sealed class WindowsFontResolver : IFontResolver, IFontResolverMarker
         // Otherwise the first present regular face is used, trying the default, second and first
         // family in that order, with bold simulated when bold was requested. A null result means
         // none of these files exists.
-        foreach (string fallbackFace in new[] { App.UiText.DefaultRegularFace(), App.UiText.SecondFamilyRegularFace(), App.UiText.FirstFamilyRegularFace() })
+        foreach (string fallbackFace in new[] { App.UiText.DefaultRegularFace(), App.UiText.SecondFamilyRegularFace(), App.UiText.FirstFamilyRegularFace(), SystemRegularFace })
         {
             if (fontFiles.TryGetValue(fallbackFace, out string? fallbackPath) && !string.IsNullOrEmpty(fallbackPath) && File.Exists(fallbackPath))
             {
@@ -90,6 +94,20 @@ public sealed class WindowsFontResolver : IFontResolver, IFontResolverMarker
         }
 
         return isBold ? App.UiText.DefaultBoldFace() : App.UiText.DefaultRegularFace();
+    }
+
+    /// <summary>The first Liberation Sans or DejaVu Sans file under the system's TrueType folder.</summary>
+    private static string? FindSystemFontFile()
+    {
+        const string folder = "/usr/share/fonts/truetype";
+        if (!Directory.Exists(folder))
+        {
+            return null;
+        }
+
+        return new[] { "LiberationSans-Regular.ttf", "DejaVuSans.ttf" }
+            .Select(name => Directory.GetFiles(folder, name, SearchOption.AllDirectories).FirstOrDefault())
+            .FirstOrDefault(path => path != null);
     }
 
     private static string? FindFontFile(string fileName)

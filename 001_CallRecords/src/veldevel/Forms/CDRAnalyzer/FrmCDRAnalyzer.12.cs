@@ -108,7 +108,7 @@ public partial class FrmCDRAnalyzer : Form
                 {
                     if (item2 > 0)
                     {
-                        ChangeNotifier.RaiseChanged(item2);
+                        NotifyChanged(item2);
                     }
                 }
                 if (includesSelection)

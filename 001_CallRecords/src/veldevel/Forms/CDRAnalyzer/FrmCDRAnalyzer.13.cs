@@ -260,7 +260,7 @@ namespace veldevel.Forms.CDRAnalyzer
             cellTree?.Invalidate();
             // Listeners are notified and the results are reset after every reload, with or without
             // a dataset id.
-            ChangeNotifier.RaiseChanged(fallbackFirId);
+            NotifyChanged(fallbackFirId);
             ResetResults(UiText.ReadyText());
 
             if (statusLabel2 is not null)

@@ -258,6 +258,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 new ToolStripSeparator(),
                 reloadItem,
                 rebuildItem,
+                new ToolStripMenuItem(UiText.iac(), null, new EventHandler(OnCompactClick)),
                 new ToolStripSeparator(),
                 closeItem
             });
@@ -333,6 +334,10 @@ namespace veldevel.Forms.CDRAnalyzer
                     UiText.gbv(),null, new EventHandler(ExportCompactReport)),
                 new ToolStripMenuItem(
                     UiText.gbw(),null, new EventHandler(OnSaveLayerClick)),
+                new ToolStripMenuItem(
+                    UiText.idz(), null, new EventHandler(btnExport_Click)),
+                new ToolStripMenuItem(
+                    UiText.goy(), null, new EventHandler(OnExportSelectedClick)),
                 new ToolStripSeparator(),
                 new ToolStripMenuItem(
                     UiText.gfj(),null, new EventHandler(OnHelpAsync))
@@ -815,10 +820,9 @@ namespace veldevel.Forms.CDRAnalyzer
             TabPage page = mainTabs2.SelectedTab;
             if (page != null)
             {
-                // The selected page is made visible and brought forward before the panels are
-                // recoloured for the new view.
+                // The selected page is made visible before the panels are recoloured for the new
+                // view. It is not brought forward: that would move it in the tab order.
                 page.Visible = true;
-                page.BringToFront();
             }
             RefreshView();
         }

@@ -105,7 +105,7 @@ namespace veldevel.Forms.CDRAnalyzer
         private CancellationTokenSource cancelSource;
         private string lastSearchText, exportedFilePath, lastExportPath, activityFilterText;
         private int currentPage, firstPageIndex, secondPageIndex, currentColumnCount = -1, savedSplitterDistance;
-        private bool isLoading, isLoading2, isBusy, isBusy2, isFiltering, isLayouting, sidebarCollapsed, collapsedByWidth;
+        private bool raisingChange, isLoading, isLoading2, isBusy, isBusy2, isFiltering, isLayouting, sidebarCollapsed, collapsedByWidth;
         private Color normalAccent = Color.FromArgb(0, 120, 215), activeAccent = Color.FromArgb(200, 120, 0);
 
         /// <summary>The case the analysis runs for: the filter's when it names one, else the case the form was opened for.</summary>

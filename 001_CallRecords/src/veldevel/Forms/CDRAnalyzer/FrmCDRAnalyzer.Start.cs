@@ -43,7 +43,45 @@ namespace veldevel.Forms.CDRAnalyzer
             BuildSearchBar();
             BuildNavigationBar();
             WireGridDoubleClicks();
+            var incidentButton = new Button { Text = UiText.gxw(), AutoSize = true, Margin = new Padding(4, 18, 4, 2) };
+            incidentButton.Click += OnIncidentEditorClick;
+            resultsFlow.Controls.Add(incidentButton);
+            bottomBarPanel.Resize += OnRefreshClick;
+            InputLanguageChanged += (s, e) => OnLanguageChange();
+            ChangeNotifier.Changed += OnDatasetsChanged;
+            FormClosed += (s, e) => ChangeNotifier.Changed -= OnDatasetsChanged;
             ReapplyCurrentLanguage();
+        }
+
+        private async void OnCompactClick(object sender, EventArgs e) => await CompactDatabaseAsync();
+
+        /// <summary>A new incident for the case; once saved, its time becomes the incident picker's time.</summary>
+        private void OnIncidentEditorClick(object sender, EventArgs e)
+        {
+            using var editor = new FrmCdrIncidentEditor(datasetStore, fallbackFirId);
+            if (editor.ShowDialog(this) == DialogResult.OK)
+                SetPickerDate(editor.SavedIncident.EventDateTime, true);
+        }
+
+        /// <summary>Tells other windows that this case changed, without reloading this one again.</summary>
+        private void NotifyChanged(int caseId)
+        {
+            raisingChange = true;
+            try
+            {
+                ChangeNotifier.RaiseChanged(caseId);
+            }
+            finally
+            {
+                raisingChange = false;
+            }
+        }
+
+        /// <summary>Another window changed datasets: the tree is loaded again on this window's thread.</summary>
+        private void OnDatasetsChanged(int caseId)
+        {
+            if (!raisingChange && IsHandleCreated && !IsDisposed)
+                BeginInvoke(new Action(async () => await ReloadAsync(true)));
         }
 
         /// <summary>Brings the schema up to date, then loads the case; either failure is shown and the window stays open.</summary>
@@ -85,6 +123,9 @@ namespace veldevel.Forms.CDRAnalyzer
             infoLabel = new Label { Dock = DockStyle.Bottom, Height = 140, AutoEllipsis = true, Text = UiText.NoAnalysisInfo() };
             openResultButton = new Button { Dock = DockStyle.Bottom, Height = 30, Text = UiText.gfl(), Enabled = false };
             openResultButton.Click += OnGenerateAndOpenClick;
+            cellContextMenu.Items.Add(new ToolStripSeparator());
+            cellContextMenu.Items.Add(UiText.goy(), null, async (s, e) => await ProcessDatasetAsync(contextRecord));
+            cellContextMenu.Items.Add(UiText.gdu(), null, async (s, e) => await RemoveDatasetsAsync(GetSelectedRecords(false)));
             panel.Controls.Add(cellTree);
             panel.Controls.Add(filterLabel);
             panel.Controls.Add(favoriteOnlyCheck);

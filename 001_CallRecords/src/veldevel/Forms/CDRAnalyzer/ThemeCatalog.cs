@@ -34,7 +34,11 @@ namespace veldevel.Forms.CDRAnalyzer
 
         public static string CurrentKey => Settings.Default.SelectedThemeKey;
 
-        /// <summary>An unknown key falls back to the first theme. The key is saved before the form is recoloured.</summary>
+        /// <summary>
+        /// An unknown key falls back to the first theme. The key is saved, the form takes the
+        /// theme's colours, and containers drop colours set by an earlier theme so that they take
+        /// the new ones from the form.
+        /// </summary>
         public static void ApplyTheme(string key, Form form)
         {
             var theme = Items.FirstOrDefault(t => string.Equals(t.Key, key, StringComparison.OrdinalIgnoreCase)) ?? Items[0];
@@ -42,6 +46,17 @@ namespace veldevel.Forms.CDRAnalyzer
             Settings.Default.Save();
             form.BackColor = theme.BackColor;
             form.ForeColor = theme.ForeColor;
+            ResetContainerColors(form);
+        }
+
+        private static void ResetContainerColors(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                if (control is Panel || control is GroupBox || control is SplitContainer || control is TabControl || control is TabPage)
+                    control.ResetBackColor();
+                ResetContainerColors(control);
+            }
         }
     }
 

@@ -514,7 +514,6 @@ namespace veldevel.Forms.CDRAnalyzer
             actionButton.FlatAppearance.BorderSize = 0;
             actionButton.Margin = new Padding(12, 4, 4, 4);
             actionButton.Anchor = AnchorStyles.None;
-            actionButton.Click += OnAnalyzeClick;
 
             idleLabel = new Label
             {
