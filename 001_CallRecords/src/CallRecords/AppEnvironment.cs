@@ -18,14 +18,8 @@ namespace CallRecords
         /// <summary>The larger program's case database; absent here, so lookups in it fail and fall back.</summary>
         public static string MainDatabasePath => Path.Combine(DataFolder, "Main.db");
 
-        public static string CdrDbConnectionString
-        {
-            get
-            {
-                Directory.CreateDirectory(DataFolder);
-                return "Data Source=" + CdrDatabasePath;
-            }
-        }
+        /// <summary>The folder itself is made once at start, by Program.Main.</summary>
+        public static string CdrDbConnectionString => "Data Source=" + CdrDatabasePath;
 
         public static string MainDbConnectionString => "Data Source=" + MainDatabasePath + ";FailIfMissing=True;Read Only=True";
 

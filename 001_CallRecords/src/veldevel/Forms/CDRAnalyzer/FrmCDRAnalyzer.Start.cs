@@ -263,7 +263,6 @@ namespace veldevel.Forms.CDRAnalyzer
             contactsTab.Controls.Remove(contactsGrid2);
             contactsTab.Controls.Add(contactsView);
             contactsTab.Controls.Add(contactsPanel);
-            NotifyDetails();
         }
 
         /// <summary>The IMEI, burst, unresolved-contact and insight tabs.</summary>

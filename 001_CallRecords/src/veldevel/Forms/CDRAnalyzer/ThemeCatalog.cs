@@ -35,15 +35,18 @@ namespace veldevel.Forms.CDRAnalyzer
         public static string CurrentKey => Settings.Default.SelectedThemeKey;
 
         /// <summary>
-        /// An unknown key falls back to the first theme. The key is saved, the form takes the
+        /// An unknown key falls back to the first theme. A changed key is saved, the form takes the
         /// theme's colours, and containers drop colours set by an earlier theme so that they take
         /// the new ones from the form.
         /// </summary>
         public static void ApplyTheme(string key, Form form)
         {
             var theme = Items.FirstOrDefault(t => string.Equals(t.Key, key, StringComparison.OrdinalIgnoreCase)) ?? Items[0];
-            Settings.Default.SelectedThemeKey = theme.Key;
-            Settings.Default.Save();
+            if (theme.Key != Settings.Default.SelectedThemeKey)
+            {
+                Settings.Default.SelectedThemeKey = theme.Key;
+                Settings.Default.Save();
+            }
             form.BackColor = theme.BackColor;
             form.ForeColor = theme.ForeColor;
             ResetContainerColors(form);
