@@ -238,6 +238,44 @@ namespace CdrAnalyzerTests
         }
 
         [Fact]
+        public void The_incident_editor_shows_its_inputs_and_keeps_open_when_the_name_is_blank()
+        {
+            var inputs = new List<Type>();
+            var warnings = new List<string>();
+            bool editorOpenAfterSave = false;
+            using var editorTimer = new System.Windows.Forms.Timer { Interval = 50 };
+            using var warningTimer = new System.Windows.Forms.Timer { Interval = 50 };
+            editorTimer.Tick += (s, e) =>
+            {
+                var editor = Application.OpenForms.OfType<FrmCdrIncidentEditor>().FirstOrDefault();
+                if (editor == null)
+                    return;
+                editorTimer.Stop();
+                inputs.AddRange(editor.Controls.Cast<Control>().Where(c => c is TextBox || c is DateTimePicker).Select(c => c.GetType()));
+                ((Button)editor.AcceptButton).PerformClick();
+                editorOpenAfterSave = editor.Visible && editor.DialogResult == DialogResult.None;
+                editor.DialogResult = DialogResult.Cancel;
+            };
+            warningTimer.Tick += (s, e) =>
+            {
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FrmCdrIncidentEditor)).ToList())
+                {
+                    warnings.Add(box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(box) as string);
+                    box.DialogResult = DialogResult.OK;
+                }
+            };
+            editorTimer.Start();
+            warningTimer.Start();
+
+            Descendants(window.Form).OfType<Button>().Single(b => b.Text == "gxw").PerformClick();
+
+            Assert.Equal(6, inputs.Count(t => t == typeof(TextBox)));
+            Assert.Single(inputs, typeof(DateTimePicker));
+            Assert.Equal(new[] { "gyf" }, warnings);
+            Assert.True(editorOpenAfterSave);
+        }
+
+        [Fact]
         public void Help_opens_in_its_own_window()
         {
             using var dialogs = new DialogAnswerer();

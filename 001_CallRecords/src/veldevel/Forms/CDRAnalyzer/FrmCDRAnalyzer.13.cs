@@ -1,6 +1,6 @@
 /*
  * Exports the selected result tab as a report and keeps the case tree and its filters in step with
- * the loaded data. ExportCurrentTabAsync chooses a grid, several grids or an HTML fragment for the
+ * the loaded data. PrintAsync chooses a grid, several grids or an HTML fragment for the
  * selected tab. It passes them to the report formatter, then opens the file named through an
  * AnalysisQueryContext. ReloadTreeAsync clears the filter inputs, reloads the tree and checks a
  * single dataset. ApplyFilterAsync loads section records on a worker thread, narrows them by the

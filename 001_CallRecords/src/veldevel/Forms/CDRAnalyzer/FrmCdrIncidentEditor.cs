@@ -56,28 +56,35 @@ namespace veldevel.Forms.CDRAnalyzer
             int y = 12;
             Controls.Add(new Label { Text = UiText.gxx(), Location = new Point(12, y), AutoSize = true });
             _txtName = new TextBox { Location = new Point(120, y - 2), Width = 320, Text = _incident.EventName };
+            Controls.Add(_txtName);
             y += 32;
             Controls.Add(new Label { Text = UiText.gxy(), Location = new Point(12, y), AutoSize = true });
             _dtpDateTime = new DateTimePicker { Location = new Point(120, y - 2), Width = 200, Format = DateTimePickerFormat.Custom, CustomFormat = UiText.eit(), ShowUpDown = true };
             // A default (MinValue) date falls back to now, since DateTimePicker throws when Value
             // is set below its MinDate.
             _dtpDateTime.Value = _incident.EventDateTime > DateTime.MinValue ? _incident.EventDateTime : DateTime.Now;
+            Controls.Add(_dtpDateTime);
             y += 32;
             Controls.Add(new Label { Text = UiText.gxz(), Location = new Point(12, y), AutoSize = true });
             _txtLocation = new TextBox { Location = new Point(120, y - 2), Width = 320, Text = _incident.Location ?? UiText.dtb() };
+            Controls.Add(_txtLocation);
             y += 32;
             Controls.Add(new Label { Text = UiText.gya(), Location = new Point(12, y), AutoSize = true });
             // A null coordinate shows the fallback text; a present one is formatted with the
             // current culture, which is the same culture TryParse reads back on save.
             _txtLat = new TextBox { Location = new Point(120, y - 2), Width = 100, Text = _incident.Latitude?.ToString() ?? UiText.dtb() };
+            Controls.Add(_txtLat);
             Controls.Add(new Label { Text = UiText.gyb(), Location = new Point(240, y), AutoSize = true });
             _txtLon = new TextBox { Location = new Point(320, y - 2), Width = 120, Text = _incident.Longitude?.ToString() ?? UiText.dtb() };
+            Controls.Add(_txtLon);
             y += 32;
             Controls.Add(new Label { Text = UiText.gyc(), Location = new Point(12, y), AutoSize = true });
             _txtDesc = new TextBox { Location = new Point(120, y - 2), Width = 320, Height = 60, Multiline = true, Text = _incident.Description ?? UiText.dtb() };
+            Controls.Add(_txtDesc);
             y += 68;
             Controls.Add(new Label { Text = UiText.gyd(), Location = new Point(12, y), AutoSize = true });
             _txtNotes = new TextBox { Location = new Point(120, y - 2), Width = 320, Height = 50, Multiline = true, Text = _incident.Notes ?? UiText.dtb() };
+            Controls.Add(_txtNotes);
             y += 60;
 
             // DialogResult.None keeps a click from closing the dialog before validation runs; the
