@@ -12,11 +12,12 @@ namespace CdrAnalyzerTests
     {
         private readonly Timer timer = new Timer { Interval = 50 };
 
-        public DialogAnswerer(DialogResult answer = DialogResult.OK)
+        /// <param name="answers">Which modal dialogs to answer; the others stay open (all when null).</param>
+        public DialogAnswerer(DialogResult answer = DialogResult.OK, Func<Form, bool> answers = null)
         {
             timer.Tick += (s, e) =>
             {
-                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && (answers == null || answers(f))).ToList())
                 {
                     var message = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog);
                     var grid = Descendants(dialog).OfType<DataGridView>().FirstOrDefault();

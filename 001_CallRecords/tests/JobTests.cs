@@ -241,10 +241,9 @@ namespace CdrAnalyzerTests
         public void The_incident_editor_shows_its_inputs_and_keeps_open_when_the_name_is_blank()
         {
             var inputs = new List<Type>();
-            var warnings = new List<string>();
             bool editorOpenAfterSave = false;
+            using var warnings = new DialogAnswerer(answers: f => !(f is FrmCdrIncidentEditor));
             using var editorTimer = new System.Windows.Forms.Timer { Interval = 50 };
-            using var warningTimer = new System.Windows.Forms.Timer { Interval = 50 };
             editorTimer.Tick += (s, e) =>
             {
                 var editor = Application.OpenForms.OfType<FrmCdrIncidentEditor>().FirstOrDefault();
@@ -256,22 +255,13 @@ namespace CdrAnalyzerTests
                 editorOpenAfterSave = editor.Visible && editor.DialogResult == DialogResult.None;
                 editor.DialogResult = DialogResult.Cancel;
             };
-            warningTimer.Tick += (s, e) =>
-            {
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is FrmCdrIncidentEditor)).ToList())
-                {
-                    warnings.Add(box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(box) as string);
-                    box.DialogResult = DialogResult.OK;
-                }
-            };
             editorTimer.Start();
-            warningTimer.Start();
 
             Descendants(window.Form).OfType<Button>().Single(b => b.Text == "gxw").PerformClick();
 
             Assert.Equal(6, inputs.Count(t => t == typeof(TextBox)));
             Assert.Single(inputs, typeof(DateTimePicker));
-            Assert.Equal(new[] { "gyf" }, warnings);
+            Assert.Equal("gyf", Assert.Single(warnings.Seen).Split('|')[1]);
             Assert.True(editorOpenAfterSave);
         }
 
