@@ -32,10 +32,10 @@ namespace veldevel.Forms.CDRAnalyzer
 
             string selectedNumber;
             selectedNumber = callGrid.Rows[e.RowIndex].Cells[App.UiText.ecm()].Value.ToString();
-            // The loader delegate receives (offset, count) from ShowSupportingRecords and queries
-            // the number's calls. The number is captured by the lambda, so every page request
+            // The loader receives (offset, count) from ShowSupportingRecords and queries the
+            // number's calls. The number is held by the search context, so every page request
             // queries the same number even after the grid changes.
-            ShowSupportingRecords(App.UiText.gme() + selectedNumber, (int offset, int count) => datasetStore.QueryCalls(AnalysisFirId, analysisFilter, selectedNumber, null, null, null, null, null, offset, count));
+            ShowSupportingRecords(App.UiText.gme() + selectedNumber, new SearchContext { owner = this, searchText = selectedNumber }.SearchRecords);
         }
 
         private void HandleExportBatch(List<CellSummary> cells)

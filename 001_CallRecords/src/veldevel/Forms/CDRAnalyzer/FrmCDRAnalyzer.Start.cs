@@ -364,7 +364,7 @@ namespace veldevel.Forms.CDRAnalyzer
             public ContactNode Node;
 
             internal List<CallRecord2> QueryPrimaryNumberCalls(int offset, int limit) =>
-                Owner.datasetStore.QueryCalls(Owner.AnalysisFirId, Owner.analysisFilter, Node.Number, null, null, null, null, null, offset, limit);
+                new SearchContext { owner = Owner, searchText = Node.Number }.SearchRecords(offset, limit);
         }
 
         private sealed class NumberQueryContext
@@ -373,7 +373,7 @@ namespace veldevel.Forms.CDRAnalyzer
             public string Number;
 
             internal List<CallRecord2> QueryNumberCalls(int offset, int limit) =>
-                Owner.datasetStore.QueryCalls(Owner.AnalysisFirId, Owner.analysisFilter, Number, null, null, null, null, null, offset, limit);
+                new SearchContext { owner = Owner, searchText = Number }.SearchRecords(offset, limit);
         }
 
         private sealed class DatasetFilterContext
