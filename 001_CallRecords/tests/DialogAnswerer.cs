@@ -20,7 +20,7 @@ namespace CdrAnalyzerTests
                 foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && (answers == null || answers(f))).ToList())
                 {
                     var message = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog);
-                    var grid = Descendants(dialog).OfType<DataGridView>().FirstOrDefault();
+                    var grid = WindowFixture.Descendants(dialog).OfType<DataGridView>().FirstOrDefault();
                     Seen.Add($"{dialog.Text}|{message}|{grid?.Rows.Count}|{dialog.GetType().Name}");
                     dialog.DialogResult = answer;
                 }
@@ -45,9 +45,6 @@ namespace CdrAnalyzerTests
             while (DateTime.Now < until)
                 Application.DoEvents();
         }
-
-        private static IEnumerable<Control> Descendants(Control control) =>
-            control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
         public void Dispose() => timer.Dispose();
     }

@@ -38,9 +38,6 @@ namespace CdrAnalyzerTests
             DirectContacts = { new DirectContact { SubjectA = "A", MobileA = "9000000001", SubjectB = "B", MobileB = "9000000002", CallCount = 3, FirstContact = Day, LastContact = Day } },
         };
 
-        private static IEnumerable<Control> Descendants(Control control) =>
-            control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
         [Fact]
         public void Import_is_refused_with_the_licence_diagnostics_when_there_is_no_licence()
         {
@@ -129,7 +126,7 @@ namespace CdrAnalyzerTests
             window.Set("records", new List<DatasetInfo> { new DatasetInfo { DatasetId = 1, IsFavorite = true } });
             window.Get<TabControl>("mainTabs2").SelectedTab = window.Get<TabPage>("exportTab");
             window.Call("BindLinkAnalysis", Findings());
-            var devices = Descendants(window.Get<TabControl>("box").TabPages[0]).OfType<DataGridView>().Single();
+            var devices = WindowFixture.Descendants(window.Get<TabControl>("box").TabPages[0]).OfType<DataGridView>().Single();
             var row = (DeviceSubjectLink<string, string, string, string>)devices.Rows[0].DataBoundItem;
             Assert.Equal("35000", row.Imei);
             Assert.NotEqual(App.UiText.dtb(), row.Flag);
@@ -257,7 +254,7 @@ namespace CdrAnalyzerTests
             };
             editorTimer.Start();
 
-            Descendants(window.Form).OfType<Button>().Single(b => b.Text == "gxw").PerformClick();
+            WindowFixture.Descendants(window.Form).OfType<Button>().Single(b => b.Text == "gxw").PerformClick();
 
             Assert.Equal(6, inputs.Count(t => t == typeof(TextBox)));
             Assert.Single(inputs, typeof(DateTimePicker));

@@ -38,6 +38,10 @@ namespace CdrAnalyzerTests
             dialogs.Pump(1500);
         }
 
+        /// <summary>Every control under the given one, depth first.</summary>
+        public static IEnumerable<Control> Descendants(Control control) =>
+            control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
         public void Dispose() => Form.Dispose();
     }
 
@@ -47,20 +51,17 @@ namespace CdrAnalyzerTests
 
         public void Dispose() => window.Dispose();
 
-        private static IEnumerable<Control> Descendants(Control control) =>
-            control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
         [Fact]
         public void The_window_opens_with_menu_result_tabs_side_panel_and_status_strip()
         {
             var form = window.Form;
             Assert.True(form.MainMenuStrip.Items.Count >= 6);
             var split = form.Controls.OfType<SplitContainer>().Single();
-            Assert.Single(Descendants(split.Panel1).OfType<TreeView>());
-            var tabs = Descendants(split.Panel2).OfType<TabControl>().First();
+            Assert.Single(WindowFixture.Descendants(split.Panel1).OfType<TreeView>());
+            var tabs = WindowFixture.Descendants(split.Panel2).OfType<TabControl>().First();
             Assert.True(tabs.TabPages.Count >= 13);
             Assert.Single(form.Controls.OfType<StatusStrip>());
-            Assert.Contains(Descendants(split.Panel2).OfType<TabStripPanel>().Single().Controls.OfType<Button>(), b => b.Text == tabs.TabPages[0].Text);
+            Assert.Contains(WindowFixture.Descendants(split.Panel2).OfType<TabStripPanel>().Single().Controls.OfType<Button>(), b => b.Text == tabs.TabPages[0].Text);
         }
 
         [Fact]
