@@ -293,7 +293,7 @@ public static class ChartRenderer
                 // affect later bars.
                 GraphicsState state = g.Save();
                 g.TranslateTransform(labelCenterX, plotBottom + 6);
-                g.RotateTransform(-90f);
+                g.RotateTransform(90f);
                 // The text is anchored at the bar's centre, 6 px below the axis, and rotated 90
                 // degrees; the negative half-height offset centres the line of text on that x
                 // position.
