@@ -376,7 +376,7 @@ public class ContactActivityPanel : Panel
                 row++;
             }
             sheet.Columns().AdjustToContents(1, 60);
-            sheet.SheetView.FreezeRows(incidentDate.HasValue ? 4 : 1);
+            sheet.SheetView.FreezeRows(incidentDate.HasValue ? 3 : 1);
             workbook.SaveAs(dialog.FileName);
             MessageBox.Show(UiText.hdn(), UiText.gqv(), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
