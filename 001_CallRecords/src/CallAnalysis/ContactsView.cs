@@ -7,6 +7,7 @@
  * results. The suppressEvents flag and currentParameters gate the handlers, so programmatic resets
  * and a cleared panel do not query.
  */
+using System.Data;
 using App;
 using CallRecords;
 
@@ -339,7 +340,7 @@ public class ContactsView : Panel
                 Last = c.LastInteractionFormatted,
             })
             .ToList();
-        grid.DataSource = dataset;
+        grid.DataSource = ToTable(dataset);
 
         // Contact count plus the per-event-type totals.
         int totalPeople = rows.Count;
@@ -390,6 +391,7 @@ public class ContactsView : Panel
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
+        grid.CellDoubleClick -= OnGridCellDoubleClick;
         grid.CellDoubleClick += OnGridCellDoubleClick;
     }
 
@@ -439,6 +441,17 @@ public class ContactsView : Panel
         // Stopping first makes each tick one-shot; the next keystroke starts the timer again.
         debounceTimer.Stop();
         OnFilterChanged();
+    }
+
+    private static DataTable ToTable<T>(List<T> items)
+    {
+        var table = new DataTable();
+        var props = typeof(T).GetProperties();
+        foreach (var p in props)
+            table.Columns.Add(p.Name, p.PropertyType);
+        foreach (var item in items)
+            table.Rows.Add(props.Select(p => p.GetValue(item) ?? DBNull.Value).ToArray());
+        return table;
     }
 
     private void AddColumn(string name, string header, int width)
