@@ -142,7 +142,12 @@ namespace CallAnalysis
             {
                 // Subtracts the content padding (24 + 28 = 52) and 4 more, never below 480; a
                 // width of 871 gives 815 for each card.
-                item.Width = global::System.Math.Max(480, width - contentPanel.Padding.Horizontal - 4);
+                int cardWidth = global::System.Math.Max(480, width - contentPanel.Padding.Horizontal - 4);
+                // An auto-sized card takes its preferred width, so both limits pin it to this
+                // width while a zero height leaves its height free.
+                item.MaximumSize = new global::System.Drawing.Size(cardWidth, 0);
+                item.MinimumSize = new global::System.Drawing.Size(cardWidth, 0);
+                item.Width = cardWidth;
                 // Only cards are walked further; any other direct child just gets its width.
                 if (!(item is global::System.Windows.Forms.FlowLayoutPanel flowLayoutPanel))
                 {
