@@ -61,7 +61,12 @@ public sealed class HelpPanel : Panel
         {
             // Each card fills the column minus its padding (16 + 20 = 36) and 4 more pixels. With
             // a 971 column that is 931, and the width never goes below 480.
-            section.Width = Math.Max(480, width - content.Padding.Horizontal - 4);
+            int sectionWidth = Math.Max(480, width - content.Padding.Horizontal - 4);
+            // An auto-sized card takes its preferred width, so both limits pin it to this width
+            // while a zero height leaves its height free.
+            section.MaximumSize = new Size(sectionWidth, 0);
+            section.MinimumSize = new Size(sectionWidth, 0);
+            section.Width = sectionWidth;
             if (section is FlowLayoutPanel card)
             {
                 // Children are fitted to the card's inner width: its client width minus 14 + 14
@@ -418,15 +423,20 @@ public sealed class HelpPanel : Panel
 
         // Scrollbars are off, so the grid must be tall enough for every row. The height is the
         // header height plus 8, plus each row's height with a 28-pixel minimum. For example, a
-        // 30-pixel header and rows of 22, 40 and 28 give 38 + 28 + 40 + 28 = 134. UpdateLayout
-        // only changes the width later, so this height stays as computed here.
+        // 30-pixel header and rows of 22, 40 and 28 give 38 + 28 + 40 + 28 = 134. When a later
+        // width change makes the rows or header taller or shorter, the height is computed again.
+        FitGridHeight(grid);
+        grid.RowHeightChanged += (s, e) => FitGridHeight(grid);
+        grid.ColumnHeadersHeightChanged += (s, e) => FitGridHeight(grid);
+        return grid;
+    }
+
+    private static void FitGridHeight(DataGridView grid)
+    {
         int height = grid.ColumnHeadersHeight + 8;
         foreach (DataGridViewRow row in grid.Rows)
-        {
             height += Math.Max(28, row.Height);
-        }
         grid.Height = height;
-        return grid;
     }
 
     /// <summary>
