@@ -231,7 +231,10 @@ public class SummaryPanel : Panel
         }
 
         grid.BackgroundColor = Color.White;
-        grid.ColumnHeadersDefaultCellStyle.Font = new Font(UiText.PreferredUiFontFamily(), 9f, FontStyle.Bold);
+        if (grid.ColumnHeadersDefaultCellStyle.Font?.Bold != true)
+        {
+            grid.ColumnHeadersDefaultCellStyle.Font = new Font(UiText.PreferredUiFontFamily(), 9f, FontStyle.Bold);
+        }
         grid.ColumnHeadersVisible = true;
         foreach (DataGridViewColumn column in grid.Columns)
         {
