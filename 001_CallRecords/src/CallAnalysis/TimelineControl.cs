@@ -54,6 +54,11 @@ namespace CallAnalysis
                 // at the left edge.
                 if (end <= start) end = start.AddHours(1);
             }
+            else
+            {
+                start = DateTime.MinValue;
+                end = DateTime.MaxValue;
+            }
 
             UpdateMinSize();
             Invalidate();
