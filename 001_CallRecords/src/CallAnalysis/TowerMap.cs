@@ -42,6 +42,8 @@ public class TowerMap : Panel
 
     private Point lastMousePosition;
 
+    private Point mouseDownPosition;
+
     private bool isDragging;
 
     /// <summary>
@@ -209,7 +211,7 @@ public class TowerMap : Panel
         // Radius grows with the cluster's summed activity relative to the single busiest tower, so
         // it can pass 30 px: a total of 300 against a maximum of 100 gives 14 + 48 = 62.
         float num = 14f + 16f * ((float)h.TotalActivity / (float)Math.Max(1, p));
-        bool flag = selectedCluster == h;
+        bool flag = SameCluster(selectedCluster, h);
         using (SolidBrush brush = new SolidBrush(flag ? Color.FromArgb(200, 0, 120, 215) : Color.FromArgb(140, 100, 149, 237)))
         {
             g.FillEllipse(brush, h.Center.X - num, h.Center.Y - num, num * 2f, num * 2f);
@@ -343,6 +345,7 @@ public class TowerMap : Panel
         if (g.Button == MouseButtons.Left)
         {
             lastMousePosition = g.Location;
+            mouseDownPosition = g.Location;
             isDragging = true;
             hasDragged = false;
         }
@@ -353,9 +356,9 @@ public class TowerMap : Panel
         base.OnMouseMove(g);
         if (isDragging)
         {
-            // The 4 px test compares against the previous move event, not the press point, because
-            // lastMousePosition is updated on every move; small moves still pan.
-            if (Math.Abs(g.X - lastMousePosition.X) > 4 || Math.Abs(g.Y - lastMousePosition.Y) > 4)
+            // The 4 px test compares against the press point, while lastMousePosition is updated on
+            // every move; small moves still pan.
+            if (Math.Abs(g.X - mouseDownPosition.X) > 4 || Math.Abs(g.Y - mouseDownPosition.Y) > 4)
             {
                 hasDragged = true;
             }
@@ -410,15 +413,16 @@ public class TowerMap : Panel
             }
             if (nearest != null)
             {
-                if (selectedCluster == nearest)
+                if (SameCluster(selectedCluster, nearest))
                 {
                     ZoomIntoCluster(nearest, rectangle);
                 }
                 else
                 {
                     selectedCluster = nearest;
+                    float previousZoom = zoom;
                     zoom = Math.Min(2.5f, zoom + 0.5f);
-                    CenterOn(nearest.Center, rectangle);
+                    CenterOn(RescaleToZoom(nearest.Center, rectangle, previousZoom), rectangle);
                 }
                 Invalidate();
             }
@@ -452,10 +456,20 @@ public class TowerMap : Panel
     {
         // Adds 0.8 and clamps the result to 2–3.5, so zoom 1 becomes 2; either way the view leaves
         // cluster mode.
+        float previousZoom = zoom;
         zoom = Math.Max(2f, Math.Min(3.5f, zoom + 0.8f));
-        CenterOn(g.Center, h);
+        CenterOn(RescaleToZoom(g.Center, h, previousZoom), h);
         selectedCluster = g;
         selectedTower = null;
+    }
+
+    /// <summary>
+    /// Moves a point that Project gave at previousZoom to where it lies at the current zoom, with
+    /// the pan unchanged.
+    /// </summary>
+    private PointF RescaleToZoom(PointF point, Rectangle area, float previousZoom)
+    {
+        return new PointF(area.Left + (point.X - area.Left - panOffset.X) * zoom / previousZoom + panOffset.X, area.Top + (point.Y - area.Top - panOffset.Y) * zoom / previousZoom + panOffset.Y);
     }
 
     /// <summary>
@@ -473,6 +487,11 @@ public class TowerMap : Panel
     private static float DistanceSquared(Point g, PointF h)
     {
         return (h.X - (float)g.X) * (h.X - (float)g.X) + (h.Y - (float)g.Y) * (h.Y - (float)g.Y);
+    }
+
+    private static bool SameCluster(Cluster g, Cluster h)
+    {
+        return g != null && h != null && g.Towers.Count == h.Towers.Count && !g.Towers.Except(h.Towers).Any();
     }
 
     private sealed class Cluster
