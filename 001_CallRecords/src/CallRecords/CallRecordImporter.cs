@@ -282,10 +282,10 @@ namespace CallRecords
                     }
                     dt.Rows.Add(dr);
                 }
-                catch { }
+                catch { throw; }
             }
 
-            // When neither shape parses, the table comes back empty instead of raising an error.
+            // When neither shape parses, the single-object parse error reaches the caller.
             return dt;
         }
 
@@ -1957,11 +1957,13 @@ namespace CallRecords
             if (cell.Value is string textStr)
             {
                 string trimmed = textStr.Trim();
-                // Text that ParseDateTime accepts is rewritten in the shared date format, so dates
-                // written in different ways reach the mapping in one form. Other text is only
-                // trimmed.
+                // Text that ParseDateTime accepts, other than a plain number in the serial range,
+                // is rewritten in the shared date format, so dates written in different ways
+                // reach the mapping in one form. Other text is only trimmed.
                 var result = ParseDateTime(trimmed);
-                if (result != null)
+                bool serialLike = double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out double textNum)
+                    && textNum > 20000 && textNum < 80000;
+                if (result != null && !serialLike)
                 {
                     return FormatDateTime(result.Value);
                 }
