@@ -97,7 +97,7 @@ namespace CallRecords
             if (!string.IsNullOrEmpty(bParty)) result.BParty = bParty;
 
             // Direction detection
-            var dirHeader = GetHeaderByNormalizedNames(headers, "d", "direction");
+            var dirHeader = headers.FirstOrDefault(h => NormalizeHeader(h) == "d") ?? GetHeaderByNormalizedNames(headers, "direction");
             if (!string.IsNullOrEmpty(dirHeader)) result.Direction = dirHeader;
 
             // Call Date normalization
