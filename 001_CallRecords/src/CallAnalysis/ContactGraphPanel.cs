@@ -181,15 +181,16 @@ namespace CallAnalysis
             int siteIndex = 0;
             foreach (SharedLocation location in (findings.SharedLocations ?? new List<SharedLocation>()).Take(6))
             {
-                // A site node uses SiteId when present and CellId otherwise, for its key, tooltip
-                // and label alike.
-                string key = "l:" + (location.SiteId ?? location.CellId);
+                // A site node uses SiteId when present and CellId when it is blank, for its key,
+                // tooltip and label alike.
+                string site = string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId;
+                string key = "l:" + site;
                 // At most 6 site nodes sit 30 px above the area bottom, offset by (index - 3) *
                 // 60: from 180 px left of centre to 120 px right.
                 PointF position = new PointF(area.Left + area.Width * 0.5f + (siteIndex - 3) * 60, area.Bottom - 30);
                 nodePositions[key] = position;
-                nodeTooltips[key] = "Site " + (location.SiteId ?? location.CellId) + " | datasets: " + string.Join(", ", location.Subjects.Select(s => s.SubjectLabel));
-                DrawSiteNode(graphics, position, location.SiteId ?? location.CellId, key == hoveredKey || key == selectedKey);
+                nodeTooltips[key] = "Site " + site + " | datasets: " + string.Join(", ", location.Subjects.Select(s => s.SubjectLabel));
+                DrawSiteNode(graphics, position, site, key == hoveredKey || key == selectedKey);
 
                 foreach (LocationSubject subject in location.Subjects ?? new List<LocationSubject>())
                 {

@@ -909,8 +909,8 @@ public class CdrLinkAnalyzer
                 .Take(MaxPairSubjects)
                 .ToList();
 
-            // Evidence uses the site id and falls back to the cell id only when SiteId is null.
-            string evidence = UiText.fbm() + (location.SiteId ?? location.CellId);
+            // Evidence uses the site id and falls back to the cell id when SiteId is blank.
+            string evidence = UiText.fbm() + (string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId);
             for (int i = 0; i < labels.Count; i++)
             {
                 for (int j = i + 1; j < labels.Count; j++)

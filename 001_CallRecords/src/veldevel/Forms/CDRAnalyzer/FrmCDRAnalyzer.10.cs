@@ -833,9 +833,9 @@ namespace veldevel.Forms.CDRAnalyzer
 
             internal bool MatchesSiteFilter(SharedLocation location)
             {
-                // A null SiteId falls back to CellId, so a location with no site still matches on
+                // A blank SiteId falls back to CellId, so a location with no site still matches on
                 // its cell id.
-                return string.Equals(location.SiteId ?? location.CellId, filterControl.Value, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId, filterControl.Value, StringComparison.OrdinalIgnoreCase);
             }
 
             internal List<CallRecord2> QueryBySiteFilter(int offset, int limit)

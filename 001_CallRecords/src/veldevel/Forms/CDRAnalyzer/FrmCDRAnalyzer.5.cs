@@ -470,8 +470,8 @@ namespace veldevel.Forms.CDRAnalyzer
                         SharedLocation location = summary?.SharedLocations?.FirstOrDefault((SharedLocation r) => r.SiteId + "|" + r.CellId == args.Value);
                         if (location != null)
                         {
-                            // The title uses the site id, or the cell id when the site id is null.
-                            ShowSupportingRecords(UiText.gou() + (location.SiteId ?? location.CellId), (int offset, int limit) => datasetStore.GetCallsForMobileNumbers(AnalysisFirId, null, null, Array.Empty<string>(), location.SiteId, location.CellId, offset, limit));
+                            // The title uses the site id, or the cell id when the site id is blank.
+                            ShowSupportingRecords(UiText.gou() + (string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId), (int offset, int limit) => datasetStore.GetCallsForMobileNumbers(AnalysisFirId, null, null, Array.Empty<string>(), location.SiteId, location.CellId, offset, limit));
                         }
                         else
                         {
