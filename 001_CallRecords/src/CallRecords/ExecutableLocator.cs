@@ -71,7 +71,9 @@ namespace CallRecords
                     Arguments = "\"" + databasePath + "\"",
                     UseShellExecute = false,
                 };
-                Process.Start(startInfo);
+                using (Process.Start(startInfo))
+                {
+                }
                 // True means only that the process was started; it does not confirm that the file
                 // was opened.
                 return true;
