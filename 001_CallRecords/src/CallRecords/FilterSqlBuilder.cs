@@ -172,7 +172,7 @@ namespace CallRecords {
             }
 
             if(!string.IsNullOrWhiteSpace(selection.ImeiFilter)) {
-                sb.Append(" AND (").Append(prefix).Append("Imei_No = @SelImei) ");
+                sb.Append(" AND (").Append(prefix).Append("Imei_No LIKE @SelImei) ");
                 parameters.Add(new SQLiteParameter("@SelImei", "%" + selection.ImeiFilter.Trim() + "%"));
             }
 
@@ -206,7 +206,7 @@ namespace CallRecords {
                     names.Add("@SelFir" + i);
                     parameters.Add(new SQLiteParameter("@SelFir" + i, selection.DatasetIds[i]));
                 }
-                sb.Append(" AND (").Append(prefix).Append("Probe_ID IN (")
+                sb.Append(" AND (").Append(prefix).Append("FIR_ID IN (")
                    .Append(string.Join(", ", names)).Append("))");
             }
         }
@@ -216,12 +216,12 @@ namespace CallRecords {
             DateTime? from, DateTime? to, string contactSearch, string paramTag = "rec") {
             if(from.HasValue) {
                 string startParam = "@" + paramTag + "StartDate";
-                sb.Append(" AND (").Append(alias).Append(".CallDatetime >= ").Append(startParam);
+                sb.Append(" AND (").Append(alias).Append(".CallDatetime >= ").Append(startParam).Append(')');
                 parameters.Add(new SQLiteParameter(startParam, from.Value.ToString("MM/dd/yyyy HH:mm:ss")));
             }
             if(to.HasValue) {
                 string endParam = "@" + paramTag + "EndDate";
-                sb.Append(" AND (").Append(alias).Append(".CallDatetime <= ").Append(endParam);
+                sb.Append(" AND (").Append(alias).Append(".CallDatetime <= ").Append(endParam).Append(')');
                 parameters.Add(new SQLiteParameter(endParam, to.Value.ToString("MM/dd/yyyy HH:mm:ss")));
             }
             if(!string.IsNullOrWhiteSpace(contactSearch)) {
