@@ -266,7 +266,7 @@ namespace CallRecords
                 "SUM(CASE WHEN SmsOrVoiceType IN ('VOICE','VOICECALL') THEN 1 ELSE 0 END) AS CallCount, " +
                 "SUM(CASE WHEN SmsOrVoiceType = 'SMS' THEN 1 ELSE 0 END) AS SmsCount, " +
                 "SUM(CAST(Duration AS INTEGER)) AS TotalDuration " +
-                "FROM ContentInformation WHERE 1=1");
+                "FROM ContentInformation WHERE 1=1 AND RecordDate >= @StartDate AND RecordDate <= @EndDate");
 
             parameters.Add(new SQLiteParameter(LocalizationKeys.FirId, (object)request.FirId));
             parameters.Add(new SQLiteParameter(LocalizationKeys.StartDate, (object)start.ToString(AppLiterals.DatabaseDateTimeFormat)));
@@ -308,7 +308,7 @@ namespace CallRecords
             var parameters = new List<SQLiteParameter>();
             var query = new StringBuilder(
                 "SELECT CellId, SiteId, COUNT(*) AS ObservationCount, " +
-                "MIN(RecordDate) AS FirstObserved, MAX(RecordDate) AS LastObserved, " +
+                "MIN(RecordDate) AS FirstObserved, MAX(RecordDate) AS LastObserved, NULL AS Latitude, NULL AS Longitude, " +
                 "SUM(CAST(Duration AS INTEGER)) AS TotalDuration " +
                 "FROM ContentInformation WHERE 1=1");
 
@@ -399,7 +399,7 @@ namespace CallRecords
 
         /// <summary>
         /// Sets the same-tower flags by comparing normalised tower identities across the three
-        /// windows. It then counts distinct CellId values among rows matching the during tower (or
+        /// windows. It then counts rows matching the during tower (or
         /// the before tower) over the whole before-to-after range. When that count is at least 2,
         /// the persistent-tower fields are filled; otherwise they keep their defaults.
         /// </summary>
@@ -441,8 +441,9 @@ namespace CallRecords
 
             var parameters = new List<SQLiteParameter>();
             var query = new StringBuilder(
-                "SELECT Count(DISTINCT CellId) AS DistinctCellCount " +
-                "FROM ContentInformation WHERE 1=1");
+                "SELECT COUNT(*) AS DistinctCellCount, MAX(CellId) AS CellId, MAX(SiteId) AS SiteId, " +
+                "MIN(RecordDate) AS FirstSeen, MAX(RecordDate) AS LastSeen " +
+                "FROM ContentInformation WHERE 1=1 AND RecordDate >= @StartDate AND RecordDate <= @EndDate");
 
             parameters.Add(new SQLiteParameter(LocalizationKeys.FirId, (object)request.FirId));
             parameters.Add(new SQLiteParameter(LocalizationKeys.StartDate, (object)start.ToString(AppLiterals.DatabaseDateTimeFormat)));
@@ -481,7 +482,7 @@ namespace CallRecords
                     }
 
                     var count = reader[LocalizationKeys.DistinctCellCount] == DBNull.Value ? 0 : Convert.ToInt32(reader[LocalizationKeys.DistinctCellCount]);
-                    // Fewer than two distinct cells leaves the persistent fields unset, which also
+                    // Fewer than two matching records leaves the persistent fields unset, which also
                     // keeps BuildReportText from printing its persistent-pattern block.
                     if (count < 2)
                     {
@@ -559,7 +560,8 @@ namespace CallRecords
                 "COUNT(*) AS RecordCount, " +
                 "MIN(RecordDate) AS FirstObserved, " +
                 "MAX(RecordDate) AS LastObserved, " +
-                "CASE WHEN RecordDate >= @Start AND RecordDate <= @End THEN 1 ELSE 0 END AS OverlapsIncidentWindow " +
+                "NULL AS Latitude, NULL AS Longitude, " +
+                "MAX(CASE WHEN RecordDate >= @Start AND RecordDate <= @End THEN 1 ELSE 0 END) AS OverlapsIncidentWindow " +
                 "FROM ContentInformation WHERE CalledFrom IN (" +
                 string.Join(LocalizationKeys.CommaSeparator, numberParamNames) +
                 ") AND RelatedFir = @FirId");
