@@ -118,13 +118,13 @@ namespace CallRecords
                 return false;
             }
 
-            // AllowThousands lets "1,234" parse as 1234, which then fails the range check below.
-            if (!double.TryParse(latitudeToken, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsedLatitude))
+            // Group separators are not allowed, so a comma in either token makes the parse fail.
+            if (!double.TryParse(latitudeToken, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedLatitude))
             {
                 return false;
             }
 
-            if (!double.TryParse(longitudeToken, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsedLongitude))
+            if (!double.TryParse(longitudeToken, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedLongitude))
             {
                 return false;
             }
