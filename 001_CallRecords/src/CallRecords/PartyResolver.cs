@@ -29,7 +29,7 @@ public static class PartyResolver
     };
 
     /// <summary>
-    /// Consulted only when the mapping's BParty column yields null.
+    /// Consulted only when the mapping's BParty column yields null or a blank value.
     /// </summary>
     private static readonly string[] CalledNumberColumns = new string[]
     {
@@ -126,7 +126,7 @@ public static class PartyResolver
         string targetNumber = PartyResolver.GetFirstValue(row, PartyResolver.TargetNumberColumns)
             ?? PartyResolver.GetColumnValue(row, mapping.AParty);
         string callingNumber = PartyResolver.GetFirstValue(row, PartyResolver.CallingNumberColumns);
-        string calledNumber = PartyResolver.GetColumnValue(row, mapping.BParty)
+        string calledNumber = PartyResolver.CleanNumber(PartyResolver.GetColumnValue(row, mapping.BParty))
             ?? PartyResolver.GetFirstValue(row, PartyResolver.CalledNumberColumns);
         string direction = PartyResolver.GetColumnValue(row, mapping.Direction);
         string callType = PartyResolver.GetColumnValue(row, mapping.CallType);
@@ -195,9 +195,9 @@ public static class PartyResolver
             {
                 int start = markerIndex + marker.Length;
                 int end = raw.IndexOf(App.UiText.efz(), start, StringComparison.Ordinal);
-                // end > start rejects both a missing delimiter (-1) and one directly after the
-                // marker; either way the rest of the string is taken.
-                string number = end > start
+                // end >= start rejects only a missing delimiter (-1), in which case the rest of
+                // the string is taken; a delimiter directly after the marker gives an empty field.
+                string number = end >= start
                     ? raw.Substring(start, end - start).Trim()
                     : raw.Substring(start).Trim();
                 if (!string.IsNullOrEmpty(number))
