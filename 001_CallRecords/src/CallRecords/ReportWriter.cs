@@ -114,7 +114,7 @@ namespace CallRecords
             sb.AppendLine("<div class=\"os-full\">");
             foreach ((string name, string value) in cards ?? Enumerable.Empty<(string, string)>())
             {
-                sb.Append("<div class=\"os-card\"><div class=\"os-card-name\">").Append(HtmlEncode(value)).Append("</div><div class=\"os-card-val\">").Append(HtmlEncode(name)).AppendLine("</div></div>");
+                sb.Append("<div class=\"os-card\"><div class=\"os-card-name\">").Append(HtmlEncode(name)).Append("</div><div class=\"os-card-val\">").Append(HtmlEncode(value)).AppendLine("</div></div>");
             }
             sb.AppendLine("</div>");
             return sb.ToString();
