@@ -405,9 +405,10 @@ namespace CallRecords
                 return false;
             }
 
-            // Leading reads the first digit run and Trailing reads the last one, and in both cases
-            // the run's first character is used. For "A12-3" that gives '1' and '3'.
-            char digitChar = position == PositionKind.Leading ? matches[0].Value[0] : matches[matches.Count - 1].Value[0];
+            // Leading reads the first character of the first digit run and Trailing reads the last
+            // character of the last one. For "A12-3" that gives '1' and '3'.
+            string lastRun = matches[matches.Count - 1].Value;
+            char digitChar = position == PositionKind.Leading ? matches[0].Value[0] : lastRun[lastRun.Length - 1];
             // Subtracting '0' yields 0..9 only for ASCII digits.
             digit = digitChar - '0';
             reason = "имеет десятичную цифру " + digit.ToString();
