@@ -89,13 +89,21 @@ namespace Cdr
         public static SQLiteConnection OpenConnection()
         {
             SQLiteConnection connection = new SQLiteConnection(AppEnvironment.CdrDbConnectionString);
-            connection.Open();
-            using (SQLiteCommand command = connection.CreateCommand())
+            try
             {
-                // A failure of this statement throws out of OpenConnection, so no repository
-                // method runs its own SQL without this statement having succeeded first.
-                command.CommandText = UiText.hoa();
-                command.ExecuteNonQuery();
+                connection.Open();
+                using (SQLiteCommand command = connection.CreateCommand())
+                {
+                    // A failure of this statement throws out of OpenConnection, so no repository
+                    // method runs its own SQL without this statement having succeeded first.
+                    command.CommandText = UiText.hoa();
+                    command.ExecuteNonQuery();
+                }
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
             }
             return connection;
         }
@@ -304,17 +312,17 @@ namespace Cdr
             using SQLiteConnection conn = OpenConnection();
             using (SQLiteCommand command = conn.CreateCommand())
             {
+                command.CommandText = UiText.hop();
+                command.ExecuteNonQuery();
+            }
+            using (SQLiteCommand command = conn.CreateCommand())
+            {
                 command.CommandText = UiText.hof();
                 command.ExecuteNonQuery();
             }
             // Tables are rebuilt before columns are added, so the TryAddColumn calls below also
             // reach the freshly recreated tables.
             RebuildLegacyTables(conn);
-            using (SQLiteCommand command = conn.CreateCommand())
-            {
-                command.CommandText = UiText.hop();
-                command.ExecuteNonQuery();
-            }
             // Each column is added only if the ALTER succeeds; an existing column raises
             // SQLiteException, which TryAddColumn ignores. The columns added to hoq() here (hor,
             // hot, hov, hox, dwu, hpa among them) are the ones ReadDataset and BackfillCases later
@@ -1259,7 +1267,7 @@ namespace Cdr
             DateTime? incidentDate = caseDetails.IncidentDateTime.HasValue
                 ? caseDetails.IncidentDateTime.Value.Date
                 : (caseDetails.FirDated.HasValue ? caseDetails.FirDated.Value.Date : (DateTime?)null);
-            return (caseDetails.FirNo ?? UiText.dtb(), caseDetails.PsName ?? UiText.dtb(), UiText.dtb(), caseDate, incidentDate);
+            return (caseDetails.FirNo ?? UiText.dtb(), caseDetails.PsName ?? UiText.dtb(), caseDetails.UnderSection ?? UiText.dtb(), caseDate, incidentDate);
         }
 
         /// <summary>

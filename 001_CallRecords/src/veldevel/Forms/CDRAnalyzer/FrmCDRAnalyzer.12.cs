@@ -239,7 +239,8 @@ public partial class FrmCDRAnalyzer : Form
                 (string, string, string, string, DateTime?) caseInfoFallback = await Task.Run(GetSelectedDetails);
                 currentFirNo = caseInfoFallback.Item1;
                 defaultPsName = caseInfoFallback.Item2;
-                defaultAccName = caseInfoFallback.Item3;
+                underSection = caseInfoFallback.Item3;
+                defaultAccName = UiText.dtb();
                 incidentDateText = caseInfoFallback.Item4 ?? UiText.dtb();
                 fromDate = caseInfoFallback.Item5;
             }
