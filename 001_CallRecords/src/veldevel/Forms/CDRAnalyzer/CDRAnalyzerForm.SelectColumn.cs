@@ -86,7 +86,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 if (field == UiText.eea()) return _sampleRow.Direction;
                 if (field == UiText.edn()) return _sampleRow.Operator;
             }
-            if (_sampleRow.CustomFields.ContainsKey(field))
+            if (field != null && _sampleRow.CustomFields.ContainsKey(field))
                 return _sampleRow.CustomFields[field];
             return null;
         }
