@@ -56,8 +56,8 @@ public sealed class FrmCdrChartViewer : Form
 
         BackColor = Color.White;
         Font = new Font("Segoe UI", 9f);
-        // Lets the form see arrow and Esc keys before the focused button does, so navigation works
-        // whichever control has focus.
+        // Lets the form see the Esc key before the focused button does; the arrow keys are taken
+        // earlier still, in ProcessCmdKey, so navigation works whichever control has focus.
         KeyPreview = true;
 
         // Üst bar: başlık + Kapat + PNG kaydet + Yazdır butonları
@@ -160,6 +160,17 @@ public sealed class FrmCdrChartViewer : Form
             Navigate(+1);
             e.Handled = true;
         }
+    }
+
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    {
+        // Arrow keys are taken here, before a focused button treats them as focus-moving keys.
+        if (keyData == Keys.Left || keyData == Keys.Right)
+        {
+            Navigate(keyData == Keys.Left ? -1 : +1);
+            return true;
+        }
+        return base.ProcessCmdKey(ref msg, keyData);
     }
 
     private void Navigate(int direction)
