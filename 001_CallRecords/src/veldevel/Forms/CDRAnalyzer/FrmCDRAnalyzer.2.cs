@@ -62,7 +62,7 @@ namespace veldevel.Forms.CDRAnalyzer
             }
 
             // Sized after every row is written, so the widths account for all the data.
-            ws.Columns().AdjustToContents(1, 60);
+            ws.Columns().AdjustToContents(1.0, 60.0);
         }
 
         /// <summary>
