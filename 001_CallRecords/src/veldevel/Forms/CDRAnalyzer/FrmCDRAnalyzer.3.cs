@@ -270,6 +270,19 @@ namespace veldevel.Forms.CDRAnalyzer
         /// </summary>
         private void ShowSummary(NumberSummary stats)
         {
+            foreach (Control card in flowOverview.Controls.Cast<Control>().ToList())
+            {
+                foreach (Control child in card.Controls.Cast<Control>().ToList())
+                {
+                    helpToolTip?.SetToolTip(child, null);
+                    Font childFont = child.Font;
+                    bool ownFont = !ReferenceEquals(childFont, card.Font);
+                    child.Dispose();
+                    if (ownFont)
+                        childFont.Dispose();
+                }
+                card.Dispose();
+            }
             flowOverview.Controls.Clear();
             AddSummaryCard(UiText.fit(), stats.TotalRecords.ToString("N0"));
             AddSummaryCard(UiText.fiu(), stats.TotalCalls.ToString("N0"));
