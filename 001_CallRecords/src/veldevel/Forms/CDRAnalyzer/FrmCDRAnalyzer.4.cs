@@ -160,7 +160,15 @@ namespace veldevel.Forms.CDRAnalyzer
             }
             // Clearing first stops tiles from an earlier report from piling up, because the panel
             // adds controls in flow order.
+            Control[] oldInsightControls = insightsPanel.Controls.Cast<Control>().ToArray();
             insightsPanel.Controls.Clear();
+            foreach (Control oldControl in oldInsightControls)
+            {
+                // Each tile and note label has its own font, which disposing the label leaves open.
+                List<Font> oldFonts = oldControl.Controls.Cast<Control>().Append(oldControl).OfType<Label>().Select(label => label.Font).ToList();
+                oldControl.Dispose();
+                oldFonts.ForEach(font => font.Dispose());
+            }
             ContactScoreReport insights = report.Insights;
             // Tiles are added only when an overview exists, always in this fixed order, each
             // number formatted with the same format string.
@@ -397,7 +405,12 @@ namespace veldevel.Forms.CDRAnalyzer
                 return;
             }
             // Clearing drops the tab's previous grid so that only one grid is shown per tab.
+            Control[] oldTabControls = tabPage.Controls.Cast<Control>().ToArray();
             tabPage.Controls.Clear();
+            foreach (Control oldControl in oldTabControls)
+            {
+                oldControl.Dispose();
+            }
             DataGridView dataGridView = CreateRecordGrid();
             dataGridView.DataSource = dataSource;
             StyleGrid(dataGridView);
@@ -581,7 +594,12 @@ namespace veldevel.Forms.CDRAnalyzer
             // Layout is suspended while all controls and styles are replaced, so the panel is laid
             // out once at the end.
             chartLayout.SuspendLayout();
+            Control[] oldChartControls = chartLayout.Controls.Cast<Control>().ToArray();
             chartLayout.Controls.Clear();
+            foreach (Control oldControl in oldChartControls)
+            {
+                oldControl.Dispose();
+            }
             chartLayout.ColumnStyles.Clear();
             chartLayout.RowStyles.Clear();
             chartLayout.ColumnCount = columns;
