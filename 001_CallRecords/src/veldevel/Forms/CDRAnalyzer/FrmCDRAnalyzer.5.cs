@@ -261,7 +261,7 @@ namespace veldevel.Forms.CDRAnalyzer
         /// </summary>
         private void BuildWindowTab(TabPage page, string title, DateTime fromDate, DateTime toDate, int totalCount)
         {
-            page.Controls.Clear();
+            DisposePageControls(page);
             Panel panel = new Panel
             {
                 Dock = DockStyle.Fill
@@ -309,6 +309,7 @@ namespace veldevel.Forms.CDRAnalyzer
             panel2.Controls.Add(button);
             panel2.Controls.Add(button2);
             panel2.Controls.Add(label);
+            label.Disposed += delegate { label.Font.Dispose(); };
             // The Fill grid is added before the bottom bar, so the bar docks first and the grid
             // takes the remaining space.
             panel.Controls.Add(dataGridView);
@@ -360,7 +361,7 @@ namespace veldevel.Forms.CDRAnalyzer
         /// </summary>
         private void BuildRecordTab(TabPage page, List<CallRecord2> records, int totalCount = -1)
         {
-            page.Controls.Clear();
+            DisposePageControls(page);
             Panel panel = new Panel
             {
                 Dock = DockStyle.Fill
@@ -381,6 +382,7 @@ namespace veldevel.Forms.CDRAnalyzer
                     Text = UiText.goo() + records.Count.ToString(UiText.eij()) + UiText.ern() + totalCount.ToString(UiText.eij()) + UiText.gop()
                 };
                 panel.Controls.Add(value);
+                value.Disposed += delegate { value.Font.Dispose(); };
             }
             DataGridView dataGridView = new DataGridView
             {
@@ -414,6 +416,14 @@ namespace veldevel.Forms.CDRAnalyzer
             // the grid fills the space below the label rather than lying under it.
             dataGridView.BringToFront();
             page.Controls.Add(panel);
+        }
+        private static void DisposePageControls(TabPage page)
+        {
+            foreach (Control control in page.Controls.Cast<Control>().ToList())
+            {
+                control.Dispose();
+            }
+            page.Controls.Clear();
         }
         /// <summary>
         /// Returns a copy of the main filter narrowed to one dataset. It clears dataset names,
