@@ -84,10 +84,17 @@ public partial class FrmCDRAnalyzer : Form
             {
                 return;
             }
-            // Records are read from datasetStore, chosen by AnalysisFirId and analysisFilter.
-            reportWriter.WriteRecordsCsv(saveFileDialog2.FileName, datasetStore, AnalysisFirId, analysisFilter);
-            datasetStore.WriteAuditLog(fallbackFirId, UiText.grn(), saveFileDialog2.FileName);
-            MessageBox.Show(UiText.gro(), UiText.dtw(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            try
+            {
+                // Records are read from datasetStore, chosen by AnalysisFirId and analysisFilter.
+                reportWriter.WriteRecordsCsv(saveFileDialog2.FileName, datasetStore, AnalysisFirId, analysisFilter);
+                datasetStore.WriteAuditLog(fallbackFirId, UiText.grn(), saveFileDialog2.FileName);
+                MessageBox.Show(UiText.gro(), UiText.dtw(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(UiText.grj() + ex.Message, UiText.duo(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            }
         }
         finally
         {
