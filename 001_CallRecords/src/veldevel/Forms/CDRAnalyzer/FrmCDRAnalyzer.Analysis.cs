@@ -26,6 +26,7 @@ namespace veldevel.Forms.CDRAnalyzer
     /// </summary>
     public partial class FrmCDRAnalyzer
     {
+        private Font? favoriteNodeFont;
         /// <summary>Fills the section filter dropdown with the sections of the given datasets and restores the requested selection.</summary>
         private void PopulateDatasetCombo(List<DatasetInfo> datasets, string? selectedSection)
         {
@@ -123,7 +124,7 @@ namespace veldevel.Forms.CDRAnalyzer
                     {
                         Tag = dataset,
                         ForeColor = dataset.IsFavorite ? Color.DarkGoldenrod : cellTree.ForeColor,
-                        NodeFont = dataset.IsFavorite ? new Font(cellTree.Font, FontStyle.Bold) : null,
+                        NodeFont = dataset.IsFavorite ? (favoriteNodeFont ??= new Font(cellTree.Font, FontStyle.Bold)) : null,
                         ToolTipText = dataset.ListCaption + UiText.CaptionSeparator() + dataset.FavoriteGlyph + UiText.LineSeparator() + (dataset.IsFavorite ? UiText.FavoriteMark() : UiText.Empty()) + UiText.ProfileCaption() + (String.IsNullOrWhiteSpace(dataset.ProfileName) ? UiText.NotAvailable() : dataset.ProfileName) + UiText.LineSeparator() + UiText.FirNoLine() + dataset.FirNo + UiText.RecordCountCaption() + dataset.RecordCount.ToString(UiText.CountFormat()) + UiText.ImportedCaption() + DateFormatter.FormatDateTime(dataset.ImportDate) + UiText.LineSeparator() + UiText.TickHint()
                     };
                     // State image 1 marks a ticked node, and GetSelectedRecords reads that same
