@@ -359,9 +359,9 @@ namespace veldevel.Forms.CDRAnalyzer
                 SetPickerDate(target, false, false);
                 return;
             }
-            // Without fromDate, only an unchecked picker is touched, and Checked is set under
+            // Without fromDate, a checked picker is unchecked, and Checked is set under
             // isLoading so OnDateCheckedChanged returns early.
-            if (!timePicker.Checked)
+            if (timePicker.Checked)
             {
                 isLoading = true;
                 timePicker.Checked = false;
