@@ -257,10 +257,10 @@ namespace veldevel.Forms.CDRAnalyzer
             targetNode.ForeColor = newState
                 ? GetFavoriteTextColor()
                 : cellTree.ForeColor;
-            // Marking a favourite creates a new bold Font from the tree font; unmarking restores
-            // the tree's own font.
+            // Marking a favourite uses the one bold Font made from the tree font for all
+            // favourites; unmarking restores the tree's own font.
             targetNode.NodeFont = newState
-                ? new Font(cellTree.Font, FontStyle.Bold)
+                ? (favoriteNodeFont ??= new Font(cellTree.Font, FontStyle.Bold))
                 : cellTree.Font;
             // Only the node's own rectangle is repainted before the summary views are rebuilt.
             cellTree.Invalidate(targetNode.Bounds);
