@@ -1,4 +1,7 @@
+using System.Data.SQLite;
 using System.IO;
+using System.Text;
+using CallAnalysis;
 using CallRecords;
 using Xunit;
 
@@ -42,6 +45,7 @@ namespace CdrAnalyzerTests
             Assert.Equal(28.61, lat);
             Assert.Equal(77.20, lon);
             Assert.False(LocationParser.TryParseLocation("Sector|1,234|77", out _, out _, out _));
+            Assert.False(LocationParser.TryParseLocation("Sector|7,5|77", out _, out _, out _));
             Assert.False(LocationParser.TryParseLocation("28.61|77.20", out _, out _, out _));
 
             var kept = LocationParser.CreateLocation("Sector 4|Block B|28.61|77.20", 10.5, 200);
@@ -49,6 +53,33 @@ namespace CdrAnalyzerTests
             Assert.Equal(77.20, kept.Longitude);
             Assert.True(kept.ExtractedFromLocation);
             Assert.Null(LocationParser.CreateLocation("  ", null, null).Location);
+        }
+
+        [Fact]
+        public void Filters_narrow_the_records_by_dataset_imei_and_date()
+        {
+            using var connection = new SQLiteConnection("Data Source=:memory:");
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE r (FIR_ID INTEGER, Imei_No TEXT, CallDatetime TEXT);"
+                + "INSERT INTO r VALUES (1, '350001', '03/05/2025 10:00:00'), (2, '350001', '03/05/2025 10:00:00'), (1, '490002', '03/05/2025 10:00:00')";
+            command.ExecuteNonQuery();
+
+            var sql = new StringBuilder("SELECT COUNT(*) FROM r WHERE 1=1");
+            var parameters = new List<SQLiteParameter>();
+            var selection = new AnalysisParameters { DatasetIds = { 1 }, ImeiFilter = "3500" };
+            FilterSqlBuilder.AppendFilterClauses(sql, parameters, selection, "r.", false, false);
+            FilterSqlBuilder.AppendDateParameters(sql, parameters, "r", new DateTime(2025, 3, 1), new DateTime(2025, 3, 9), null);
+            command.CommandText = sql.ToString();
+            command.Parameters.AddRange(parameters.ToArray());
+            Assert.Equal(1L, command.ExecuteScalar());
+        }
+
+        [Fact]
+        public void Import_mapping_takes_the_direction_column_and_not_the_first_header_with_a_d()
+        {
+            var mapping = new CallRecordParser().ParseRecord(new List<string> { "Call_Date", "A_Party", "B_Party", "Direction", "Duration" });
+            Assert.Equal("Direction", mapping.Direction);
         }
     }
 }

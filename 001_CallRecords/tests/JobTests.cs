@@ -89,6 +89,7 @@ namespace CdrAnalyzerTests
             var cards = window.Get<FlowLayoutPanel>("flowOverview").Controls.Cast<Control>().ToList();
             Assert.Equal(18, cards.Count);
             Assert.Equal(1234.ToString("N0"), cards[0].Controls[0].Text);
+            Assert.Contains("os-card-name\">fit<", (string)window.Call("BuildStatisticsCardsHtml"));
         }
 
         [Fact]

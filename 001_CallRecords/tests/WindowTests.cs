@@ -111,6 +111,10 @@ namespace CdrAnalyzerTests
             Assert.Equal(new DateTime(2025, 3, 5, 12, 0, 0), from.Value);
             Assert.True(from.Checked);
             Assert.Equal(new DateTime(2025, 1, 1), to.Value);
+
+            window.Set("fromDate", null);
+            window.Call("ResetDatePicker");
+            Assert.False(time.Checked);
         }
 
         [Fact]
