@@ -206,7 +206,7 @@ namespace CdrAnalyzerTests
         public void The_analysis_report_is_written_as_html_workbook_and_pdf()
         {
             var filter = new AnalysisParameters { FirId = 1, FirNo = "FIR-1" };
-            var writer = window.Get<ReportExporter>("reportWriter");
+            var writer = window.Get<ReportExporter>("reportExporter");
             var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Assert.Contains("FIR-1", writer.BuildAnalysisHtml(filter, Report()));
             writer.WriteAnalysisWorkbook(path + ".xlsx", filter, Report());
@@ -230,7 +230,7 @@ namespace CdrAnalyzerTests
         public void Kml_export_places_the_towers_of_the_current_filter()
         {
             var options = (IncidentAnalysisOptions)window.Call("BuildKmlOptions", new AnalysisParameters { FirId = 1 });
-            var kml = window.Get<KmlExporter>("exportWriter").ExportDocument(options, Report().Towers, new List<CallRecord>());
+            var kml = window.Get<KmlExporter>("kmlExporter").ExportDocument(options, Report().Towers, new List<CallRecord>());
             Assert.Contains("<Placemark", kml);
             Assert.Contains("77.2", kml);
         }

@@ -188,7 +188,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 reporter.cancellationToken.ThrowIfCancellationRequested();
                 // Passes the reporter's record list and the owner's filter to aef. The tuple
                 // progress is handed over through its IProgress interface.
-                return reporter.owner.reportExporter.BuildLinkReportCore(reporter.records, reporter.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, reporter.cancellationToken);
+                return reporter.owner.linkAnalyzer.BuildLinkReportCore(reporter.records, reporter.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, reporter.cancellationToken);
             }
         }
 
@@ -269,26 +269,26 @@ namespace veldevel.Forms.CDRAnalyzer
             internal List<DeviceSummary> LoadTowerList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.LoadImeiRecords(owner.analysisFilter, cancellationToken);
+                return owner.reportBuilder.LoadImeiRecords(owner.analysisFilter, cancellationToken);
             }
 
             internal List<ImeiProfile> LoadSiteList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.BuildImeiGroups(owner.analysisFilter, cancellationToken);
+                return owner.reportBuilder.BuildImeiGroups(owner.analysisFilter, cancellationToken);
             }
 
             internal List<NumberSummary2> LoadCellList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.LoadUnresolvedContacts(owner.analysisFilter, cancellationToken);
+                return owner.reportBuilder.LoadUnresolvedContacts(owner.analysisFilter, cancellationToken);
             }
 
             internal List<ActivityWindow> LoadTopTowers()
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // This yu overload takes the count 15 between the filter and the token.
-                return owner.contactResolver.LoadBurstActivity(owner.analysisFilter, 15, cancellationToken);
+                return owner.reportBuilder.LoadBurstActivity(owner.analysisFilter, 15, cancellationToken);
             }
 
             internal DatasetQualityReport LoadIncident()
@@ -296,13 +296,13 @@ namespace veldevel.Forms.CDRAnalyzer
                 cancellationToken.ThrowIfCancellationRequested();
                 // ym is given no token, so this step can be cancelled only before it starts, not
                 // while it runs.
-                return owner.sessionState.BuildReport(owner.analysisFilter);
+                return owner.qualityReporter.BuildReport(owner.analysisFilter);
             }
 
             internal List<ColumnValidationResult> LoadPersistenceList()
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                return owner.contactResolver.LoadColumnValidation(owner.analysisFilter, cancellationToken);
+                return owner.reportBuilder.LoadColumnValidation(owner.analysisFilter, cancellationToken);
             }
 
             internal IncidentAnalysis LoadIncidentSummary()
@@ -310,7 +310,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 cancellationToken.ThrowIfCancellationRequested();
                 // This adn overload takes the filter and token. PagingState calls a different adn
                 // overload with dates and paging.
-                return owner.searchService.AnalyzeIncident(owner.analysisFilter, cancellationToken);
+                return owner.incidentAnalyzer.AnalyzeIncident(owner.analysisFilter, cancellationToken);
             }
 
             /// <summary>
@@ -356,7 +356,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 dataContext.cancellationToken.ThrowIfCancellationRequested();
                 // This yu overload combines the filter with the incident and subject list loaded
                 // earlier.
-                return dataContext.owner.contactResolver.BuildContactInsights(dataContext.owner.analysisFilter, incident, subjects, dataContext.cancellationToken);
+                return dataContext.owner.reportBuilder.BuildContactInsights(dataContext.owner.analysisFilter, incident, subjects, dataContext.cancellationToken);
             }
 
             internal void ReportSaveStage((int, int, string) step)
@@ -388,7 +388,7 @@ namespace veldevel.Forms.CDRAnalyzer
             internal CrossDatasetFindings BuildExportBundleWithProgress()
             {
                 exportContext.dataContext.cancellationToken.ThrowIfCancellationRequested();
-                return exportContext.dataContext.owner.reportExporter.BuildLinkReportCore(exportContext.records, exportContext.dataContext.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, exportContext.dataContext.cancellationToken);
+                return exportContext.dataContext.owner.linkAnalyzer.BuildLinkReportCore(exportContext.records, exportContext.dataContext.owner.analysisFilter, (IProgress<(int, int, string)>)tupleProgress, exportContext.dataContext.cancellationToken);
             }
         }
 
@@ -759,7 +759,7 @@ namespace veldevel.Forms.CDRAnalyzer
             {
                 // The offset is pageIndex * 500; for example, index 2 starts at row 1000. A null
                 // result becomes an empty list, so the binding and Count below always see a list.
-                List<CallRecord2> page = owner.searchService.FindCallRecords(owner.analysisFilter, fromDate, toDate, pageIndex * 500, 500) ?? new List<CallRecord2>();
+                List<CallRecord2> page = owner.incidentAnalyzer.FindCallRecords(owner.analysisFilter, fromDate, toDate, pageIndex * 500, 500) ?? new List<CallRecord2>();
                 grid.DataSource = null;
                 grid.DataSource = page;
                 // Styling runs after the new list is bound, so it applies to the grid as rebound

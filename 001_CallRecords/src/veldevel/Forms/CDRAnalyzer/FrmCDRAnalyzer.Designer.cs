@@ -75,17 +75,17 @@ namespace veldevel.Forms.CDRAnalyzer
         // Services.
         private CdrRepository datasetStore;
         private CallRecordStore callRecordLoader;
-        private ReportBuilder contactResolver;
-        private DataQualityReporter sessionState;
-        private IncidentAnalyzer searchService;
-        private CdrLinkAnalyzer reportExporter;
-        private ReportWriter reportFormatter;
-        private ReportExporter reportWriter;
-        private KmlExporter exportWriter;
+        private ReportBuilder reportBuilder;
+        private DataQualityReporter qualityReporter;
+        private IncidentAnalyzer incidentAnalyzer;
+        private CdrLinkAnalyzer linkAnalyzer;
+        private ReportWriter reportWriter;
+        private ReportExporter reportExporter;
+        private KmlExporter kmlExporter;
         private CallRecordImporter importer;
 
         /// <summary>Made on first use: its formats are read from UiText when the type is first touched.</summary>
-        private CallRecordImporter callGraphBuilder => importer ??= new CallRecordImporter(new CallRecordParser(), datasetStore);
+        private CallRecordImporter callRecordImporter => importer ??= new CallRecordImporter(new CallRecordParser(), datasetStore);
 
         // Case, selection and analysis state.
         private int fallbackFirId;

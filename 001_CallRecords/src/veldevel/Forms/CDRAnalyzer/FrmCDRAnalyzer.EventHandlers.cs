@@ -316,7 +316,7 @@ namespace veldevel.Forms.CDRAnalyzer
                         r[UiText.eqx()]?.ToString() ?? UiText.fbo() });
                 }
             }
-            p.report.Append(reportFormatter.RenderGrid(g, new[] { UiText.eqw(), UiText.eqx() }, rows, 2000));
+            p.report.Append(reportWriter.RenderGrid(g, new[] { UiText.eqw(), UiText.eqx() }, rows, 2000));
         }
         private void OnCellActivated(object s, DataGridViewCellEventArgs g) => OpenTowerRecords(g);
         private void OnCellContentClick(object s, DataGridViewCellEventArgs g) => OpenRecordSummary(g);

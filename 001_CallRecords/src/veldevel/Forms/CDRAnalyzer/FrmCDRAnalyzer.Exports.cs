@@ -2,10 +2,10 @@
  * Handles the export and report actions of the call-record analysis form. Map exports turn the
  * current selection into AnalysisParameters through BuildRequest, load towers and call records
  * from callRecordLoader, fill an IncidentAnalysisOptions through BuildKmlOptions and
- * ApplyFilterToOptions, and hand everything to exportWriter. The resulting text is written as
+ * ApplyFilterToOptions, and hand everything to kmlExporter. The resulting text is written as
  * UTF-8 without a byte order mark, either to a path the user picks or to the temp folder, where it
  * is then launched. The report actions must first pass ValidateState, which requires a finished
- * analysis that still matches the inputs; reportWriter then writes HTML, workbook, PDF or
+ * analysis that still matches the inputs; reportExporter then writes HTML, workbook, PDF or
  * comparison output. fallbackFirId is used in every file name and audit entry, and datasetStore
  * logs each successful export.
  */
@@ -155,7 +155,7 @@ namespace veldevel.Forms.CDRAnalyzer
                     options.IncludeBeforeDuringAfter = parameters.Incident != null;
                     options.WindowBefore = parameters.IncidentWindowBefore;
                     options.WindowAfter = parameters.IncidentWindowAfter;
-                    var kml = exportWriter.ExportDocument(options, towers, records);
+                    var kml = kmlExporter.ExportDocument(options, towers, records);
                     // Passing UTF8Encoding(false) writes the file without a byte order mark.
                     File.WriteAllText(saveDialog.FileName, kml, new UTF8Encoding(false));
                     MessageBox.Show(UiText.gpr() + request.BuildSummary(recordCount) + UiText.dsi() + UiText.gps() + towers.Count.ToString(UiText.eij()) + UiText.gpt() + pointCount.ToString(UiText.eij()) + UiText.gpu() + dayCount.ToString(UiText.eij()) + UiText.gpv() + UiText.gpw() + saveDialog.FileName, UiText.dtw(), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -277,7 +277,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 options.IncludeBeforeDuringAfter = parameters.Incident != null;
                 options.WindowBefore = parameters.IncidentWindowBefore;
                 options.WindowAfter = parameters.IncidentWindowAfter;
-                var kml = exportWriter.ExportDocument(options, towers, records);
+                var kml = kmlExporter.ExportDocument(options, towers, records);
                 // This name uses the UiText.gqc() time format, unlike the UiText.gpn() format in
                 // the save dialogs.
                 var fileName = $"{UiText.gpm()}{fallbackFirId}{UiText.erv()}{DateTime.Now.ToString(UiText.gqc())}{UiText.gpo()}";
@@ -397,7 +397,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             try
             {
-                var html = reportWriter.BuildAnalysisHtml(analysisFilter, currentResult, summary, alertSettings);
+                var html = reportExporter.BuildAnalysisHtml(analysisFilter, currentResult, summary, alertSettings);
                 lastSearchText = Path.Combine(Path.GetTempPath(), $"{UiText.gqq()}{fallbackFirId}{UiText.erv()}{DateTime.Now.ToString(UiText.gqc())}{UiText.erx()}");
                 File.WriteAllText(lastSearchText, html);
                 // The open button is enabled only after the file has been written successfully.
@@ -435,7 +435,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             try
             {
-                reportWriter.WriteAnalysisWorkbook(saveDialog.FileName, analysisFilter, currentResult);
+                reportExporter.WriteAnalysisWorkbook(saveDialog.FileName, analysisFilter, currentResult);
                 exportedFilePath = saveDialog.FileName;
                 datasetStore.WriteAuditLog(fallbackFirId, UiText.gqt(), saveDialog.FileName);
                 if (MessageBox.Show(UiText.gqu(), UiText.gqv(), MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
@@ -487,10 +487,10 @@ namespace veldevel.Forms.CDRAnalyzer
             htmlPath = basePath + UiText.erx();
             workbookPath = basePath + UiText.evp();
             pdfPath = basePath + UiText.gqz();
-            var html = reportWriter.BuildAnalysisHtml(analysisFilter, currentResult, summary, alertSettings);
+            var html = reportExporter.BuildAnalysisHtml(analysisFilter, currentResult, summary, alertSettings);
             File.WriteAllText(htmlPath, html);
-            reportWriter.WriteAnalysisWorkbook(workbookPath, analysisFilter, currentResult);
-            reportWriter.WriteAnalysisPdf(pdfPath, analysisFilter, currentResult, summary, alertSettings);
+            reportExporter.WriteAnalysisWorkbook(workbookPath, analysisFilter, currentResult);
+            reportExporter.WriteAnalysisPdf(pdfPath, analysisFilter, currentResult, summary, alertSettings);
         }
 
         /// <summary>
@@ -540,7 +540,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             try
             {
-                reportWriter.WriteComparisonWorkbook(saveDialog.FileName, summary);
+                reportExporter.WriteComparisonWorkbook(saveDialog.FileName, summary);
                 // The audit entry is written only after the workbook has been saved successfully.
                 datasetStore.WriteAuditLog(fallbackFirId, UiText.grd(), saveDialog.FileName);
                 MessageBox.Show(UiText.gre(), UiText.dtw(), MessageBoxButtons.OK, MessageBoxIcon.Information);

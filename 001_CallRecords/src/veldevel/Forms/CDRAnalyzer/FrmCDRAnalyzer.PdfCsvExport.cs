@@ -1,7 +1,7 @@
 /*
  * Two button handlers export the current case: one writes a PDF analysis report and offers to open
  * it, the other writes the filtered records to CSV. Both first check form state, then take a path
- * from a save dialog, call reportWriter, and log that path through datasetStore.WriteAuditLog. The
+ * from a save dialog, call reportExporter, and log that path through datasetStore.WriteAuditLog. The
  * dialog is disposed in a finally block on every path.
  */
 using System;
@@ -38,7 +38,7 @@ public partial class FrmCDRAnalyzer : Form
             {
                 // Any exception from writing, logging or opening lands in the catch below, so a
                 // failed write skips both lastExportPath and the audit entry.
-                reportWriter.WriteAnalysisPdf(saveFileDialog2.FileName, analysisFilter, currentResult, summary, alertSettings);
+                reportExporter.WriteAnalysisPdf(saveFileDialog2.FileName, analysisFilter, currentResult, summary, alertSettings);
                 lastExportPath = saveFileDialog2.FileName;
                 datasetStore.WriteAuditLog(fallbackFirId, UiText.grh(), saveFileDialog2.FileName);
                 if (MessageBox.Show(UiText.gri(), UiText.gqv(), MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.Yes)
@@ -87,7 +87,7 @@ public partial class FrmCDRAnalyzer : Form
             try
             {
                 // Records are read from datasetStore, chosen by AnalysisFirId and analysisFilter.
-                reportWriter.WriteRecordsCsv(saveFileDialog2.FileName, datasetStore, AnalysisFirId, analysisFilter);
+                reportExporter.WriteRecordsCsv(saveFileDialog2.FileName, datasetStore, AnalysisFirId, analysisFilter);
                 datasetStore.WriteAuditLog(fallbackFirId, UiText.grn(), saveFileDialog2.FileName);
                 MessageBox.Show(UiText.gro(), UiText.dtw(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }

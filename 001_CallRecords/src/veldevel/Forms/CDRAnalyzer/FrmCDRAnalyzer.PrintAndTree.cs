@@ -87,7 +87,7 @@ namespace veldevel.Forms.CDRAnalyzer
                     // exists. The table holds at most the first 50 bursts, in the order the list
                     // holds them.
                     if (currentResult?.BurstActivity is not null && currentResult.BurstActivity.Count > 0)
-                        html = reportFormatter.RenderGrid(UiText.BurstActivityTitle(),
+                        html = reportWriter.RenderGrid(UiText.BurstActivityTitle(),
                             new[] { UiText.StartTimeHeader(), UiText.EndTimeHeader(), UiText.efc(), UiText.fdq(), UiText.ehw() },
                             currentResult.BurstActivity.Take(50).Select(i => new List<string
                             >
@@ -169,7 +169,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 // BuildDocument's result is stored in context.subjectNumber before
                 // ResolveSubjectName runs. ResolveSubjectName then supplies the path that is
                 // opened.
-                context.subjectNumber = reportFormatter.BuildDocument(title, analysisTask, grid, html, grids.Count > 0 ? grids : null, context.pageNumber, false);
+                context.subjectNumber = reportWriter.BuildDocument(title, analysisTask, grid, html, grids.Count > 0 ? grids : null, context.pageNumber, false);
                 ReportWriter.OpenFile(await Task.Run(context.ResolveSubjectName));
                 statusLabel2.Text = $"{UiText.ExportedStatusPrefix()}{title}";
             }

@@ -1,7 +1,7 @@
 /*
  * Fills the Excel export and the HTML report from the form's current analysis state, mainly
  * currentResult, callStatistics, summary, analysisFilter and analysisTask. Workbook methods each
- * add one worksheet, and the HTML builders each return a fragment from reportFormatter or UiText.
+ * add one worksheet, and the HTML builders each return a fragment from reportWriter or UiText.
  * Tower lists and new-contact lists are written in both forms from the same sources, so a change
  * to one usually needs the same change in the other. The rest of the code sets the from/to pickers
  * around an anchor date, shows the selected dataset's owner, and fills and reads the owner and
@@ -285,7 +285,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // Without statistics every card shows the values of a new NumberSummary instead of
             // failing.
             var stats = callStatistics ?? new NumberSummary();
-            return reportFormatter.RenderCards(new (string, string)[]
+            return reportWriter.RenderCards(new (string, string)[]
             {
                 (UiText.fit(), stats.TotalRecords.ToString(UiText.eij())),
                 (UiText.fiu(), stats.TotalCalls.ToString(UiText.eij())),
@@ -311,7 +311,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // This method never shortens the list. The caller decides what to pass and whether
             // truncated is set, and the flag only appends a note naming 2000.
             var rows = calls ?? new List<CallRecord2>();
-            string html = reportFormatter.RenderGrid(
+            string html = reportWriter.RenderGrid(
                 UiText.gbb(),
                 new[] { UiText.elf(), UiText.fqo(), UiText.ecm(), UiText.eea(), UiText.eoc(), UiText.eeb(), UiText.equ(), UiText.eqv(), UiText.ghy() },
                 rows.Select(DelegateCache.Shared.CallToCells),
@@ -333,7 +333,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 (UiText.gih(), UiText.gii())
             };
             // The four fixed note rows are wrapped between UiText.gij() and UiText.gil().
-            return UiText.gij() + reportFormatter.RenderRows(UiText.gik(), notes) + UiText.gil();
+            return UiText.gij() + reportWriter.RenderRows(UiText.gik(), notes) + UiText.gil();
         }
 
         private string BuildNetworkHtml()
@@ -350,7 +350,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 rows.Add((UiText.gim(), node.Number ?? UiText.dtb()));
                 rows.Add((UiText.gin(), (node.Edges?.Count ?? 0).ToString(UiText.eij())));
             }
-            return reportFormatter.RenderRows(UiText.gio(), rows) + UiText.gip();
+            return reportWriter.RenderRows(UiText.gio(), rows) + UiText.gip();
         }
 
         private string BuildLinkAnalysisHtml()
@@ -373,7 +373,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 (UiText.git(), (summary.SharedContacts?.Count ?? 0).ToString(UiText.eij())),
                 (UiText.giu(), (summary.SharedLocations?.Count ?? 0).ToString(UiText.eij()))
             };
-            return reportFormatter.RenderRows(UiText.gbg(), rows);
+            return reportWriter.RenderRows(UiText.gbg(), rows);
         }
 
         private string BuildTowersHtml()
@@ -387,7 +387,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             // The row limit passed is the smaller of the count and 2000. For example, 2500 towers
             // pass 2000 and the note below is appended, while 1200 pass 1200 and no note is added.
-            string html = reportFormatter.RenderGrid(
+            string html = reportWriter.RenderGrid(
                 UiText.fnh(),
                 new[] { UiText.eqj(), UiText.eqg(), UiText.elj(), UiText.elk(), UiText.ent(), UiText.eqk(), UiText.eqs(), UiText.eqt(), UiText.eeb(), UiText.eql(), UiText.eqm() },
                 towers.Select(DelegateCache.Shared.CellToRow),
@@ -404,7 +404,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // Same source choice as AddTowerLocationListToWorkbook: LocationWise when it has rows,
             // otherwise Towers.
             var towers = (currentResult?.LocationWise?.Count > 0 ? currentResult.LocationWise : currentResult?.Towers) ?? new List<CellSummary>();
-            return reportFormatter.RenderGrid(
+            return reportWriter.RenderGrid(
                 UiText.gbn(),
                 new[] { UiText.eqj(), UiText.eqg(), UiText.elj(), UiText.elk(), UiText.eqk(), UiText.eqn(), UiText.eqo(), UiText.eqp(), UiText.eqq(), UiText.eql(), UiText.eqm() },
                 towers.Select(DelegateCache.Shared.CellToStatsRow),
@@ -426,7 +426,7 @@ namespace veldevel.Forms.CDRAnalyzer
 
             // This grid starts with a UiText.eqj() column that the workbook sheet does not have,
             // then the same eight contact columns.
-            html.Append(reportFormatter.RenderGrid(
+            html.Append(reportWriter.RenderGrid(
                 UiText.gbo(),
                 new[] { UiText.eqj(), UiText.ghi(), UiText.ghj(), UiText.ghk(), UiText.fiu(), UiText.fix(), UiText.efd(), UiText.efe(), UiText.fsi() },
                 contacts.Select(DelegateCache.Shared.ContactToRow),

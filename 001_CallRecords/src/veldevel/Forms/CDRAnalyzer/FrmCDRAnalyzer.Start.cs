@@ -24,13 +24,13 @@ namespace veldevel.Forms.CDRAnalyzer
             this.defaultDatasetId = defaultDatasetId;
             datasetStore = new CdrRepository();
             callRecordLoader = new CallRecordStore(datasetStore);
-            contactResolver = new ReportBuilder(callRecordLoader);
-            sessionState = new DataQualityReporter();
-            searchService = new IncidentAnalyzer(datasetStore);
-            reportExporter = new CdrLinkAnalyzer(datasetStore, callRecordLoader);
-            reportFormatter = new ReportWriter();
-            reportWriter = new ReportExporter(datasetStore);
-            exportWriter = new KmlExporter();
+            reportBuilder = new ReportBuilder(callRecordLoader);
+            qualityReporter = new DataQualityReporter();
+            incidentAnalyzer = new IncidentAnalyzer(datasetStore);
+            linkAnalyzer = new CdrLinkAnalyzer(datasetStore, callRecordLoader);
+            reportWriter = new ReportWriter();
+            reportExporter = new ReportExporter(datasetStore);
+            kmlExporter = new KmlExporter();
 
             InitializeComponent();
             BuildResultTabs();
@@ -176,7 +176,7 @@ namespace veldevel.Forms.CDRAnalyzer
             selection.DatasetIds.AddRange(datasets.Select(d => d.DatasetId));
             try
             {
-                await Task.Run(() => reportWriter.WriteRecordsCsv(dialog.FileName, datasetStore, AnalysisFirId, selection));
+                await Task.Run(() => reportExporter.WriteRecordsCsv(dialog.FileName, datasetStore, AnalysisFirId, selection));
                 datasetStore.WriteAuditLog(fallbackFirId, UiText.grn(), dialog.FileName);
                 MessageBox.Show(this, UiText.gro(), UiText.dtw(), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

@@ -316,7 +316,7 @@ public partial class FrmCDRAnalyzer : Form
             incidentDate = fromDate;
 
         // Passes 0 as the case id when no case is set yet.
-        using var importDialog = new FrmCdrImport(callGraphBuilder, fallbackFirId > 0 ? fallbackFirId : 0, null, currentFirNo, incidentDate);
+        using var importDialog = new FrmCdrImport(callRecordImporter, fallbackFirId > 0 ? fallbackFirId : 0, null, currentFirNo, incidentDate);
 
         var dialogResult = importDialog.ShowDialog(this);
         var importedDatasetId = importDialog.ImportedDatasetId;

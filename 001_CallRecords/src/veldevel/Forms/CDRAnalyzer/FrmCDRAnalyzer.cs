@@ -791,11 +791,11 @@ namespace veldevel.Forms.CDRAnalyzer
                 }
                 else if (page == exportTab)
                 {
-                    // When summary exists, reportWriter writes the file and the method returns
+                    // When summary exists, reportExporter writes the file and the method returns
                     // before SaveAs, so the workbook built here is never saved.
                     if (summary != null)
                     {
-                        reportWriter.WriteComparisonWorkbook(path, summary);
+                        reportExporter.WriteComparisonWorkbook(path, summary);
                         return;
                     }
                     AddDataGridViewWorksheet(workbook, App.UiText.ghd(), FindDataGridView(page));
