@@ -956,7 +956,7 @@ namespace CallRecords
             return mapping;
         }
 
-        public void DeleteProfile(int id)
+        public void MarkProfileUsed(int id)
         {
             repository.MarkProfileUsed(id);
         }

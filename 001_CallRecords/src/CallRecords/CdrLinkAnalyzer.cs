@@ -77,7 +77,7 @@ public class CdrLinkAnalyzer
     /// Has the same contract as BuildLinkReportCore, including its argument exceptions, but cannot
     /// be cancelled.
     /// </summary>
-    public CrossDatasetFindings BuildLinkReport(List<DatasetInfo> selectedDatasets, AnalysisParameters options, IProgress<(int Percentage, int Current, string Message)>? progress = null)
+    public CrossDatasetFindings BuildLinkReport(List<DatasetInfo> selectedDatasets, AnalysisParameters options, IProgress<(int Stage, int StageCount, string Message)>? progress = null)
     {
         // 기존 진행률 콜백 시그니처는 그대로 유지하면서 취소 토큰 오버로드로 위임합니다(C-3 적용 후).
         return this.BuildLinkReportCore(selectedDatasets, options, progress, CancellationToken.None);
@@ -88,7 +88,7 @@ public class CdrLinkAnalyzer
     /// OperationCanceledException when the token fires, either at a stage boundary or inside a
     /// query's row loop; a cancelled call returns no partial result.
     /// </summary>
-    public CrossDatasetFindings BuildLinkReportCore(List<DatasetInfo> selectedDatasets, AnalysisParameters options, IProgress<(int Percentage, int Current, string Message)>? progress, CancellationToken cancellationToken)
+    public CrossDatasetFindings BuildLinkReportCore(List<DatasetInfo> selectedDatasets, AnalysisParameters options, IProgress<(int Stage, int StageCount, string Message)>? progress, CancellationToken cancellationToken)
     {
         if (selectedDatasets == null || selectedDatasets.Count < 2)
         {
@@ -203,7 +203,7 @@ public class CdrLinkAnalyzer
     /// <summary>
     /// Refuses summary tables for an empty selection or whenever FilterSqlBuilder reports analysis
     /// filters. Otherwise the answer is the boolean from the repository call for the current mode:
-    /// HasOrphanRecords in temporary-dataset mode, and DeleteDatasetsByIds with the selected ids
+    /// HasOrphanRecords in temporary-dataset mode, and ValidateFirIds with the selected ids
     /// otherwise.
     /// </summary>
     private bool CanUseSummaryTables(AnalysisParameters? options, Dictionary<int, DatasetInfo> selected)
@@ -223,7 +223,7 @@ public class CdrLinkAnalyzer
             return this.repository.HasOrphanRecords();
         }
 
-        return this.repository.DeleteDatasetsByIds(selected.Keys);
+        return this.repository.ValidateFirIds(selected.Keys);
     }
 
     /// <summary>

@@ -457,7 +457,7 @@ namespace Cdr
         /// input returns false. For 1,000 ids the batches hold 400, 400 and 200 parameters, which
         /// bounds the parameter count of each statement.
         /// </summary>
-        public bool DeleteDatasetsByIds(IEnumerable<int> firIds)
+        public bool ValidateFirIds(IEnumerable<int> firIds)
         {
             List<int> ids = firIds?.Where(x => x > 0).Distinct().ToList();
             if (ids == null || ids.Count == 0)

@@ -1597,7 +1597,7 @@ private readonly CallRecordImporter importer;
                 return;
             }
             this.txtNewProfileName.Text = cdrMappingProfile.Name;
-            this.importer.DeleteProfile(cdrMappingProfile.ProfileId);
+            this.importer.MarkProfileUsed(cdrMappingProfile.ProfileId);
             // Without a loaded file, only the name box changes.
             if (this.detectedMapping == null || string.IsNullOrEmpty(this.filePath))
             {
