@@ -478,15 +478,15 @@ public class TowerMap : Panel
     /// </summary>
     private void CenterOn(PointF g, Rectangle h)
     {
-        float num = (float)h.Left + (float)h.Width / 2f;
-        float num2 = (float)h.Top + (float)h.Height / 2f;
+        float num = h.Left + h.Width / 2f;
+        float num2 = h.Top + h.Height / 2f;
         panOffset.X += num - g.X;
         panOffset.Y += num2 - g.Y;
     }
 
     private static float DistanceSquared(Point g, PointF h)
     {
-        return (h.X - (float)g.X) * (h.X - (float)g.X) + (h.Y - (float)g.Y) * (h.Y - (float)g.Y);
+        return (h.X - g.X) * (h.X - g.X) + (h.Y - g.Y) * (h.Y - g.Y);
     }
 
     private static bool SameCluster(Cluster g, Cluster h)

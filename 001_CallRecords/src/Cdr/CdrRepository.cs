@@ -1574,13 +1574,13 @@ namespace Cdr
                 command.CommandText = UiText.hsz();
                 command.Parameters.AddWithValue(UiText.ebj(), dataset.FirId);
                 command.Parameters.AddWithValue(UiText.hta(), dataset.CaseId);
-                command.Parameters.AddWithValue(UiText.hsb(), (object)(dataset.AccName ?? dataset.OwnerName ?? UiText.dtb()));
-                command.Parameters.AddWithValue(UiText.htb(), (object)(dataset.OwnerName ?? dataset.AccName ?? UiText.dtb()));
-                command.Parameters.AddWithValue(UiText.htc(), (object)(dataset.OwnerMobile ?? UiText.dtb()));
-                command.Parameters.AddWithValue(UiText.htd(), (object)(dataset.FileName ?? UiText.dtb()));
-                command.Parameters.AddWithValue(UiText.hte(), (object)dataset.ImportDate.ToString(UiText.dxy()));
+                command.Parameters.AddWithValue(UiText.hsb(), dataset.AccName ?? dataset.OwnerName ?? UiText.dtb());
+                command.Parameters.AddWithValue(UiText.htb(), dataset.OwnerName ?? dataset.AccName ?? UiText.dtb());
+                command.Parameters.AddWithValue(UiText.htc(), dataset.OwnerMobile ?? UiText.dtb());
+                command.Parameters.AddWithValue(UiText.htd(), dataset.FileName ?? UiText.dtb());
+                command.Parameters.AddWithValue(UiText.hte(), dataset.ImportDate.ToString(UiText.dxy()));
                 command.Parameters.AddWithValue(UiText.htf(), dataset.RecordCount);
-                command.Parameters.AddWithValue(UiText.htg(), (object)(dataset.CreatedBy ?? AppEnvironment.Username ?? UiText.dtb()));
+                command.Parameters.AddWithValue(UiText.htg(), dataset.CreatedBy ?? AppEnvironment.Username ?? UiText.dtb());
                 // A missing or non-positive profile id is stored as NULL; ReadDataset likewise
                 // only accepts positive profile ids.
                 object profileId = (!dataset.ProfileId.HasValue || dataset.ProfileId.Value <= 0) ? DBNull.Value : (object)dataset.ProfileId.Value;

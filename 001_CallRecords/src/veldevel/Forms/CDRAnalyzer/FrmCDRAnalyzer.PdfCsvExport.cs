@@ -17,9 +17,9 @@ public partial class FrmCDRAnalyzer : Form
     {
         // When ValidateState fails it supplies the message shown to the user, and nothing is
         // exported.
-        if (!ValidateState(out var polje))
+        if (!ValidateState(out var message))
         {
-            MessageBox.Show(polje, UiText.gqp(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            MessageBox.Show(message, UiText.gqp(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             return;
         }
         SaveFileDialog saveFileDialog = new SaveFileDialog();
@@ -27,10 +27,9 @@ public partial class FrmCDRAnalyzer : Form
         // The yyyyMMdd_HHmmss stamp makes each default name unique to the second, so repeated
         // exports of the same case do not suggest the same file.
         saveFileDialog.FileName = $"{UiText.gqq()}{fallbackFirId}{UiText.erv()}{DateTime.Now:yyyyMMdd_HHmmss}{UiText.gqz()}";
-        SaveFileDialog saveFileDialog2 = saveFileDialog;
         try
         {
-            if (saveFileDialog2.ShowDialog() != DialogResult.OK)
+            if (saveFileDialog.ShowDialog() != DialogResult.OK)
             {
                 return;
             }
@@ -38,14 +37,14 @@ public partial class FrmCDRAnalyzer : Form
             {
                 // Any exception from writing, logging or opening lands in the catch below, so a
                 // failed write skips both lastExportPath and the audit entry.
-                reportExporter.WriteAnalysisPdf(saveFileDialog2.FileName, analysisFilter, currentResult, summary, alertSettings);
-                lastExportPath = saveFileDialog2.FileName;
-                datasetStore.WriteAuditLog(fallbackFirId, UiText.grh(), saveFileDialog2.FileName);
+                reportExporter.WriteAnalysisPdf(saveFileDialog.FileName, analysisFilter, currentResult, summary, alertSettings);
+                lastExportPath = saveFileDialog.FileName;
+                datasetStore.WriteAuditLog(fallbackFirId, UiText.grh(), saveFileDialog.FileName);
                 if (MessageBox.Show(UiText.gri(), UiText.gqv(), MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.Yes)
                 {
                     // UseShellExecute hands the path to the Windows shell, which opens the file in
                     // its associated viewer rather than trying to run it as a program.
-                    ProcessStartInfo startInfo = new ProcessStartInfo(saveFileDialog2.FileName)
+                    ProcessStartInfo startInfo = new ProcessStartInfo(saveFileDialog.FileName)
                     {
                         UseShellExecute = true
                     };
@@ -60,35 +59,34 @@ public partial class FrmCDRAnalyzer : Form
         finally
         {
             // Cancelling returns inside the try, so this disposal still runs.
-            if (saveFileDialog2 != null)
+            if (saveFileDialog != null)
             {
-                ((IDisposable)saveFileDialog2).Dispose();
+                saveFileDialog.Dispose();
             }
         }
     }
 
     private void ExportCompactReport(object g, EventArgs h)
     {
-        if (!ValidateState(out var polje))
+        if (!ValidateState(out var message))
         {
-            MessageBox.Show(polje, UiText.gqp(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            MessageBox.Show(message, UiText.gqp(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             return;
         }
         SaveFileDialog saveFileDialog = new SaveFileDialog();
         saveFileDialog.Filter = UiText.grk();
         saveFileDialog.FileName = $"{UiText.grl()}{fallbackFirId}{UiText.grm()}";
-        SaveFileDialog saveFileDialog2 = saveFileDialog;
         try
         {
-            if (saveFileDialog2.ShowDialog() != DialogResult.OK)
+            if (saveFileDialog.ShowDialog() != DialogResult.OK)
             {
                 return;
             }
             try
             {
                 // Records are read from datasetStore, chosen by AnalysisFirId and analysisFilter.
-                reportExporter.WriteRecordsCsv(saveFileDialog2.FileName, datasetStore, AnalysisFirId, analysisFilter);
-                datasetStore.WriteAuditLog(fallbackFirId, UiText.grn(), saveFileDialog2.FileName);
+                reportExporter.WriteRecordsCsv(saveFileDialog.FileName, datasetStore, AnalysisFirId, analysisFilter);
+                datasetStore.WriteAuditLog(fallbackFirId, UiText.grn(), saveFileDialog.FileName);
                 MessageBox.Show(UiText.gro(), UiText.dtw(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             catch (Exception ex)
@@ -98,9 +96,9 @@ public partial class FrmCDRAnalyzer : Form
         }
         finally
         {
-            if (saveFileDialog2 != null)
+            if (saveFileDialog != null)
             {
-                ((IDisposable)saveFileDialog2).Dispose();
+                saveFileDialog.Dispose();
             }
         }
     }
