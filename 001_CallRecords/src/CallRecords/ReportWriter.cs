@@ -26,8 +26,7 @@ namespace CallRecords
     public sealed class ReportWriter
     {
         /// <summary>
-        /// Has the same value as the literal 2000 that Render and RenderGrid use as their default
-        /// rowLimit.
+        /// The default rowLimit of Render and RenderGrid.
         /// </summary>
         public const int DefaultRowLimit = 2000;
 
@@ -35,7 +34,7 @@ namespace CallRecords
         /// Builds the report, writes it to disk and opens it, then returns the file path.
         /// Exceptions from writing the file or starting the process are passed to the caller.
         /// </summary>
-        public string Render(string title, AnalysisResult result, DataGridView grid, string extraHtml = null, IReadOnlyList<DataGridView> extraGrids = null, int rowLimit = 2000, bool showAll = false)
+        public string Render(string title, AnalysisResult result, DataGridView grid, string extraHtml = null, IReadOnlyList<DataGridView> extraGrids = null, int rowLimit = DefaultRowLimit, bool showAll = false)
         {
             // The file must exist before OpenFile runs, because OpenFile throws when the path is
             // missing.
@@ -144,7 +143,7 @@ namespace CallRecords
         /// Renders plain string rows with the same header-key styling as AppendGridTable. Here the
         /// limit cannot be switched off, so at most rowLimit rows are written.
         /// </summary>
-        public string RenderGrid(string name, IReadOnlyList<string> header, IEnumerable<IReadOnlyList<string>> rows, int rowLimit = 2000)
+        public string RenderGrid(string name, IReadOnlyList<string> header, IEnumerable<IReadOnlyList<string>> rows, int rowLimit = DefaultRowLimit)
         {
             StringBuilder sb = new StringBuilder();
             if (!string.IsNullOrWhiteSpace(name)) { sb.Append("<h3>الجدول: ").Append(HtmlEncode(name)).AppendLine("</h3>"); }

@@ -65,7 +65,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 var grids = new List<DataGridView>();
                 // The same 2000 is the threshold passed to BuildCallsHtml and the limit passed
                 // to BuildDocument and RenderGrid below.
-                context.pageNumber = 2000;
+                context.pageNumber = ReportWriter.DefaultRowLimit;
                 if (ReferenceEquals(tab, overviewTab))
                     html = BuildStatisticsCardsHtml();
                 else if (ReferenceEquals(tab, sectionsTab))
@@ -92,7 +92,7 @@ namespace veldevel.Forms.CDRAnalyzer
                             currentResult.BurstActivity.Take(50).Select(i => new List<string
                             >
                                 { i.StartFormatted, i.EndFormatted, i.Calls.ToString(), i.SmsCount.ToString(), i.TotalActivity.ToString() }),
-                            2000);
+                            ReportWriter.DefaultRowLimit);
                 }
                 else if (ReferenceEquals(tab, historyTab))
                     html = BuildTowersHtml();

@@ -318,7 +318,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 rows.Count + 1);
             if (truncated)
             {
-                html = html + UiText.ghz() + 2000.ToString() + UiText.gia();
+                html = html + UiText.ghz() + ReportWriter.DefaultRowLimit.ToString() + UiText.gia();
             }
             return html;
         }
@@ -391,10 +391,10 @@ namespace veldevel.Forms.CDRAnalyzer
                 UiText.fnh(),
                 new[] { UiText.eqj(), UiText.eqg(), UiText.elj(), UiText.elk(), UiText.ent(), UiText.eqk(), UiText.eqs(), UiText.eqt(), UiText.eeb(), UiText.eql(), UiText.eqm() },
                 towers.Select(DelegateCache.Shared.CellToRow),
-                Math.Min(towers.Count, 2000));
-            if (towers.Count > 2000)
+                Math.Min(towers.Count, ReportWriter.DefaultRowLimit));
+            if (towers.Count > ReportWriter.DefaultRowLimit)
             {
-                html = html + UiText.ghz() + 2000.ToString() + UiText.giw();
+                html = html + UiText.ghz() + ReportWriter.DefaultRowLimit.ToString() + UiText.giw();
             }
             return html;
         }
@@ -408,7 +408,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 UiText.gbn(),
                 new[] { UiText.eqj(), UiText.eqg(), UiText.elj(), UiText.elk(), UiText.eqk(), UiText.eqn(), UiText.eqo(), UiText.eqp(), UiText.eqq(), UiText.eql(), UiText.eqm() },
                 towers.Select(DelegateCache.Shared.CellToStatsRow),
-                2000);
+                ReportWriter.DefaultRowLimit);
         }
 
         private string BuildNewContactsHtml()
@@ -430,7 +430,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 UiText.gbo(),
                 new[] { UiText.eqj(), UiText.ghi(), UiText.ghj(), UiText.ghk(), UiText.fiu(), UiText.fix(), UiText.efd(), UiText.efe(), UiText.fsi() },
                 contacts.Select(DelegateCache.Shared.ContactToRow),
-                2000));
+                ReportWriter.DefaultRowLimit));
             return html.ToString();
         }
 
