@@ -64,9 +64,9 @@ public class TowerMap : Panel
     /// Replacing the data clears the selection and resets the view, because the old pan and zoom
     /// were computed against the previous bounds.
     /// </summary>
-    public void SetTowers(List<CellSummary> g)
+    public void SetTowers(List<CellSummary> cells)
     {
-        towers = (from t in g ?? new List<CellSummary>()
+        towers = (from t in cells ?? new List<CellSummary>()
                   where t.HasCoordinates
                   select t).ToList();
         selectedTower = null;
@@ -109,10 +109,10 @@ public class TowerMap : Panel
         Invalidate();
     }
 
-    protected override void OnPaint(PaintEventArgs g)
+    protected override void OnPaint(PaintEventArgs e)
     {
-        base.OnPaint(g);
-        Graphics graphics = g.Graphics;
+        base.OnPaint(e);
+        Graphics graphics = e.Graphics;
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using (Font font = new Font(App.UiText.dso(), 8f))
         {
@@ -131,19 +131,19 @@ public class TowerMap : Panel
         Rectangle rectangle = new Rectangle(12, 40, base.Width - 24, base.Height - 52);
         // Largest observation count, floored at 1, is the denominator for dot sizes, so the
         // busiest tower gets the biggest dot.
-        int num = Math.Max(1, towers.Max((CellSummary t) => t.ObservationCount));
+        int maxObservations = Math.Max(1, towers.Max((CellSummary t) => t.ObservationCount));
         if (zoom < 1.2f && towers.Count > 12)
         {
             foreach (Cluster cluster in BuildClusters(rectangle, minLat, maxLat, minLon, maxLon))
             {
-                DrawCluster(graphics, cluster, num);
+                DrawCluster(graphics, cluster, maxObservations);
             }
         }
         else
         {
-            foreach (CellSummary item in towers)
+            foreach (CellSummary tower in towers)
             {
-                DrawTower(graphics, item, rectangle, minLat, maxLat, minLon, maxLon, num);
+                DrawTower(graphics, tower, rectangle, minLat, maxLat, minLon, maxLon, maxObservations);
             }
         }
         if (selectedTower != null && selectedTower.HasCoordinates)
@@ -161,18 +161,18 @@ public class TowerMap : Panel
     /// towers, each widened by 10% of its span and by at least 0.001 degrees. A single tower
     /// therefore still gets a 0.002-degree window instead of a zero span.
     /// </summary>
-    private void GetBounds(out double g, out double h, out double p, out double r)
+    private void GetBounds(out double minLat, out double maxLat, out double minLon, out double maxLon)
     {
-        g = towers.Min((CellSummary t) => t.Latitude.Value);
-        h = towers.Max((CellSummary t) => t.Latitude.Value);
-        p = towers.Min((CellSummary t) => t.Longitude.Value);
-        r = towers.Max((CellSummary t) => t.Longitude.Value);
-        double num = Math.Max(0.001, (h - g) * 0.1);
-        double num2 = Math.Max(0.001, (r - p) * 0.1);
-        g -= num;
-        h += num;
-        p -= num2;
-        r += num2;
+        minLat = towers.Min((CellSummary t) => t.Latitude.Value);
+        maxLat = towers.Max((CellSummary t) => t.Latitude.Value);
+        minLon = towers.Min((CellSummary t) => t.Longitude.Value);
+        maxLon = towers.Max((CellSummary t) => t.Longitude.Value);
+        double latMargin = Math.Max(0.001, (maxLat - minLat) * 0.1);
+        double lonMargin = Math.Max(0.001, (maxLon - minLon) * 0.1);
+        minLat -= latMargin;
+        maxLat += latMargin;
+        minLon -= lonMargin;
+        maxLon += lonMargin;
     }
 
     /// <summary>
@@ -180,66 +180,66 @@ public class TowerMap : Panel
     /// occupied cell. Cell size is max(36, 48 / zoom): at zoom 1 a cell is 48 px, so a point at
     /// (100, 130) falls in cell (2, 2).
     /// </summary>
-    private List<Cluster> BuildClusters(Rectangle g, double h, double p, double r, double s)
+    private List<Cluster> BuildClusters(Rectangle rectangle, double minLat, double maxLat, double minLon, double maxLon)
     {
-        float num = Math.Max(36f, 48f / zoom);
+        float cellSize = Math.Max(36f, 48f / zoom);
         Dictionary<(int, int), Cluster> dictionary = new Dictionary<(int, int), Cluster>();
         foreach (CellSummary tower in towers)
         {
-            PointF point = Project(tower.Latitude.Value, tower.Longitude.Value, h, p, r, s, g);
-            int num2 = (int)(point.X / num);
-            int num3 = (int)(point.Y / num);
-            (int, int) key = (num2, num3);
-            if (!dictionary.TryGetValue(key, out var value))
+            PointF point = Project(tower.Latitude.Value, tower.Longitude.Value, minLat, maxLat, minLon, maxLon, rectangle);
+            int cellX = (int)(point.X / cellSize);
+            int cellY = (int)(point.Y / cellSize);
+            (int, int) key = (cellX, cellY);
+            if (!dictionary.TryGetValue(key, out var cluster))
             {
-                value = new Cluster
+                cluster = new Cluster
                 {
                     Center = point
                 };
-                dictionary[key] = value;
+                dictionary[key] = cluster;
             }
-            value.Towers.Add(tower);
+            cluster.Towers.Add(tower);
             // Running mean of the member points: after (10, 20) and then (30, 40), the centre
             // becomes ((10×1+30)/2, (20×1+40)/2) = (20, 30).
-            value.Center = new PointF((value.Center.X * (float)(value.Towers.Count - 1) + point.X) / (float)value.Towers.Count, (value.Center.Y * (float)(value.Towers.Count - 1) + point.Y) / (float)value.Towers.Count);
+            cluster.Center = new PointF((cluster.Center.X * (float)(cluster.Towers.Count - 1) + point.X) / (float)cluster.Towers.Count, (cluster.Center.Y * (float)(cluster.Towers.Count - 1) + point.Y) / (float)cluster.Towers.Count);
         }
         return dictionary.Values.ToList();
     }
 
-    private void DrawCluster(Graphics g, Cluster h, int p)
+    private void DrawCluster(Graphics graphics, Cluster cluster, int maxObservations)
     {
         // Radius grows with the cluster's summed activity relative to the single busiest tower, so
         // it can pass 30 px: a total of 300 against a maximum of 100 gives 14 + 48 = 62.
-        float num = 14f + 16f * ((float)h.TotalActivity / (float)Math.Max(1, p));
-        bool flag = SameCluster(selectedCluster, h);
-        using (SolidBrush brush = new SolidBrush(flag ? Color.FromArgb(200, 0, 120, 215) : Color.FromArgb(140, 100, 149, 237)))
+        float radius = 14f + 16f * ((float)cluster.TotalActivity / (float)Math.Max(1, maxObservations));
+        bool isSelected = SameCluster(selectedCluster, cluster);
+        using (SolidBrush brush = new SolidBrush(isSelected ? Color.FromArgb(200, 0, 120, 215) : Color.FromArgb(140, 100, 149, 237)))
         {
-            g.FillEllipse(brush, h.Center.X - num, h.Center.Y - num, num * 2f, num * 2f);
+            graphics.FillEllipse(brush, cluster.Center.X - radius, cluster.Center.Y - radius, radius * 2f, radius * 2f);
         }
-        using Pen pen = new Pen(flag ? Color.DarkBlue : Color.SteelBlue, flag ? 2f : 1.2f);
-        g.DrawEllipse(pen, h.Center.X - num, h.Center.Y - num, num * 2f, num * 2f);
+        using Pen pen = new Pen(isSelected ? Color.DarkBlue : Color.SteelBlue, isSelected ? 2f : 1.2f);
+        graphics.DrawEllipse(pen, cluster.Center.X - radius, cluster.Center.Y - radius, radius * 2f, radius * 2f);
         using Font font = new Font(App.UiText.dso(), 8f, FontStyle.Bold);
-        using SolidBrush brush2 = new SolidBrush(Color.White);
-        string s = h.Towers.Count.ToString();
-        SizeF sizeF = g.MeasureString(s, font);
-        g.DrawString(s, font, brush2, h.Center.X - sizeF.Width / 2f, h.Center.Y - sizeF.Height / 2f);
+        using SolidBrush textBrush = new SolidBrush(Color.White);
+        string label = cluster.Towers.Count.ToString();
+        SizeF sizeF = graphics.MeasureString(label, font);
+        graphics.DrawString(label, font, textBrush, cluster.Center.X - sizeF.Width / 2f, cluster.Center.Y - sizeF.Height / 2f);
     }
 
-    private void DrawTower(Graphics g, CellSummary h, Rectangle p, double r, double s, double x, double @as, int by)
+    private void DrawTower(Graphics graphics, CellSummary tower, Rectangle rectangle, double minLat, double maxLat, double minLon, double maxLon, int maxObservations)
     {
-        PointF point = Project(h.Latitude.Value, h.Longitude.Value, r, s, x, @as, p);
+        PointF point = Project(tower.Latitude.Value, tower.Longitude.Value, minLat, maxLat, minLon, maxLon, rectangle);
         // Radius runs from 5 px for an idle tower to 15 px for the busiest one.
-        float num = 5f + 10f * ((float)h.ObservationCount / (float)by);
+        float radius = 5f + 10f * ((float)tower.ObservationCount / (float)maxObservations);
         // Selection is matched by CellId and SiteId, not by reference, so a tower replaced by an
         // equal record still shows as selected.
-        bool flag = selectedTower != null && selectedTower.CellId == h.CellId && selectedTower.SiteId == h.SiteId;
-        using (SolidBrush brush = new SolidBrush(flag ? Color.FromArgb(220, 0, 120, 215) : Color.FromArgb(150, 70, 130, 180)))
+        bool isSelected = selectedTower != null && selectedTower.CellId == tower.CellId && selectedTower.SiteId == tower.SiteId;
+        using (SolidBrush brush = new SolidBrush(isSelected ? Color.FromArgb(220, 0, 120, 215) : Color.FromArgb(150, 70, 130, 180)))
         {
-            g.FillEllipse(brush, point.X - num, point.Y - num, num * 2f, num * 2f);
+            graphics.FillEllipse(brush, point.X - radius, point.Y - radius, radius * 2f, radius * 2f);
         }
-        using (Pen pen = new Pen(flag ? Color.DarkBlue : Color.SteelBlue, flag ? 2f : 1f))
+        using (Pen pen = new Pen(isSelected ? Color.DarkBlue : Color.SteelBlue, isSelected ? 2f : 1f))
         {
-            g.DrawEllipse(pen, point.X - num, point.Y - num, num * 2f, num * 2f);
+            graphics.DrawEllipse(pen, point.X - radius, point.Y - radius, radius * 2f, radius * 2f);
         }
         if (zoom < 1.8f)
         {
@@ -247,14 +247,14 @@ public class TowerMap : Panel
         }
         // Labels prefer SiteId and fall back to CellId; text longer than 10 characters is cut and
         // given a suffix.
-        string text = (string.IsNullOrEmpty(h.SiteId) ? h.CellId : h.SiteId);
-        if (!string.IsNullOrEmpty(text))
+        string label = (string.IsNullOrEmpty(tower.SiteId) ? tower.CellId : tower.SiteId);
+        if (!string.IsNullOrEmpty(label))
         {
-            text = ((text.Length > 10) ? (text.Substring(0, 10) + App.UiText.fod()) : text);
+            label = ((label.Length > 10) ? (label.Substring(0, 10) + App.UiText.fod()) : label);
             using Font font = new Font(App.UiText.dso(), 6.5f);
-            using SolidBrush brush2 = new SolidBrush(Color.FromArgb(180, 40, 40, 40));
-            SizeF sizeF = g.MeasureString(text, font);
-            g.DrawString(text, font, brush2, point.X - sizeF.Width / 2f, point.Y + num + 2f);
+            using SolidBrush textBrush = new SolidBrush(Color.FromArgb(180, 40, 40, 40));
+            SizeF sizeF = graphics.MeasureString(label, font);
+            graphics.DrawString(label, font, textBrush, point.X - sizeF.Width / 2f, point.Y + radius + 2f);
         }
     }
 
@@ -264,130 +264,130 @@ public class TowerMap : Panel
     /// pan is added. For example, a longitude halfway across the bounds, in a 400 px wide area at
     /// zoom 1, lands at Left + 200 + panOffset.X. The 1e-5 floor guards against a zero span.
     /// </summary>
-    private PointF Project(double g, double h, double p, double r, double s, double x, Rectangle @as)
+    private PointF Project(double latitude, double longitude, double minLat, double maxLat, double minLon, double maxLon, Rectangle area)
     {
-        double num = (h - s) / Math.Max(1E-05, x - s);
-        double num2 = 1.0 - (g - p) / Math.Max(1E-05, r - p);
-        return new PointF(@as.Left + (float)(num * @as.Width * zoom) + panOffset.X, @as.Top + (float)(num2 * @as.Height * zoom) + panOffset.Y);
+        double xFraction = (longitude - minLon) / Math.Max(1E-05, maxLon - minLon);
+        double yFraction = 1.0 - (latitude - minLat) / Math.Max(1E-05, maxLat - minLat);
+        return new PointF(area.Left + (float)(xFraction * area.Width * zoom) + panOffset.X, area.Top + (float)(yFraction * area.Height * zoom) + panOffset.Y);
     }
 
-    private void DrawTowerInfo(Graphics g, CellSummary h)
+    private void DrawTowerInfo(Graphics graphics, CellSummary tower)
     {
-        string azimuth = h.AzimuthDegrees.HasValue
-            ? App.UiText.fwe() + h.AzimuthDegrees.Value.ToString(App.UiText.fwf()) + App.UiText.fwg()
+        string azimuth = tower.AzimuthDegrees.HasValue
+            ? App.UiText.fwe() + tower.AzimuthDegrees.Value.ToString(App.UiText.fwf()) + App.UiText.fwg()
             : App.UiText.hmv();
         string[] lines = new string[5]
         {
-            App.UiText.hms() + (h.SiteId ?? App.UiText.eiv()),
-            App.UiText.fvl() + (h.CellId ?? App.UiText.eiv()),
-            App.UiText.hmt() + h.ObservationCount.ToString(App.UiText.eij()),
-            App.UiText.hmu() + h.Latitude?.ToString(App.UiText.fsz()) + App.UiText.eqz() + h.Longitude?.ToString(App.UiText.fsz()),
+            App.UiText.hms() + (tower.SiteId ?? App.UiText.eiv()),
+            App.UiText.fvl() + (tower.CellId ?? App.UiText.eiv()),
+            App.UiText.hmt() + tower.ObservationCount.ToString(App.UiText.eij()),
+            App.UiText.hmu() + tower.Latitude?.ToString(App.UiText.fsz()) + App.UiText.eqz() + tower.Longitude?.ToString(App.UiText.fsz()),
             azimuth
         };
-        DrawInfoBox(g, lines);
+        DrawInfoBox(graphics, lines);
     }
 
-    private void DrawClusterInfo(Graphics g, Cluster h)
+    private void DrawClusterInfo(Graphics graphics, Cluster cluster)
     {
         List<string> lines = new List<string>
         {
-            App.UiText.hmw() + h.Towers.Count + App.UiText.hmx(),
-            App.UiText.hmy() + h.TotalActivity.ToString(App.UiText.eij()),
+            App.UiText.hmw() + cluster.Towers.Count + App.UiText.hmx(),
+            App.UiText.hmy() + cluster.TotalActivity.ToString(App.UiText.eij()),
             App.UiText.hmz()
         };
         // Lists at most the five busiest towers; with 8 towers, five are listed and a final line
         // reports the remaining 3.
-        foreach (CellSummary item in h.Towers.OrderByDescending((CellSummary t) => t.ObservationCount).Take(5))
+        foreach (CellSummary tower in cluster.Towers.OrderByDescending((CellSummary t) => t.ObservationCount).Take(5))
         {
-            lines.Add(App.UiText.gnt() + (item.SiteId ?? App.UiText.eiv()) + App.UiText.fzs() + (item.CellId ?? App.UiText.eiv()) + App.UiText.ftp() + item.ObservationCount.ToString(App.UiText.eij()) + App.UiText.efo());
+            lines.Add(App.UiText.gnt() + (tower.SiteId ?? App.UiText.eiv()) + App.UiText.fzs() + (tower.CellId ?? App.UiText.eiv()) + App.UiText.ftp() + tower.ObservationCount.ToString(App.UiText.eij()) + App.UiText.efo());
         }
-        if (h.Towers.Count > 5)
+        if (cluster.Towers.Count > 5)
         {
-            lines.Add(App.UiText.hna() + (h.Towers.Count - 5) + App.UiText.hnb());
+            lines.Add(App.UiText.hna() + (cluster.Towers.Count - 5) + App.UiText.hnb());
         }
-        DrawInfoBox(g, lines.ToArray());
+        DrawInfoBox(graphics, lines.ToArray());
     }
 
-    private void DrawInfoBox(Graphics g, string[] h)
+    private void DrawInfoBox(Graphics graphics, string[] lines)
     {
         // Box sits 220 px from the right edge and grows 15 px per line plus 16 px of padding,
         // matching the 15 px line step below.
-        RectangleF rectangleF = new RectangleF(base.Width - 220, 44f, 208f, 16 + h.Length * 15);
+        RectangleF rectangleF = new RectangleF(base.Width - 220, 44f, 208f, 16 + lines.Length * 15);
         using (SolidBrush brush = new SolidBrush(Color.FromArgb(240, 255, 255, 255)))
         {
             using Pen pen = new Pen(Color.LightGray);
-            g.FillRectangle(brush, rectangleF);
-            g.DrawRectangle(pen, rectangleF.X, rectangleF.Y, rectangleF.Width, rectangleF.Height);
+            graphics.FillRectangle(brush, rectangleF);
+            graphics.DrawRectangle(pen, rectangleF.X, rectangleF.Y, rectangleF.Width, rectangleF.Height);
         }
         using Font font = new Font(App.UiText.dso(), 8f);
-        using SolidBrush brush2 = new SolidBrush(Color.Black);
-        float num = rectangleF.Top + 6f;
-        string[] array = h;
-        foreach (string s in array)
+        using SolidBrush textBrush = new SolidBrush(Color.Black);
+        float lineY = rectangleF.Top + 6f;
+        string[] lineArray = lines;
+        foreach (string line in lineArray)
         {
-            g.DrawString(s, font, brush2, rectangleF.Left + 6f, num);
-            num += 15f;
+            graphics.DrawString(line, font, textBrush, rectangleF.Left + 6f, lineY);
+            lineY += 15f;
         }
     }
 
-    private static void DrawMessage(Graphics g, string h)
+    private static void DrawMessage(Graphics graphics, string message)
     {
         using Font font = new Font(App.UiText.dso(), 10f);
         using SolidBrush brush = new SolidBrush(Color.Gray);
-        SizeF sizeF = g.MeasureString(h, font);
+        SizeF sizeF = graphics.MeasureString(message, font);
         // Centred in the visible clip area rather than in the plot rectangle.
-        g.DrawString(h, font, brush, (g.VisibleClipBounds.Width - sizeF.Width) / 2f, (g.VisibleClipBounds.Height - sizeF.Height) / 2f);
+        graphics.DrawString(message, font, brush, (graphics.VisibleClipBounds.Width - sizeF.Width) / 2f, (graphics.VisibleClipBounds.Height - sizeF.Height) / 2f);
     }
 
-    protected override void OnMouseDown(MouseEventArgs g)
+    protected override void OnMouseDown(MouseEventArgs e)
     {
-        base.OnMouseDown(g);
-        if (g.Button == MouseButtons.Left)
+        base.OnMouseDown(e);
+        if (e.Button == MouseButtons.Left)
         {
-            lastMousePosition = g.Location;
-            mouseDownPosition = g.Location;
+            lastMousePosition = e.Location;
+            mouseDownPosition = e.Location;
             isDragging = true;
             hasDragged = false;
         }
     }
 
-    protected override void OnMouseMove(MouseEventArgs g)
+    protected override void OnMouseMove(MouseEventArgs e)
     {
-        base.OnMouseMove(g);
+        base.OnMouseMove(e);
         if (isDragging)
         {
             // The 4 px test compares against the press point, while lastMousePosition is updated on
             // every move; small moves still pan.
-            if (Math.Abs(g.X - mouseDownPosition.X) > 4 || Math.Abs(g.Y - mouseDownPosition.Y) > 4)
+            if (Math.Abs(e.X - mouseDownPosition.X) > 4 || Math.Abs(e.Y - mouseDownPosition.Y) > 4)
             {
                 hasDragged = true;
             }
-            panOffset.X += g.X - lastMousePosition.X;
-            panOffset.Y += g.Y - lastMousePosition.Y;
-            lastMousePosition = g.Location;
+            panOffset.X += e.X - lastMousePosition.X;
+            panOffset.Y += e.Y - lastMousePosition.Y;
+            lastMousePosition = e.Location;
             Invalidate();
         }
     }
 
-    protected override void OnMouseUp(MouseEventArgs g)
+    protected override void OnMouseUp(MouseEventArgs e)
     {
-        base.OnMouseUp(g);
-        if (isDragging && !hasDragged && g.Button == MouseButtons.Left)
+        base.OnMouseUp(e);
+        if (isDragging && !hasDragged && e.Button == MouseButtons.Left)
         {
-            HandleClick(g.Location);
+            HandleClick(e.Location);
         }
         isDragging = false;
     }
 
-    protected override void OnMouseWheel(MouseEventArgs g)
+    protected override void OnMouseWheel(MouseEventArgs e)
     {
-        base.OnMouseWheel(g);
+        base.OnMouseWheel(e);
         // A standard 120-unit wheel notch changes zoom by 0.12, clamped to 0.4–5.
-        zoom = Math.Max(0.4f, Math.Min(5f, zoom + (float)g.Delta * 0.001f));
+        zoom = Math.Max(0.4f, Math.Min(5f, zoom + (float)e.Delta * 0.001f));
         Invalidate();
     }
 
-    private void HandleClick(Point g)
+    private void HandleClick(Point clickPoint)
     {
         if (towers.Count == 0)
         {
@@ -401,14 +401,14 @@ public class TowerMap : Panel
         {
             selectedTower = null;
             Cluster nearest = null;
-            float num = float.MaxValue;
-            foreach (Cluster item in BuildClusters(rectangle, minLat, maxLat, minLon, maxLon))
+            float nearestDistance = float.MaxValue;
+            foreach (Cluster cluster in BuildClusters(rectangle, minLat, maxLat, minLon, maxLon))
             {
-                float num2 = DistanceSquared(g, item.Center);
-                if (num2 < 900f && num2 < num)
+                float distance = DistanceSquared(clickPoint, cluster.Center);
+                if (distance < 900f && distance < nearestDistance)
                 {
-                    num = num2;
-                    nearest = item;
+                    nearestDistance = distance;
+                    nearest = cluster;
                 }
             }
             if (nearest != null)
@@ -432,14 +432,14 @@ public class TowerMap : Panel
         // selection and raises no event.
         selectedCluster = null;
         CellSummary nearestTower = null;
-        float num3 = float.MaxValue;
+        float nearestTowerDistance = float.MaxValue;
         foreach (CellSummary tower in towers)
         {
             PointF point = Project(tower.Latitude.Value, tower.Longitude.Value, minLat, maxLat, minLon, maxLon, rectangle);
-            float num4 = DistanceSquared(g, point);
-            if (num4 < 400f && num4 < num3)
+            float distance = DistanceSquared(clickPoint, point);
+            if (distance < 400f && distance < nearestTowerDistance)
             {
-                num3 = num4;
+                nearestTowerDistance = distance;
                 nearestTower = tower;
             }
         }
@@ -452,14 +452,14 @@ public class TowerMap : Panel
         }
     }
 
-    private void ZoomIntoCluster(Cluster g, Rectangle h)
+    private void ZoomIntoCluster(Cluster cluster, Rectangle rectangle)
     {
         // Adds 0.8 and clamps the result to 2–3.5, so zoom 1 becomes 2; either way the view leaves
         // cluster mode.
         float previousZoom = zoom;
         zoom = Math.Max(2f, Math.Min(3.5f, zoom + 0.8f));
-        CenterOn(RescaleToZoom(g.Center, h, previousZoom), h);
-        selectedCluster = g;
+        CenterOn(RescaleToZoom(cluster.Center, rectangle, previousZoom), rectangle);
+        selectedCluster = cluster;
         selectedTower = null;
     }
 
@@ -476,22 +476,22 @@ public class TowerMap : Panel
     /// Adds the gap between the point and the rectangle's centre to panOffset. The point must come
     /// from Project under the current pan and zoom, or the shift misses.
     /// </summary>
-    private void CenterOn(PointF g, Rectangle h)
+    private void CenterOn(PointF point, Rectangle rectangle)
     {
-        float num = h.Left + h.Width / 2f;
-        float num2 = h.Top + h.Height / 2f;
-        panOffset.X += num - g.X;
-        panOffset.Y += num2 - g.Y;
+        float centerX = rectangle.Left + rectangle.Width / 2f;
+        float centerY = rectangle.Top + rectangle.Height / 2f;
+        panOffset.X += centerX - point.X;
+        panOffset.Y += centerY - point.Y;
     }
 
-    private static float DistanceSquared(Point g, PointF h)
+    private static float DistanceSquared(Point origin, PointF target)
     {
-        return (h.X - g.X) * (h.X - g.X) + (h.Y - g.Y) * (h.Y - g.Y);
+        return (target.X - origin.X) * (target.X - origin.X) + (target.Y - origin.Y) * (target.Y - origin.Y);
     }
 
-    private static bool SameCluster(Cluster g, Cluster h)
+    private static bool SameCluster(Cluster first, Cluster second)
     {
-        return g != null && h != null && g.Towers.Count == h.Towers.Count && !g.Towers.Except(h.Towers).Any();
+        return first != null && second != null && first.Towers.Count == second.Towers.Count && !first.Towers.Except(second.Towers).Any();
     }
 
     private sealed class Cluster

@@ -257,21 +257,21 @@ namespace veldevel.Forms.CDRAnalyzer
         /// UiText.dtb replacing a null value. The row number goes up through the ref state, so
         /// repeated calls fill rows one after another.
         /// </summary>
-        private static void WriteCell(string g, object h, ref SheetWriterState p)
+        private static void WriteCell(string label, object value, ref SheetWriterState state)
         {
-            p.worksheet.Cell(p.rowNumber, 1).Value = g;
-            p.worksheet.Cell(p.rowNumber, 2).Value = h?.ToString() ?? UiText.dtb();
-            p.rowNumber++;
+            state.worksheet.Cell(state.rowNumber, 1).Value = label;
+            state.worksheet.Cell(state.rowNumber, 2).Value = value?.ToString() ?? UiText.dtb();
+            state.rowNumber++;
         }
 
         /// <summary>
-        /// Adds one sheet per breakdown key h, named from g after _get_safe_worksheet_name. Row 1 holds
-        /// the headers and data starts at row 2. A null table gives a sheet with headers only.
+        /// Adds one sheet for breakdownKey, named from sheetName after _get_safe_worksheet_name. Row 1
+        /// holds the headers and data starts at row 2. A null table gives a sheet with headers only.
         /// </summary>
-        private void WriteWorksheet(string g, string h, ref ExportState p)
+        private void WriteWorksheet(string sheetName, string breakdownKey, ref ExportState state)
         {
-            var table = callRecordLoader.GetBreakdownTable(analysisFilter, h);
-            var ws = p.workbook.Worksheets.Add(_get_safe_worksheet_name(g));
+            var table = callRecordLoader.GetBreakdownTable(analysisFilter, breakdownKey);
+            var ws = state.workbook.Worksheets.Add(_get_safe_worksheet_name(sheetName));
             ws.Cell(1, 1).Value = UiText.eqw();
             ws.Cell(1, 2).Value = UiText.eqx();
 
@@ -282,7 +282,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 {
                     // Labels are normalised for the breakdown key. Convert.ToInt32 throws on a
                     // DBNull or non-numeric count.
-                    ws.Cell(row, 1).Value = ChartSeries.NormalizeLabel(h, r[UiText.eqw()]?.ToString());
+                    ws.Cell(row, 1).Value = ChartSeries.NormalizeLabel(breakdownKey, r[UiText.eqw()]?.ToString());
                     ws.Cell(row, 2).Value = Convert.ToInt32(r[UiText.eqx()]);
                     row++;
                 }
@@ -303,9 +303,9 @@ namespace veldevel.Forms.CDRAnalyzer
         /// Null cells become the UiText.dtb and UiText.fbo placeholders, and the grid is appended
         /// to the report held in the shared context.
         /// </summary>
-        private void AppendTextReport(string g, string h, ref ReportContext p)
+        private void AppendTextReport(string title, string breakdownKey, ref ReportContext context)
         {
-            var t = callRecordLoader.GetBreakdownTable(analysisFilter, h);
+            var t = callRecordLoader.GetBreakdownTable(analysisFilter, breakdownKey);
             var rows = new List<IReadOnlyList<string>>();
             if (t != null)
             {
@@ -316,7 +316,7 @@ namespace veldevel.Forms.CDRAnalyzer
                         r[UiText.eqx()]?.ToString() ?? UiText.fbo() });
                 }
             }
-            p.report.Append(reportWriter.RenderGrid(g, new[] { UiText.eqw(), UiText.eqx() }, rows, 2000));
+            context.report.Append(reportWriter.RenderGrid(title, new[] { UiText.eqw(), UiText.eqx() }, rows, 2000));
         }
         private void OnCellActivated(object s, DataGridViewCellEventArgs g) => OpenTowerRecords(g);
         private void OnCellContentClick(object s, DataGridViewCellEventArgs g) => OpenRecordSummary(g);

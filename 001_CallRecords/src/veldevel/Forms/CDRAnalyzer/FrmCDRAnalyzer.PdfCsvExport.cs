@@ -13,7 +13,7 @@ namespace veldevel.Forms.CDRAnalyzer;
 
 public partial class FrmCDRAnalyzer : Form 
 {
-    private void ExportFullReport(object g, EventArgs h)
+    private void ExportFullReport(object sender, EventArgs e)
     {
         // When ValidateState fails it supplies the message shown to the user, and nothing is
         // exported.
@@ -66,7 +66,7 @@ public partial class FrmCDRAnalyzer : Form
         }
     }
 
-    private void ExportCompactReport(object g, EventArgs h)
+    private void ExportCompactReport(object sender, EventArgs e)
     {
         if (!ValidateState(out var message))
         {
@@ -104,15 +104,15 @@ public partial class FrmCDRAnalyzer : Form
     }
 
     /// <summary>
-    /// Components are released only on explicit disposal (g true); the base Form then cleans up in
+    /// Components are released only on explicit disposal (disposing true); the base Form then cleans up in
     /// either case.
     /// </summary>
-    protected override void Dispose(bool g)
+    protected override void Dispose(bool disposing)
     {
-        if (g && components != null)
+        if (disposing && components != null)
         {
             components.Dispose();
         }
-        base.Dispose(g);
+        base.Dispose(disposing);
     }
 }
