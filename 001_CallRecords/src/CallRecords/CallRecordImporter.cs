@@ -265,24 +265,20 @@ namespace CallRecords
             catch
             {
                 // Try reading as single JSON object
-                try
+                // Second attempt: the whole file as one object, which gives a single-row
+                // table.
+                JObject obj = JObject.Parse(json);
+                foreach (var property in obj.Properties())
                 {
-                    // Second attempt: the whole file as one object, which gives a single-row
-                    // table.
-                    JObject obj = JObject.Parse(json);
-                    foreach (var property in obj.Properties())
-                    {
-                        dt.Columns.Add(property.Name, typeof(string));
-                    }
-
-                    DataRow dr = dt.NewRow();
-                    foreach (var property in obj.Properties())
-                    {
-                        dr[property.Name] = property.Value?.ToString() ?? string.Empty;
-                    }
-                    dt.Rows.Add(dr);
+                    dt.Columns.Add(property.Name, typeof(string));
                 }
-                catch { throw; }
+
+                DataRow dr = dt.NewRow();
+                foreach (var property in obj.Properties())
+                {
+                    dr[property.Name] = property.Value?.ToString() ?? string.Empty;
+                }
+                dt.Rows.Add(dr);
             }
 
             // When neither shape parses, the single-object parse error reaches the caller.

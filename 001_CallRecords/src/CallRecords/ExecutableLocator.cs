@@ -71,9 +71,7 @@ namespace CallRecords
                     Arguments = "\"" + databasePath + "\"",
                     UseShellExecute = false,
                 };
-                using (Process.Start(startInfo))
-                {
-                }
+                Process.Start(startInfo)?.Dispose();
                 // True means only that the process was started; it does not confirm that the file
                 // was opened.
                 return true;
