@@ -78,6 +78,10 @@ namespace CallAnalysis
         public string SiteId { get; set; }
         public string CellId { get; set; }
         /// <summary>
+        /// The site id, or the cell id when the site id is blank (an empty site column reads as "").
+        /// </summary>
+        public string SiteOrCellId => string.IsNullOrWhiteSpace(SiteId) ? CellId : SiteId;
+        /// <summary>
         /// The coordinates are nullable, so a site can be listed even when its position is unknown.
         /// </summary>
         public double? Latitude { get; set; }

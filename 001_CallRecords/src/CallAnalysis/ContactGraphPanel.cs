@@ -183,14 +183,13 @@ namespace CallAnalysis
             {
                 // A site node uses SiteId when present and CellId when it is blank, for its key,
                 // tooltip and label alike.
-                string site = string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId;
-                string key = "l:" + site;
+                string key = "l:" + location.SiteOrCellId;
                 // At most 6 site nodes sit 30 px above the area bottom, offset by (index - 3) *
                 // 60: from 180 px left of centre to 120 px right.
                 PointF position = new PointF(area.Left + area.Width * 0.5f + (siteIndex - 3) * 60, area.Bottom - 30);
                 nodePositions[key] = position;
-                nodeTooltips[key] = "Site " + site + " | datasets: " + string.Join(", ", location.Subjects.Select(s => s.SubjectLabel));
-                DrawSiteNode(graphics, position, site, key == hoveredKey || key == selectedKey);
+                nodeTooltips[key] = "Site " + location.SiteOrCellId + " | datasets: " + string.Join(", ", location.Subjects.Select(s => s.SubjectLabel));
+                DrawSiteNode(graphics, position, location.SiteOrCellId, key == hoveredKey || key == selectedKey);
 
                 foreach (LocationSubject subject in location.Subjects ?? new List<LocationSubject>())
                 {

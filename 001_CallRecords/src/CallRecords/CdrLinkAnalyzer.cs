@@ -910,7 +910,7 @@ public class CdrLinkAnalyzer
                 .ToList();
 
             // Evidence uses the site id and falls back to the cell id when SiteId is blank.
-            string evidence = UiText.fbm() + (string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId);
+            string evidence = UiText.fbm() + location.SiteOrCellId;
             for (int i = 0; i < labels.Count; i++)
             {
                 for (int j = i + 1; j < labels.Count; j++)

@@ -835,7 +835,7 @@ namespace veldevel.Forms.CDRAnalyzer
             {
                 // A blank SiteId falls back to CellId, so a location with no site still matches on
                 // its cell id.
-                return string.Equals(string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId, filterControl.Value, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(location.SiteOrCellId, filterControl.Value, StringComparison.OrdinalIgnoreCase);
             }
 
             internal List<CallRecord2> QueryBySiteFilter(int offset, int limit)

@@ -481,7 +481,7 @@ namespace veldevel.Forms.CDRAnalyzer
                         if (location != null)
                         {
                             // The title uses the site id, or the cell id when the site id is blank.
-                            ShowSupportingRecords(UiText.gou() + (string.IsNullOrWhiteSpace(location.SiteId) ? location.CellId : location.SiteId), (int offset, int limit) => datasetStore.GetCallsForMobileNumbers(AnalysisFirId, null, null, Array.Empty<string>(), location.SiteId, location.CellId, offset, limit));
+                            ShowSupportingRecords(UiText.gou() + location.SiteOrCellId, (int offset, int limit) => datasetStore.GetCallsForMobileNumbers(AnalysisFirId, null, null, Array.Empty<string>(), location.SiteId, location.CellId, offset, limit));
                         }
                         else
                         {
