@@ -405,12 +405,7 @@ namespace veldevel.Forms.CDRAnalyzer
                 return;
             }
             // Clearing drops the tab's previous grid so that only one grid is shown per tab.
-            Control[] oldTabControls = tabPage.Controls.Cast<Control>().ToArray();
-            tabPage.Controls.Clear();
-            foreach (Control oldControl in oldTabControls)
-            {
-                oldControl.Dispose();
-            }
+            DisposeChildControls(tabPage);
             DataGridView dataGridView = CreateRecordGrid();
             dataGridView.DataSource = dataSource;
             StyleGrid(dataGridView);
@@ -594,12 +589,7 @@ namespace veldevel.Forms.CDRAnalyzer
             // Layout is suspended while all controls and styles are replaced, so the panel is laid
             // out once at the end.
             chartLayout.SuspendLayout();
-            Control[] oldChartControls = chartLayout.Controls.Cast<Control>().ToArray();
-            chartLayout.Controls.Clear();
-            foreach (Control oldControl in oldChartControls)
-            {
-                oldControl.Dispose();
-            }
+            DisposeChildControls(chartLayout);
             chartLayout.ColumnStyles.Clear();
             chartLayout.RowStyles.Clear();
             chartLayout.ColumnCount = columns;

@@ -261,7 +261,7 @@ namespace veldevel.Forms.CDRAnalyzer
         /// </summary>
         private void BuildWindowTab(TabPage page, string title, DateTime fromDate, DateTime toDate, int totalCount)
         {
-            DisposePageControls(page);
+            DisposeChildControls(page);
             Panel panel = new Panel
             {
                 Dock = DockStyle.Fill
@@ -361,7 +361,7 @@ namespace veldevel.Forms.CDRAnalyzer
         /// </summary>
         private void BuildRecordTab(TabPage page, List<CallRecord2> records, int totalCount = -1)
         {
-            DisposePageControls(page);
+            DisposeChildControls(page);
             Panel panel = new Panel
             {
                 Dock = DockStyle.Fill
@@ -417,13 +417,13 @@ namespace veldevel.Forms.CDRAnalyzer
             dataGridView.BringToFront();
             page.Controls.Add(panel);
         }
-        private static void DisposePageControls(TabPage page)
+        private static void DisposeChildControls(Control parent)
         {
-            foreach (Control control in page.Controls.Cast<Control>().ToList())
+            foreach (Control control in parent.Controls.Cast<Control>().ToList())
             {
                 control.Dispose();
             }
-            page.Controls.Clear();
+            parent.Controls.Clear();
         }
         /// <summary>
         /// Returns a copy of the main filter narrowed to one dataset. It clears dataset names,
