@@ -316,7 +316,7 @@ namespace veldevel.Forms.CDRAnalyzer
                         r[UiText.eqx()]?.ToString() ?? UiText.fbo() });
                 }
             }
-            context.report.Append(reportWriter.RenderGrid(title, new[] { UiText.eqw(), UiText.eqx() }, rows, 2000));
+            context.report.Append(reportWriter.RenderGrid(title, new[] { UiText.eqw(), UiText.eqx() }, rows, ReportWriter.DefaultRowLimit));
         }
         private void OnCellActivated(object s, DataGridViewCellEventArgs g) => OpenTowerRecords(g);
         private void OnCellContentClick(object s, DataGridViewCellEventArgs g) => OpenRecordSummary(g);
