@@ -195,12 +195,14 @@ namespace CallRecords
                 }
             }
 
-            // Get most frequent cell tower & site.
+            // Get most frequent cell tower & site. TOWER_KEY labels each tower by its site name,
+            // else its site id, else its cell id, and the busiest key fills both fields.
             var frequencyQuery = new StringBuilder(@"
                 SELECT 
                     TRIM(CASE WHEN sm.SiteName IS NOT NULL AND sm.SiteName != '' THEN sm.SiteName ELSE NULL END) as Location,
                     TRIM(m.CellId) as CellId,
                     m.SiteId as SiteId,
+                    COALESCE(NULLIF(TRIM(sm.SiteName), ''), NULLIF(TRIM(m.SiteId), ''), NULLIF(TRIM(m.CellId), '')) as TOWER_KEY,
                     COUNT(*) as InteractionCount
 FROM cdr_main m
 LEFT JOIN cdr_location_data sm
