@@ -488,12 +488,12 @@ LEFT JOIN cdr_location_data sm
             // never picks up location data.
             var query = new StringBuilder(@"
                 SELECT 
-                    NULL as Location,
-                    NULL as CellId,
-                    NULL as SiteId,
-                    NULL as Lac,
-                    NULL as Latitude,
-                    NULL as Longitude,
+                    location as Location,
+                    CellId,
+                    SiteId,
+                    Lac,
+                    Latitude,
+                    Longitude,
                     COUNT(*) as ObservationCount,
                     SUM(CASE WHEN calltype = 'voice' AND Direction = 'Incoming' THEN 1 ELSE 0 END) as IncomingCount,
                     SUM(CASE WHEN calltype = 'voice' AND Direction = 'Outgoing' THEN 1 ELSE 0 END) as OutgoingCount,
