@@ -485,7 +485,9 @@ LEFT JOIN cdr_location_data sm
             // The inner query attaches a location name to each record, taking the mapped location
             // or, failing that, the site name. The outer query then aggregates those rows. The
             // join uses plain equality, so a record whose CellId, SiteId or OperatorCode is NULL
-            // never picks up location data.
+            // never picks up location data. The record's operator code is passed on; the sector,
+            // profile and antenna columns that the reader looks up are selected as NULL, so the
+            // sector is derived below from the operator code and the cell id.
             var query = new StringBuilder(@"
                 SELECT 
                     location as Location,
@@ -502,12 +504,20 @@ LEFT JOIN cdr_location_data sm
                     MIN(start_date_time) as FirstObserved,
                     MAX(start_date_time) as LastObserved,
                     SUM(Duration) as TotalDuration,
-                    COUNT(DISTINCT otherparty) as UniqueNumbers
+                    COUNT(DISTINCT otherparty) as UniqueNumbers,
+                    OperatorCode,
+                    NULL as ProfileCode,
+                    NULL as SectorId,
+                    NULL as SectorDigit,
+                    NULL as SectorSource,
+                    NULL as AzimuthFromSarMapping,
+                    NULL as BeamWidthDegrees
                 FROM (
                     SELECT 
                         COALESCE(NULLIF(TRIM(sm.location), ''), NULLIF(TRIM(sm.SiteName), '')) as location,
                         TRIM(m.CellId) as CellId,
                         m.SiteId,
+                        m.OperatorCode,
                         NULL as Lac,
                         NULL as Latitude,
                         NULL as Longitude,
