@@ -660,11 +660,15 @@ LEFT JOIN cdr_location_data sm
             var parameters = new List<SQLiteParameter>();
             // Rows are kept only when Location is blank after trimming and at least one of CellId
             // or SiteId is non-blank. Whitespace-only identifiers count as missing through NULLIF
-            // and TRIM, and durations here sum voice records only.
+            // and TRIM, and durations here sum voice records only. The Lac, Latitude and
+            // Longitude that the reader looks up are selected as NULL.
             var query = new StringBuilder(@"
                 SELECT 'UNKNOWN LOCATION' as Location,
                        NULLIF(TRIM(CellId), '') as CellId,
                        NULLIF(TRIM(SiteId), '') as SiteId,
+                       NULL as Lac,
+                       NULL as Latitude,
+                       NULL as Longitude,
                        COUNT(*) as ObservationCount,
                        SUM(CASE WHEN calltype = 'voice' AND Direction = 'Incoming' THEN 1 ELSE 0 END) as IncomingCount,
                        SUM(CASE WHEN calltype = 'voice' AND Direction = 'Outgoing' THEN 1 ELSE 0 END) as OutgoingCount,
