@@ -778,7 +778,7 @@ LEFT JOIN cdr_location_data sm
             var query = new StringBuilder(@"
                 SELECT 
                     start_date_time as DateTime,
-                    otherparty as MobileNumber,
+                    mobilenumber as MobileNumber,
                     CellId,
                     SiteId,
                     NULL as Location,
