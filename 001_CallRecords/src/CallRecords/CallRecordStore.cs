@@ -943,11 +943,11 @@ LEFT JOIN cdr_location_data sm
             foreach (var mobile in selection.MobileNumbers)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var node = new ContactNode
-                {
-                    Number = mobile,
-                    IsPrimary = true
-                };
+                // A selected number already met as an earlier number's contact keeps its node and
+                // totals, and becomes primary.
+                if (!nodeMap.TryGetValue(mobile, out var node))
+                    node = new ContactNode { Number = mobile };
+                node.IsPrimary = true;
                 nodeMap[mobile] = node;
 
                 var parameters = new List<SQLiteParameter>();
