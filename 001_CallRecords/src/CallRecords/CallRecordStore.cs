@@ -952,8 +952,9 @@ LEFT JOIN cdr_location_data sm
 
                 var parameters = new List<SQLiteParameter>();
                 // The base query groups the selected number's records by other party and splits
-                // voice counts by direction. The two rows that follow add minimum call count and
-                // minimum duration parameters whose names come from App.UiText.
+                // voice counts by direction. Its HAVING clause keeps contacts with at least the
+                // minimum call count and duration, bound as parameters whose names come from
+                // App.UiText.
                 var query = new StringBuilder(@"
                     SELECT 
                         otherparty as ContactNumber,
@@ -971,6 +972,7 @@ LEFT JOIN cdr_location_data sm
                 FilterSqlBuilder.AppendAllFilters(query, parameters, selection, "");
                 query.Append(@"
                     GROUP BY otherparty 
+                    HAVING CallCount >= " + App.UiText.MinCallCountParameter() + " AND IFNULL(TotalDuration, 0) >= " + App.UiText.MinDurationParameter() + @"
                     ORDER BY CallCount DESC");
                 parameters.Add(new SQLiteParameter(App.UiText.MinCallCountParameter(), minCallCount));
                 parameters.Add(new SQLiteParameter(App.UiText.MinDurationParameter(), minTotalDuration));
@@ -996,6 +998,7 @@ LEFT JOIN cdr_location_data sm
 
                     filteredQuery.Append(@"
                     GROUP BY otherparty 
+                    HAVING CallCount >= " + App.UiText.MinCallCountParameter() + " AND IFNULL(TotalDuration, 0) >= " + App.UiText.MinDurationParameter() + @"
                     ORDER BY CallCount DESC");
                     filteredParameters.Add(new SQLiteParameter(App.UiText.MinCallCountParameter(), minCallCount));
                     filteredParameters.Add(new SQLiteParameter(App.UiText.MinDurationParameter(), minTotalDuration));
