@@ -232,11 +232,10 @@ namespace veldevel.Forms.CDRAnalyzer
             // The window bounds come from the first number's result only, so all three tabs use
             // that number's before, during and after ranges.
             NumberActivityWindow numberRecord = analysis.NumberResults.FirstOrDefault<NumberActivityWindow>();
-            // These three sums (SMS, calls and all events) are passed to the tabs as the total
-            // shown in their labels.
-            int num = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeSms + r.DuringSms + r.AfterSms);
-            int num2 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeCalls + r.DuringCalls + r.AfterCalls);
-            int num3 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeRecords + r.DuringRecords + r.AfterRecords);
+            // Each tab's label shows the records of its own window, summed over all numbers.
+            int num = analysis.NumberResults.Sum((NumberActivityWindow r) => r.BeforeRecords);
+            int num2 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.DuringRecords);
+            int num3 = analysis.NumberResults.Sum((NumberActivityWindow r) => r.AfterRecords);
             // Without a number result or a filter, the tabs are reset to empty grids. Passing -1
             // as the total means no count note is shown.
             bool flag5 = numberRecord != null && analysisFilter != null;
