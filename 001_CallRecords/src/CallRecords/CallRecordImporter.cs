@@ -44,7 +44,8 @@ namespace CallRecords
         private readonly CdrRepository repository;
         /// <summary>
         /// Set from the same constructor argument as repository. FlushCdrBatch uses it for
-        /// one-at-a-time inserts, and only when repository is null.
+        /// one-at-a-time inserts, and only when repository is null, so without a repository the
+        /// rows are only counted.
         /// </summary>
         private readonly RepositoryBase baseRepository;
 
@@ -750,7 +751,7 @@ namespace CallRecords
         private void FlushCdrBatch(List<CallRecord2> batch, int datasetId, int firId)
         {
             // With a repository, the whole batch goes in one InsertCallRecords call; otherwise
-            // each record goes through baseRepository.InsertCallRecord.
+            // each record goes through baseRepository.InsertCallRecord, when there is one.
             if (repository != null)
             {
                 repository.InsertCallRecords(datasetId, firId, batch, null);
@@ -758,7 +759,7 @@ namespace CallRecords
             else
             {
                 foreach (var cdr in batch)
-                    baseRepository.InsertCallRecord(cdr);
+                    baseRepository?.InsertCallRecord(cdr);
             }
             // Clearing after the write lets SaveToDatabase reuse the same list. If the insert
             // throws, the batch is left as it was.
