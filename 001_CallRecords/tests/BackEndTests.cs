@@ -62,8 +62,11 @@ namespace CdrAnalyzerTests
             connection.Open();
             using var command = connection.CreateCommand();
             command.CommandText = "CREATE TABLE r (FIR_ID INTEGER, Imei_No TEXT, CallDatetime TEXT);"
-                + "INSERT INTO r VALUES (1, '350001', '03/05/2025 10:00:00'), (2, '350001', '03/05/2025 10:00:00'), (1, '490002', '03/05/2025 10:00:00')";
+                + "INSERT INTO r VALUES (1, '350001', @stored), (2, '350001', @stored), (1, '490002', @stored)";
+            // Stored as the repository writes CallDateTime.
+            command.Parameters.AddWithValue("@stored", new DateTime(2025, 3, 5, 10, 0, 0).ToString(App.UiText.dxy()));
             command.ExecuteNonQuery();
+            command.Parameters.Clear();
 
             var sql = new StringBuilder("SELECT COUNT(*) FROM r WHERE 1=1");
             var parameters = new List<SQLiteParameter>();

@@ -4,7 +4,8 @@
  * Most filters begin with " AND (", so a WHERE condition must already precede them. A dataset
  * selection is written either as an IN list of numbered parameters or, when
  * UseTempSelectedDatasets is set, through the TempSelectedDatasets table, as a join or as a
- * subquery fragment. Dates are bound as text in MM/dd/yyyy HH:mm:ss form. ResolveEffectiveRange
+ * subquery fragment. Dates are bound as text in the form the repository stores CallDateTime in
+ * (UiText.dxy, current culture), so they compare with the stored text. ResolveEffectiveRange
  * narrows a selection by a RecordFilter before AppendDateParameters writes the result.
  */
 using System;
@@ -163,11 +164,11 @@ namespace CallRecords {
             if(includeDateRange) {
                 if(selection.StartDate.HasValue) {
                     sb.Append(" AND (").Append(prefix).Append("CallDatetime >= @SelStartDate) ");
-                    parameters.Add(new SQLiteParameter("@SelStartDate", selection.StartDate.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                    parameters.Add(new SQLiteParameter("@SelStartDate", selection.StartDate.Value.ToString(App.UiText.dxy())));
                 }
                 if(selection.EndDate.HasValue) {
                     sb.Append(" AND (").Append(prefix).Append("CallDatetime <= @SelEndDate) ");
-                    parameters.Add(new SQLiteParameter("@SelEndDate", selection.EndDate.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                    parameters.Add(new SQLiteParameter("@SelEndDate", selection.EndDate.Value.ToString(App.UiText.dxy())));
                 }
             }
 
@@ -217,12 +218,12 @@ namespace CallRecords {
             if(from.HasValue) {
                 string startParam = "@" + paramTag + "StartDate";
                 sb.Append(" AND (").Append(alias).Append(".CallDatetime >= ").Append(startParam).Append(')');
-                parameters.Add(new SQLiteParameter(startParam, from.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                parameters.Add(new SQLiteParameter(startParam, from.Value.ToString(App.UiText.dxy())));
             }
             if(to.HasValue) {
                 string endParam = "@" + paramTag + "EndDate";
                 sb.Append(" AND (").Append(alias).Append(".CallDatetime <= ").Append(endParam).Append(')');
-                parameters.Add(new SQLiteParameter(endParam, to.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                parameters.Add(new SQLiteParameter(endParam, to.Value.ToString(App.UiText.dxy())));
             }
             if(!string.IsNullOrWhiteSpace(contactSearch)) {
                 AppendPartyFilter(sb, parameters, alias, contactSearch, paramTag + "Contact");
