@@ -84,5 +84,18 @@ namespace CdrAnalyzerTests
             var mapping = new CallRecordParser().ParseRecord(new List<string> { "Call_Date", "A_Party", "B_Party", "Direction", "Duration" });
             Assert.Equal("Direction", mapping.Direction);
         }
+
+        [Fact]
+        public void A_blank_or_one_letter_header_does_not_make_a_profile_win()
+        {
+            var parser = new CallRecordParser();
+            parser.SetFormats(new[]
+            {
+                new CallRecords.ImportProfile { Name = "Other", FieldMappings = new() { ["AParty"] = new() { "Caller" }, ["BParty"] = new() { "Called" }, ["Duration"] = new() { "Seconds" } } },
+                new CallRecords.ImportProfile { Name = "Own", FieldMappings = new() { ["AParty"] = new() { "A Number" }, ["BParty"] = new() { "B Number" } } }
+            });
+            Assert.Equal("Own", parser.ParseRecord(new List<string> { "A Number", "B Number", "" }).FormatName);
+            Assert.Equal("Own", parser.ParseRecord(new List<string> { "A Number", "B Number", "e" }).FormatName);
+        }
     }
 }

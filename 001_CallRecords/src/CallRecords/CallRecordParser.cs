@@ -293,9 +293,10 @@ namespace CallRecords
                 {
                     var headerText = NormalizeHeader(header);
                     // Matching works both ways: the header contains the lowercased pattern, or the
-                    // header is part of it. Headers are never marked as used, so one header can
-                    // fill several fields.
-                    if (possibleHeaders.Any(p => headerText.Contains(p.ToLower()) || p.ToLower().Contains(headerText)))
+                    // header is whole words of it, so an empty or one-letter header does not match
+                    // every pattern that holds it. Headers are never marked as used, so one header
+                    // can fill several fields.
+                    if (possibleHeaders.Any(p => headerText.Contains(p.ToLower()) || (headerText.Trim('_').Length > 0 && ("_" + NormalizeHeader(p) + "_").Contains("_" + headerText + "_"))))
                     {
                         // The entry key must be a CallRecord property name. A key with no such
                         // property sets nothing and is not counted, and the scan moves on to the
