@@ -1,3 +1,4 @@
+using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.Text;
@@ -96,6 +97,19 @@ namespace CdrAnalyzerTests
             });
             Assert.Equal("Own", parser.ParseRecord(new List<string> { "A Number", "B Number", "" }).FormatName);
             Assert.Equal("Own", parser.ParseRecord(new List<string> { "A Number", "B Number", "e" }).FormatName);
+        }
+
+        [Fact]
+        public void The_owner_comes_from_the_profile_column_before_a_sim_identity()
+        {
+            var table = new DataTable();
+            table.Columns.Add("IMSI");
+            table.Columns.Add("Target");
+            table.Columns.Add("Other");
+            table.Rows.Add("404450123456789", "9876543210", "9123456789");
+
+            var record = CallRouter.ResolveRouting(table.Rows[0], new CallRecords.CallRecord { AParty = "Target", BParty = "Other" }, null);
+            Assert.Equal(NumberNormalizer.Normalize("9876543210"), record.OwnerMobile);
         }
     }
 }

@@ -532,20 +532,17 @@ namespace CallRecords {
 
 
         /// <summary>
-        /// The fixed identity columns outrank the profile's AParty, and the override is used only
-        /// when all of them are blank, so it may itself be null.
+        /// The fixed number columns outrank the profile's AParty, which outranks the SIM identity
+        /// columns IMSI and ICCID. The override is used only when all of them are blank, so it may
+        /// itself be null.
         /// </summary>
         private static string ResolveOwner(System.Data.DataRow row, CallRecord profile, string defaultOwnerOverride) {
-            string[] otherParents = new string[] { "Msisdn", "MSISDN", "IMSI", "ICCID", "PK_Mobile_No", "SubscriberNumber" };
+            string[] otherParents = new string[] { "Msisdn", "MSISDN", "PK_Mobile_No", "SubscriberNumber", profile?.AParty, "IMSI", "ICCID" };
             foreach(string col in otherParents) {
                 string cand = GetCellValue(row, col);
                 if(!string.IsNullOrWhiteSpace(cand)) {
                     return cand;
                 }
-            }
-            string broad = GetCellValue(row, profile?.AParty);
-            if(!string.IsNullOrWhiteSpace(broad)) {
-                return broad;
             }
             return defaultOwnerOverride;
         }
