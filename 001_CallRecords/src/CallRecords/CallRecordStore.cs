@@ -938,6 +938,12 @@ LEFT JOIN cdr_location_data sm
             var nodeMap = new Dictionary<string, ContactNode>(StringComparer.OrdinalIgnoreCase);
 
             cancellationToken.ThrowIfCancellationRequested();
+            // Both the base and the direction-filtered query end with this grouping, whose HAVING
+            // keeps contacts with at least the minimum call count and duration.
+            var groupingClause = @"
+                    GROUP BY otherparty 
+                    HAVING CallCount >= " + App.UiText.MinCallCountParameter() + " AND IFNULL(TotalDuration, 0) >= " + App.UiText.MinDurationParameter() + @"
+                    ORDER BY CallCount DESC";
             // Each selected number becomes a primary node and gets its own contact query, so N
             // numbers issue N queries, each capped at 500 contacts.
             foreach (var mobile in selection.MobileNumbers)
@@ -952,9 +958,8 @@ LEFT JOIN cdr_location_data sm
 
                 var parameters = new List<SQLiteParameter>();
                 // The base query groups the selected number's records by other party and splits
-                // voice counts by direction. Its HAVING clause keeps contacts with at least the
-                // minimum call count and duration, bound as parameters whose names come from
-                // App.UiText.
+                // voice counts by direction. The minimums for its HAVING clause are bound as
+                // parameters whose names come from App.UiText.
                 var query = new StringBuilder(@"
                     SELECT 
                         otherparty as ContactNumber,
@@ -970,10 +975,7 @@ LEFT JOIN cdr_location_data sm
                 parameters.Add(new SQLiteParameter("@firId", selection.FirId));
                 parameters.Add(new SQLiteParameter("@mobileNumber", mobile));
                 FilterSqlBuilder.AppendAllFilters(query, parameters, selection, "");
-                query.Append(@"
-                    GROUP BY otherparty 
-                    HAVING CallCount >= " + App.UiText.MinCallCountParameter() + " AND IFNULL(TotalDuration, 0) >= " + App.UiText.MinDurationParameter() + @"
-                    ORDER BY CallCount DESC");
+                query.Append(groupingClause);
                 parameters.Add(new SQLiteParameter(App.UiText.MinCallCountParameter(), minCallCount));
                 parameters.Add(new SQLiteParameter(App.UiText.MinDurationParameter(), minTotalDuration));
 
@@ -996,10 +998,7 @@ LEFT JOIN cdr_location_data sm
                     if (!includeOutgoing)
                         filteredQuery.Append(App.UiText.ExcludeOutgoingClause());
 
-                    filteredQuery.Append(@"
-                    GROUP BY otherparty 
-                    HAVING CallCount >= " + App.UiText.MinCallCountParameter() + " AND IFNULL(TotalDuration, 0) >= " + App.UiText.MinDurationParameter() + @"
-                    ORDER BY CallCount DESC");
+                    filteredQuery.Append(groupingClause);
                     filteredParameters.Add(new SQLiteParameter(App.UiText.MinCallCountParameter(), minCallCount));
                     filteredParameters.Add(new SQLiteParameter(App.UiText.MinDurationParameter(), minTotalDuration));
 
